@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Telreria.Unencrypted;
+
+using RESTData;
+
+namespace Telreria.TechClient
+{
+    /// <summary>
+    /// Adds nothing to the base view model; all its state is inherited.
+    /// </summary>
+    public class TechPasswordHistoryViewModel : RSDataGridViewModel<UnencryptedTechArchive>
+    {
+        // use inherited
+    }
+}
