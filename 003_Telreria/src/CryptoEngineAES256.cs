@@ -176,6 +176,18 @@ public class CryptoEngineAES256 {
     }
 
     /// <summary>
+    /// Decrypt, reporting failure (bad base64, wrong key, bad padding) as (false, "") instead of throwing.
+    /// </summary>
+    public static (bool success, string json) TryDecrypt(string input, string _key) {
+        try {
+            return (true, Decrypt(input, _key));
+        }
+        catch (Exception) {
+            return (false, "");
+        }
+    }
+
+    /// <summary>
     /// LEGACY - comm with Server API, etc
     /// </summary>
     /// <param name="input"></param>

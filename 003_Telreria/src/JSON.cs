@@ -28,6 +28,14 @@ public class JSON
 		}
 	}
 
+	/// <summary>
+	/// The deserialized value, or default (null for classes) when the input does not deserialize.
+	/// </summary>
+	public static T? TryDeserialize<T>(string input)
+	{
+		return TryDeserialize<T?>(input, default);
+	}
+
     public static T? Deserialize<T>(string input)
     {
         return JsonSerializer.Deserialize<T>(input, DefaultJSONOptions);

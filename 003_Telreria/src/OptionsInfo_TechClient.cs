@@ -24,6 +24,9 @@ namespace Telreria
             new(Names.ForceMFA, Validation.IsStringSuggestForceAllow),
             new(Names.IdleLockMinutes, Validation.IsStringValidIdleLockMinutes),
             new(Names.AllowAccountCaching, Validation.IsStringYesOrNo),
+            new(Names.ShowManagedTab, Validation.IsStringYesOrNo),
+            new(Names.ShowElevateRequestTab, Validation.IsStringYesOrNo),
+            new(Names.AllowPasswordExport, Validation.IsStringYesOrNo),
         ];
 
         public static readonly Dictionary<string, Info> Lookup = Infos.ToDictionary(info => info.Name);
@@ -56,6 +59,9 @@ namespace Telreria
             public const string Banner = nameof(Banner);
             public const string Icon = nameof(Icon);
             public const string MinutesToEnableJIT = nameof(MinutesToEnableJIT);
+            public const string ShowManagedTab = nameof(ShowManagedTab);
+            public const string ShowElevateRequestTab = nameof(ShowElevateRequestTab);
+            public const string AllowPasswordExport = nameof(AllowPasswordExport);
             public static readonly List<string> All =
             [
                 UserPasswordTab,

@@ -8,7 +8,7 @@ namespace Telreria
 {
 
 
-    class PasswordGenerator
+    public class PasswordGenerator
     {
         public const int DefaultLength = 16;
 

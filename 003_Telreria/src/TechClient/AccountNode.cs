@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Telreria.TechClient.Mobile.ViewModels;
 
 namespace Telreria.TechClient
 {

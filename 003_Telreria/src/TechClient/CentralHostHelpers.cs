@@ -1,4 +1,3 @@
-using Telreria.Keys;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

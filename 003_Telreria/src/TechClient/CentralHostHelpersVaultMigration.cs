@@ -1,5 +1,5 @@
 using Telreria;
-using Telreria.Keys;
+using Telreria.Unencrypted;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,9 +69,9 @@ namespace Telreria.TechClient
 
             // Unlike RefreshVaults, the decrypt test and key loading use the app's global keys and
             // key ring, not the keys passed in. The passed keys only sign the request.
-            var vdl = lness.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(Mobile.App.AppViewModel.Keys, v.EncryptedPrivateKey) }).ToList();
+            var vdl = lness.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
 
-            Mobile.App.AppViewModel.VaultKeys.ClearKeyRing();
+            UnencryptedAccount.VaultKeys.ClearKeyRing();
             foreach (var vd in vdl)
             {
                 if (vd.IsShared)
@@ -80,9 +80,9 @@ namespace Telreria.TechClient
                     {
                         // There is no null check on Vault here, unlike RefreshVaultKeysFromData.
                         // Any failure is caught and logged, and the loop moves on.
-                        RSA r = new RSA() { PrivateKey = Mobile.App.AppViewModel.Keys.DecryptS(vd.Vault.EncryptedPrivateKey, "Tech", "") };
+                        RSA r = new RSA() { PrivateKey = UnencryptedAccount.MainKeys.DecryptS(vd.Vault.EncryptedPrivateKey, "Tech", "") };
                         r.PublicKey = r.PublicKeyFromPrivateKey();
-                        Mobile.App.AppViewModel.VaultKeys.AddKey(r, $"Vault{vd.Vault.VaultId}", $"{vd.Vault.VaultId}");
+                        UnencryptedAccount.VaultKeys.AddKey(r, $"Vault{vd.Vault.VaultId}", $"{vd.Vault.VaultId}");
                     }
                     catch (Exception ex)
                     {
@@ -106,7 +106,7 @@ namespace Telreria.TechClient
         {
             // The public key header comes from the app's global keys, while the request is signed
             // with the keys passed in, so the two must belong together.
-            TechPublicKey = Mobile.App.AppViewModel.Keys.PublicKey;
+            TechPublicKey = UnencryptedAccount.MainKeys.PublicKey;
             ClearLastException();
             var lness = await vault.GetAllClientCredentialsAsync(keys);
             ThrowIfLastException();

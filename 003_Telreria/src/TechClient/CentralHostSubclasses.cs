@@ -1,5 +1,4 @@
 using Telreria;
-using Telreria.Keys;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Telreria.TechClient.OptionsInfo_TechClient;
+using static Telreria.OptionsInfo_TechClient;
 
 namespace Telreria.TechClient
 {
@@ -135,28 +135,28 @@ namespace Telreria.TechClient
 
         }
 
-        public void SetOption(string name, string value, bool save_now = false)
+        public void SetOption(string name, string value, bool autoSave = false)
         {
             OptionsStore.OptionString[name] = value;
-            if (save_now)
+            if (autoSave)
             {
                 this.Save();
             }
         }
 
-        public void SetOption(string name, int value, bool save_now = false)
+        public void SetOption(string name, int value, bool noLog = false)
         {
             OptionsStore.OptionInt[name] = value;
-            if (save_now)
+            if (noLog)
             {
                 this.Save();
             }
         }
 
-        public void SetOption(string name, double value, bool save_now = false)
+        public void SetOption(string name, double value, bool noLog = false)
         {
             OptionsStore.OptionDouble[name] = value;
-            if (save_now)
+            if (noLog)
             {
                 this.Save();
             }
@@ -183,19 +183,19 @@ namespace Telreria.TechClient
             return GetOptionDouble(name) == value;
         }
 
-        public void SetOptionString(string name, string value, bool save_now = false)
+        public void SetOptionString(string name, string value, bool persistToFile = false)
         {
-            this.SetOption(name, value, save_now);
+            this.SetOption(name, value, persistToFile);
         }
 
-        public void SetOptionInt(string name, int value, bool save_now = false)
+        public void SetOptionInt(string name, int value, bool autoSave = false)
         {
-            this.SetOption(name, value, save_now);
+            this.SetOption(name, value, autoSave);
         }
 
-        public void SetOptionDouble(string name, double value, bool save_now = false)
+        public void SetOptionDouble(string name, double value, bool autoSave = false)
         {
-            this.SetOption(name, value, save_now);
+            this.SetOption(name, value, autoSave);
         }
 
         /// <summary>

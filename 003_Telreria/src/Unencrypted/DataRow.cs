@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Telreria.Unencrypted
 {
-    public abstract class DataRow
+    public abstract class DataRow : IdRow
     {
         public bool IsHidden { get; set; }
         public bool IsFirstOfUnselectedResults { get; set; }
@@ -26,11 +26,18 @@ namespace Telreria.Unencrypted
         {
             return MainKeys.TryDecryptS(enc_text, Name: Name, Id: Id, defaultReturn: defaultReturn);
         }
-        public static Telreria.TechClient.CentralHost CentralHost => TechClient.Mobile.App.AppViewModel.CentralHost;
+        /// <summary>
+        /// The host client rows post usage through; set by the program when it creates its host client.
+        /// </summary>
+        public static Telreria.TechClient.CentralHost CentralHost { get; set; }
         /// <summary>
         /// When a Tech account was updated or this local copy last updated from the api. UTC
         /// </summary>
         public DateTime LastChanged { get; set; }
+        /// <summary>
+        /// Set on every row before a refresh; rows the refresh does not update stay set and are removed.
+        /// </summary>
+        public bool IsDirty { get; set; }
 
         protected virtual string TryDecrypt(string value)
         {
@@ -47,11 +54,11 @@ namespace Telreria.Unencrypted
         /// </summary>
         public static Action<string> AlertUser = (msg) => { };
         /// <summary>
-        /// These are read once, when the type is first used. Keys replaced on AppViewModel later
-        /// are not seen here.
+        /// The keys every row decrypts and encrypts with; set by the program when it creates its
+        /// keys, and again whenever it replaces them.
         /// </summary>
-        public static TechClient.KeysAES MainKeys = TechClient.Mobile.App.AppViewModel.Keys;
-        public static TechClient.KeysAES VaultKeys = TechClient.Mobile.App.AppViewModel.VaultKeys;
+        public static TechClient.KeysAES MainKeys;
+        public static TechClient.KeysAES VaultKeys;
         public string EncryptedUserName { get; set; } = "";
         public string EncryptedPassword { get; set; } = "";
         public string EncryptedSecondFactor { get; set; } = "";
@@ -76,6 +83,13 @@ namespace Telreria.Unencrypted
                 // decrypts.
                 _UserName = null;
             }
+        }
+        /// <summary>
+        /// Stores a user name already decrypted elsewhere, without encrypting it again.
+        /// </summary>
+        public void OverrideSetUserName(string userName)
+        {
+            _UserName = userName;
         }
         public string Password
         {
@@ -244,9 +258,9 @@ namespace Telreria.Unencrypted
         /// Will return TRUE even with no matches if the search text is empty.
         /// </summary>
         /// <param name="searchText">the text to search for</param>
-        /// <param name="includeUserName">if the user name should be included in the search</param>
+        /// <param name="exact">if the user name should be included in the search</param>
         /// <returns>True if this credential matches the search.</returns>
-        public bool SearchHashMatchesText(string searchText, bool includeUserName = false)
+        public bool SearchHashMatchesText(string searchText, bool exact = false)
         {
             if (string.IsNullOrWhiteSpace(searchText))
             {
@@ -261,7 +275,7 @@ namespace Telreria.Unencrypted
             }
             // Text is lowercased and split on single spaces. Repeated spaces produce empty terms,
             // and every string contains the empty string, so such a search matches any account.
-            return SearchHashMatchesText(searchText.ToLower().Trim().Split(' ').ToList(), includeUserName);
+            return SearchHashMatchesText(searchText.ToLower().Trim().Split(' ').ToList(), exact);
         }
         /// <summary>
         /// Instead of search for what the user typed in the hash, search for the hash in what the user typed.
@@ -301,5 +315,41 @@ namespace Telreria.Unencrypted
         /// <param name="getWhat"></param>
         /// <returns>an array of username, then password</returns>
         public abstract string[] GetCredential(Consts.GetWhat getWhat);
+
+        /// <summary>
+        /// The account type usage is posted under: "Managed", "User", "Vault", or one of those
+        /// with "Archive" appended.
+        /// </summary>
+        public virtual string AccountTypeString() { return ""; }
+
+        public virtual string CSVHeader => "UserName,Password,SecondFactor,Note";
+        public virtual List<string> GetCSVUnescaped()
+        {
+            return [UserName, Password, SecondFactor, Note];
+        }
+
+        /// <summary>
+        /// The header line of the first account, then one line per account, each field quoted
+        /// when it holds a comma, a quote or a line break. No accounts give "".
+        /// </summary>
+        public static string ListToCSV<T>(IEnumerable<T> accounts) where T : UnencryptedAccount
+        {
+            var csv = new System.Text.StringBuilder();
+            foreach (var account in accounts)
+            {
+                if (csv.Length == 0)
+                {
+                    csv.Append(account.CSVHeader).Append("\r\n");
+                }
+                csv.Append(string.Join(",", account.GetCSVUnescaped().Select(EscapeCSV))).Append("\r\n");
+            }
+            return csv.ToString();
+        }
+
+        private static string EscapeCSV(string field)
+        {
+            field ??= "";
+            return field.IndexOfAny([',', '"', '\r', '\n']) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
+        }
     }
 }

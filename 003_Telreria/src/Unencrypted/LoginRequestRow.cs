@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Web;
 using System.Linq;
-using RESTData;
-using SqlRuleMaker;
+using static Telreria.RESTData;
 
 namespace Telreria.Unencrypted {
 	public class LoginRequestRow : UnencryptedAccount {
@@ -18,6 +17,10 @@ namespace Telreria.Unencrypted {
 		public DateTime RequestCentralHostDateTime { get; set; }
 		public DateTime RequestDateTime { get; set; }
 		public List<UnencryptedManagedAccount> ManagedAsList { get; set; } = new List<UnencryptedManagedAccount>();
+		/// <summary>
+		/// The request's domain; two requests for one domain share it.
+		/// </summary>
+		public override int Id => Domain.DomainId;
 
 
 		public LoginRequestRow(AccountInfoRequest src) {
@@ -39,6 +42,17 @@ namespace Telreria.Unencrypted {
 			} else { ToManaged = UnencryptedManagedAccount.GetUnencryptedManagedAccountById(src.ToDomain.DomainId); }
 			// Only cross-domain requests list the source account; this test compares ids, not
 			// guids, and skips a null lookup.
+			if (Domain.DomainId != ToDomain.DomainId && Managed != null) { ManagedAsList.Add(Managed); }
+		}
+		/// <summary>
+		/// Repeats the constructor's lookups, for when the managed accounts were loaded after the row was made.
+		/// </summary>
+		public void ResolveManaged() {
+			Managed = UnencryptedManagedAccount.GetUnencryptedManagedAccountById(Domain.DomainId);
+			if (ToDomain.DomainGuid == Domain.DomainGuid) {
+				ToManaged = Managed;
+			} else { ToManaged = UnencryptedManagedAccount.GetUnencryptedManagedAccountById(ToDomain.DomainId); }
+			ManagedAsList.Clear();
 			if (Domain.DomainId != ToDomain.DomainId && Managed != null) { ManagedAsList.Add(Managed); }
 		}
 		/// <summary>

@@ -2,6 +2,7 @@ namespace Telreria.Unencrypted;
 public class UnencryptedTechAccount : UnencryptedAccount
 {
     public int TechPasswordId { get; set; }
+    public override int Id => TechPasswordId;
     public string Name { get; set; } = "";
     public string Description { get; set; } = "";
     public string Site { get; set; } = "";
@@ -60,6 +61,17 @@ public class UnencryptedTechAccount : UnencryptedAccount
         // time is past creation plus Consts.TechPasswordMaxDays.
         var daysOld = DateTime.Now.CompareTo(tp.CreatedDateTime.AddDays(Consts.TechPasswordMaxDays));
         IsOld = (0 < daysOld);
+    }
+    /// <summary>
+    /// UpdateData, then the cached user name is dropped, the row is no longer dirty and its
+    /// search hash is rebuilt.
+    /// </summary>
+    public void UpdateFromRest(RESTData.TechPassword tp)
+    {
+        UpdateData(tp);
+        OverrideSetUserName(null);
+        IsDirty = false;
+        UpdateSearchHash();
     }
     public UnencryptedTechAccount(RESTData.TechPassword tp)
     {
@@ -129,6 +141,13 @@ public class UnencryptedTechAccount : UnencryptedAccount
     public override void UpdateSearchHashGuids()
     {
         SearchHashGuids = [Guid];
+    }
+    public override string AccountTypeString() { return "User"; }
+
+    public override string CSVHeader => "Name,Site,Description,UserName,Password,SecondFactor,Note";
+    public override List<string> GetCSVUnescaped()
+    {
+        return [Name, Site, Description, UserName, Password, SecondFactor, Note];
     }
     /// <returns>True if the usage post was authenticated by the server.</returns>
     public override bool PostUsage(string usageType)

@@ -4,7 +4,7 @@ namespace Telreria.Unencrypted;
 /// A server account, based on the RESTData class. This usually has only one
 /// username / password pair, but does optionally have a description, site, and name.
 /// </summary>
-public class UnencryptedVaultPassword : UnencryptedAccount
+public class UnencryptedVaultAccount : UnencryptedAccount
 {
     public int VaultId { get; set; }
     public string VaultKeyName { get { return $"Vault{VaultId}"; } }
@@ -36,7 +36,9 @@ public class UnencryptedVaultPassword : UnencryptedAccount
     }
 
     public Guid VaultCredentialGuid { get; set; }
+    public Guid VaultPasswordGuid { get => VaultCredentialGuid; set => VaultCredentialGuid = value; }
     public int VaultPasswordId { get; set; }
+    public override int Id => VaultPasswordId;
 
     public string VaultName { get; set; } = "";
 
@@ -63,8 +65,8 @@ public class UnencryptedVaultPassword : UnencryptedAccount
     /// <summary>
     /// default constructor needed for deserialization
     /// </summary>
-    public UnencryptedVaultPassword() { }
-    public UnencryptedVaultPassword(UnencryptedVaultPassword utp)
+    public UnencryptedVaultAccount() { }
+    public UnencryptedVaultAccount(UnencryptedVaultAccount utp)
     {
         VaultId = utp.VaultId;
         EncryptedUserName = utp.EncryptedUserName;
@@ -110,7 +112,34 @@ public class UnencryptedVaultPassword : UnencryptedAccount
         }
 
     }
-    public UnencryptedVaultPassword(RESTData.VaultPassword ai)
+    /// <summary>
+    /// UpdateData, then the cached user name is dropped, the row is no longer dirty and its
+    /// search hash is rebuilt.
+    /// </summary>
+    public void UpdateFromRest(RESTData.VaultPassword ai)
+    {
+        UpdateData(ai);
+        OverrideSetUserName(null);
+        IsDirty = false;
+        UpdateSearchHash();
+    }
+    /// <summary>
+    /// Shared when the vault keys hold this vault's key now.
+    /// </summary>
+    public void CheckIfVaultPasswordIsShared()
+    {
+        IsShared = VaultKeys.HasKey(VaultKeyName, VaultKeyId);
+    }
+    /// <summary>
+    /// A new search hash and the user name decrypted with the given vault keys ("" when they
+    /// hold no key for this vault), without changing the row.
+    /// </summary>
+    public (List<string>, string) GetUpdatedSearchHashAndUserName(Telreria.TechClient.KeysAES vaultKeys)
+    {
+        return (GetUpdatedSearchHash(),
+            vaultKeys.HasKey(VaultKeyName, VaultKeyId) ? vaultKeys.TryDecryptS(EncryptedUserName, VaultKeyName, VaultKeyId, "") : "");
+    }
+    public UnencryptedVaultAccount(RESTData.VaultPassword ai)
     {
         VaultPasswordId = ai.VaultPasswordId;
         UpdateData(ai);
@@ -136,9 +165,9 @@ public class UnencryptedVaultPassword : UnencryptedAccount
         };
         return result;
     }
-    public static IEnumerable<UnencryptedVaultPassword> FromRestData(IEnumerable<RESTData.VaultPassword> eads)
+    public static IEnumerable<UnencryptedVaultAccount> FromRestData(IEnumerable<RESTData.VaultPassword> eads)
     {
-        return eads.Select(ead => new UnencryptedVaultPassword(ead));
+        return eads.Select(ead => new UnencryptedVaultAccount(ead));
     }
     public override string[] GetCredential(Consts.GetWhat getWhat)
     {
@@ -165,19 +194,30 @@ public class UnencryptedVaultPassword : UnencryptedAccount
     }
     public override void UpdateSearchHash()
     {
+        SearchHash = GetUpdatedSearchHash();
+    }
+    public List<string> GetUpdatedSearchHash()
+    {
         var parts = new List<string>
         {
             Name,
             Site,
             Description
         }.Where(part => part != string.Empty && part != null);
-        SearchHash = parts.Select(part => part.Trim().ToLower()).ToList();
+        return parts.Select(part => part.Trim().ToLower()).ToList();
     }
     /// <summary>
     /// Vault passwords add no GUID search terms.
     /// </summary>
     public override void UpdateSearchHashGuids()
     {
+    }
+    public override string AccountTypeString() { return "Vault"; }
+
+    public override string CSVHeader => "Name,Site,Description,AccountLeaf,UserName,Password,SecondFactor,Note";
+    public override List<string> GetCSVUnescaped()
+    {
+        return [Name, Site, Description, AccountLeaf, UserName, Password, SecondFactor, Note];
     }
     /// <returns>True if the usage post was authenticated by the server.</returns>
     public override bool PostUsage(string usageType)
@@ -189,13 +229,16 @@ public class UnencryptedVaultPassword : UnencryptedAccount
                 MainKeys.RSAWrapper);
     }
 
-} // end UnencryptedVaultPassword class
+} // end UnencryptedVaultAccount class
 
 
 
 
 
 
+#if !TELRERIA_DESKTOP
+// The desktop builds 002's Telreria.Unencrypted.VaultData (002_Telreria/src/Unencrypted/UnencryptedAccounts.cs),
+// which holds these members too.
 public class VaultData
 {
     public RESTData.Vault Vault { get; set; }
@@ -229,3 +272,4 @@ public class VaultData
 
     }
 } // end VaultData class
+#endif
