@@ -32,6 +32,8 @@ public class Consts
     public readonly static string PathForLogs = Path.Combine(TelreriaSoftwarePath, "Log");
     public readonly static string PathForTheme = Path.Combine(TelreriaSoftwarePath, "Theme");
     public readonly static string PathForWindowListLog = Path.Combine(TelreriaSoftwarePath, "windowlist.txt");
+    public static string MeldaBexPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeldaBex");
+    public const double MainWindow_MinHeight = 500;
     public readonly static string LegacyPrivatePath = Path.Combine(TelreriaSoftwarePath, TIDCPathPrepension + ".PrivateKey.pp");
     public readonly static string LegacyKeyRingPath = Path.Combine(TelreriaSoftwarePath, TIDCPathPrepension + ".KeyRing.pp");
     public readonly static string ArchivePPRingPath = Path.Combine(TelreriaSoftwarePath, TIDCPathPrepension + ".DESKeys.pp");
@@ -47,12 +49,17 @@ public class Consts
     public readonly static string WindowsSearchActiveString = "Search Windows active";
     public static string SelfHostedName = "Telreria Software, Inc.";
     public static string TechIDHostAddress = "https://ch001.example/";
+    /// <summary>
+    /// The central host under the name the shared REST code reads; always the same value as TechIDHostAddress.
+    /// </summary>
+    public static string CentralHostAddress { get => TechIDHostAddress; set => TechIDHostAddress = value; }
     public static string TechIDPortalAddress = "https://mc002.example/";
     public static DateTime SelfHostExpire = DateTime.MaxValue;
     public static bool SelfHosted = false;
     public static int SelfHostedMaxTechs = int.MaxValue;
     public static Guid SelfHostGuid;
     public const string FallBackCentralHostAddress = "https://ch001.example/";
+    public const string CentralHostPublicDefaultAddress = FallBackCentralHostAddress;
     public static int EntraIDClientSecretRequestDays = 90;
     public static int EntraIDClientSecretRenewalDays = 30;
     public readonly static string FixedDateTimeFormat = "yyyy-MM-dd HH:mm:ss";
@@ -159,6 +166,11 @@ public class Consts
     public static bool IsStringSuggestOrForce(string value)
     {
         return value.ToLower() == "suggest" || value.ToLower() == "force";
+    }
+
+    public static class Defaults
+    {
+        public const int ElevateSnoozeSeconds = 300;
     }
 
     public static class ButtonText

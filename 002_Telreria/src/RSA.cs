@@ -172,14 +172,14 @@ namespace Telreria
         }
 
         /// <summary>
-        /// Null input returns an empty string unless throw_on_error is set. Malformed base64 is not
+        /// Null input returns an empty string unless ThrowErrorIfUnreadable is set. Malformed base64 is not
         /// caught here, because the conversion runs outside Decrypt's try block.
         /// </summary>
-        public string DecryptS (string encryptedData, bool throw_on_error = false) 
+        public string DecryptS (string encryptedData, bool ThrowErrorIfUnreadable = false) 
         {
             if (encryptedData == null)
             {
-                if (throw_on_error) { throw new Exception("No data to decrypt"); }
+                if (ThrowErrorIfUnreadable) { throw new Exception("No data to decrypt"); }
                 return "";
             }
 
@@ -187,7 +187,7 @@ namespace Telreria
 
             // converts base64 or hex string to bytes
             var bytes = byte_array_from_string(encryptedData);
-            return Decrypt(bytes, PrivateKey, throw_on_error);
+            return Decrypt(bytes, PrivateKey, ThrowErrorIfUnreadable);
         }
 
         public string Decrypt(byte[] encryptedData, bool throw_on_error=false)

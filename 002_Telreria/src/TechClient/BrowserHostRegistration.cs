@@ -101,7 +101,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not look for " + target.Name + ": " + ex.Message, BasicLogger.LogLevels.Debug);
+                RESTClient.LoggingFunction?.Invoke("Could not look for " + target.Name + ": " + ex.Message, BasicLogger.LogLevels.Debug);
                 return false;
             }
         }
@@ -119,7 +119,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not read the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Debug);
+                RESTClient.LoggingFunction?.Invoke("Could not read the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Debug);
                 return false;
             }
         }
@@ -158,7 +158,7 @@ namespace Telreria.TechClient
             File.WriteAllText(ManifestPath(target), BuildManifest(target, extensionId));
             using var key = Registry.CurrentUser.CreateSubKey($@"{target.RegistryPath}\com.meldabex.techidmanager");
             key.SetValue("", ManifestPath(target));
-            MainWindow.LogMessage("Browser extension enabled for " + target.Name + ".", BasicLogger.LogLevels.Info);
+            RESTClient.LoggingFunction?.Invoke("Browser extension enabled for " + target.Name + ".", BasicLogger.LogLevels.Info);
         }
 
         public static void Unregister(BrowserTarget target)
@@ -171,7 +171,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not remove the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Error);
+                RESTClient.LoggingFunction?.Invoke("Could not remove the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Error);
             }
             try
             {
@@ -179,9 +179,9 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not remove the " + target.Name + " manifest: " + ex.Message, BasicLogger.LogLevels.Error);
+                RESTClient.LoggingFunction?.Invoke("Could not remove the " + target.Name + " manifest: " + ex.Message, BasicLogger.LogLevels.Error);
             }
-            MainWindow.LogMessage("Browser extension disabled for " + target.Name + ".", BasicLogger.LogLevels.Info);
+            RESTClient.LoggingFunction?.Invoke("Browser extension disabled for " + target.Name + ".", BasicLogger.LogLevels.Info);
         }
 
         /// <summary>The browsers found on this machine.</summary>
@@ -207,7 +207,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not check the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Debug);
+                RESTClient.LoggingFunction?.Invoke("Could not check the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Debug);
                 return false;
             }
         }
@@ -226,7 +226,7 @@ namespace Telreria.TechClient
                 if (!options.IsOptionStringYesOrEmpty(EnabledOptionName)) return;
                 if (!IsHostPresent)
                 {
-                    MainWindow.LogMessage("Not registering the browser host; TechIDClient.BrowserHost.exe is not beside TechIDClient.", BasicLogger.LogLevels.Debug);
+                    RESTClient.LoggingFunction?.Invoke("Not registering the browser host; TechIDClient.BrowserHost.exe is not beside TechIDClient.", BasicLogger.LogLevels.Debug);
                     return;
                 }
                 foreach (var target in Present())
@@ -241,17 +241,17 @@ namespace Telreria.TechClient
                     try
                     {
                         Register(target, id);
-                        MainWindow.LogMessage("Browser host registration refreshed for " + target.Name + ".", BasicLogger.LogLevels.Info);
+                        RESTClient.LoggingFunction?.Invoke("Browser host registration refreshed for " + target.Name + ".", BasicLogger.LogLevels.Info);
                     }
                     catch (Exception ex)
                     {
-                        MainWindow.LogMessage("Could not refresh the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Error);
+                        RESTClient.LoggingFunction?.Invoke("Could not refresh the " + target.Name + " registration: " + ex.Message, BasicLogger.LogLevels.Error);
                     }
                 }
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage($"Browser host registration check failed: {ex}", BasicLogger.LogLevels.Error);
+                RESTClient.LoggingFunction?.Invoke($"Browser host registration check failed: {ex}", BasicLogger.LogLevels.Error);
             }
         }
 
@@ -313,7 +313,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage("Could not work out the browser policy state: " + ex.Message, BasicLogger.LogLevels.Debug);
+                RESTClient.LoggingFunction?.Invoke("Could not work out the browser policy state: " + ex.Message, BasicLogger.LogLevels.Debug);
                 // On any failure the result is reset to no targets and None, so no administrator
                 // prompt follows from a half-built list.
                 targets = new();
@@ -386,7 +386,7 @@ namespace Telreria.TechClient
                     error = "Browser policy could not be updated. See the TechIDClient log for what each browser reported.";
                     return false;
                 }
-                MainWindow.LogMessage((install ? "Extension installed in browser policy." : "Extension removed in browser policy."), BasicLogger.LogLevels.Info);
+                RESTClient.LoggingFunction?.Invoke((install ? "Extension installed in browser policy." : "Extension removed in browser policy."), BasicLogger.LogLevels.Info);
                 return true;
             }
             catch (System.ComponentModel.Win32Exception w)
@@ -397,7 +397,7 @@ namespace Telreria.TechClient
             }
             catch (Exception ex)
             {
-                MainWindow.LogMessage($"Could not change browser policy: {ex}", BasicLogger.LogLevels.Error);
+                RESTClient.LoggingFunction?.Invoke($"Could not change browser policy: {ex}", BasicLogger.LogLevels.Error);
                 error = ex.Message;
                 return false;
             }

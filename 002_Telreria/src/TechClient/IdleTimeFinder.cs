@@ -3,6 +3,16 @@ using System.Runtime.InteropServices;
 
 namespace Telreria.TechClient
 {
+    /// <summary>
+    /// The user32 LASTINPUTINFO structure: its size, and the tick count of the last input.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct LASTINPUTINFO
+    {
+        public uint cbSize;
+        public uint dwTime;
+    }
+
     public class IdleTimeFinder
     {
         [DllImport("User32.dll", EntryPoint = "GetLastInputInfo")]

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows;
 using Microsoft.Win32;
 using OtpNet;
 
@@ -94,13 +93,6 @@ public class KeysAES
         // this constructor.
         if (!IsVault)
             NeedsUpgrade = KeysPPDES.CheckForTripleDESVersion();
-
-        // Only replaces the static no-op alert once a MainWindow exists, so code running with no
-        // window stays silent.
-        if (Application.Current.MainWindow is MainWindow window)
-        {
-            AlertUser = MainWindow.ShowMessageBoxAlert;
-        }
     }
 
     public void CheckMissingUserData()
@@ -141,7 +133,7 @@ public class KeysAES
     }
 
     
-    public bool AddKey(RSA newKey, string Name, string Id)
+    public bool AddKey(RSA newKey, string Name, string Id = "")
     {
         return UserData.AddKey(newKey, Name, Id);
     }

@@ -3,9 +3,7 @@ using System.Security.Cryptography;
 using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Windows;
 using OtpNet;
-using static Telreria.TechClient.QRCodes;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -294,7 +292,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("Directory missing : " + Consts.TelreriaSoftwarePath);
+                    KeysAES.AlertUser("Directory missing : " + Consts.TelreriaSoftwarePath);
                 }
                 return "";
             }
@@ -302,7 +300,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show(Name + " file missing : " + path);
+                    KeysAES.AlertUser(Name + " file missing : " + path);
                 }
                 return "";
             }
@@ -347,7 +345,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("Private/public key pair not loaded or they are blank.");
+                    KeysAES.AlertUser("Private/public key pair not loaded or they are blank.");
                 }
                 return (false);
             }
@@ -358,7 +356,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("Private/public key pair do not match. Generating new keys should fix this.");
+                    KeysAES.AlertUser("Private/public key pair do not match. Generating new keys should fix this.");
                 }
                 return (false);
             }
@@ -368,7 +366,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("ClientGuid is not valid. Please put in a valid ClientGuid.");
+                    KeysAES.AlertUser("ClientGuid is not valid. Please put in a valid ClientGuid.");
                 }
                 return (false);
             }
@@ -378,7 +376,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("TechName can not be blank. Please put in a valid TechName.");
+                    KeysAES.AlertUser("TechName can not be blank. Please put in a valid TechName.");
                 }
                 return (false);
             }
@@ -386,7 +384,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("LastName can not be blank. Please put in a valid LastName.");
+                    KeysAES.AlertUser("LastName can not be blank. Please put in a valid LastName.");
                 }
                 return (false);
             }
@@ -394,7 +392,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("FirstName can not be blank. Please put in a valid FirstName.");
+                    KeysAES.AlertUser("FirstName can not be blank. Please put in a valid FirstName.");
                 }
                 return (false);
             }
@@ -420,7 +418,7 @@ namespace Telreria.TechClient
                 {
                     if (ShowMessages)
                     {
-                        MessageBox.Show("PassPhrase failure.");
+                        KeysAES.AlertUser("PassPhrase failure.");
                     }
                     return false;
                 }
@@ -429,7 +427,7 @@ namespace Telreria.TechClient
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show("PassPhrase failure." + e.Message);
+                    KeysAES.AlertUser("PassPhrase failure." + e.Message);
                 }
                 return false;
             }
@@ -466,7 +464,7 @@ namespace Telreria.TechClient
         {
             string dec = String.Empty;
             try { dec = CryptoEngineTripleDES.Decrypt(enc_s, password); }
-            catch (Exception x) { MainWindow.LogMessage("3DES Decrypt failed: " + x.Message, BasicLogger.LogLevels.Unspecified); dec = enc_s; }
+            catch (Exception x) { RESTClient.LoggingFunction?.Invoke("3DES Decrypt failed: " + x.Message, BasicLogger.LogLevels.Unspecified); dec = enc_s; }
             string[] pairs = dec.Split(new string[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
             string prv_key = "";
             string pub_key = "";

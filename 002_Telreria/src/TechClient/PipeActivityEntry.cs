@@ -5,11 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Web;
-using System.Windows;
-using System.Windows.Media.Effects;
 using Telreria.Unencrypted;
-using WindowsInput;
-using Application = System.Windows.Application;
 
 
 namespace Telreria.TechClient

@@ -20,6 +20,10 @@ namespace Telreria.Unencrypted
     /// </summary>
     public string PrivateKey;
     public bool IsKeyDecryptable;
+    public VaultData()
+    {
+      PrivateKey = "";
+    }
     public VaultData(RESTData.Vault vault)
     {
       Vault = vault;
@@ -60,9 +64,26 @@ namespace Telreria.Unencrypted
       }
       // The "$" inside the interpolated string is written out literally, so the log reads
       // "$42/Name" for vault 42.
-      MainWindow.LogMessage($"Failed to decrypt vault key for ${Vault.VaultId}/{Vault.Name}.", BasicLogger.LogLevels.Debug);
+      RESTClient.LoggingFunction?.Invoke($"Failed to decrypt vault key for ${Vault.VaultId}/{Vault.Name}.", BasicLogger.LogLevels.Debug);
       IsKeyDecryptable = false;
       return IsKeyDecryptable;
+    }
+
+    /// <summary>
+    /// True when the tech keys decrypt the vault's private key; an empty key gives false.
+    /// </summary>
+    public static bool TestDecryptable(KeysAES techKeys, string EncryptedPrivateKey)
+    {
+      if (string.IsNullOrEmpty(EncryptedPrivateKey)) return false;
+      try
+      {
+        techKeys.DecryptS(EncryptedPrivateKey, "Tech", "");
+        return true;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
     }
 
   }

@@ -1,4 +1,3 @@
-using Telreria.API;
 using Telreria.TechClient;
 using System;
 using System.Linq;
@@ -6,14 +5,6 @@ using System.Collections.Generic;
 
 namespace Telreria.Unencrypted
 {
-
-    /// <summary>
-    /// Base for rows that expose an integer key through Id.
-    /// </summary>
-    public abstract class IdRow
-    {
-        public abstract int Id { get; }
-    }
 
     public class UnencryptedManagedAccount : UnencryptedAccount
     {
@@ -253,14 +244,29 @@ namespace Telreria.Unencrypted
 
         #region Get
 
+        /// <summary>
+        /// Finds a loaded managed account by DomainId; set by the program that holds the list.
+        /// </summary>
+        public static Func<int, UnencryptedManagedAccount?> ManagedAccountLookup = (DomainId) => null;
+
         public static UnencryptedManagedAccount? GetUnencryptedManagedAccountById(int DomainId)
         {
-            return UnencryptedAccount.MainWindow.ManagedPasswords.GetUnencryptedManagedAccountById(DomainId);
+            return ManagedAccountLookup(DomainId);
         }
 
         #endregion Get
 
         public override string AccountTypeString() { return "Managed"; }
+
+        /// <returns>True if the usage post was authenticated by the server.</returns>
+        public override bool PostUsage(string usageType)
+        {
+            return
+                CentralHost.tech.PostAccountUsageSigned(
+                    DomainId,
+                    usageType,
+                    MainKeys.RSAWrapper);
+        }
 
         public override string CSVHeader => "DomainName,FriendlyName,MachineName,AccountLeaf,NormalizedUsername,Password,SecondFactor";
         public override List<string> GetCSVUnescaped()
