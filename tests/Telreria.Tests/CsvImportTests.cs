@@ -11,10 +11,18 @@ public class CsvImportTests
 {
     static (List<List<string>> rows, List<string> bad) ParseFile(string text)
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("csv").FullName, "import.csv");
-        File.WriteAllText(path, text);
-        var rows = CsvImport.Parse(path, out var bad);
-        return (rows, bad);
+        string folder = Directory.CreateTempSubdirectory("csv").FullName;
+        try
+        {
+            string path = Path.Combine(folder, "import.csv");
+            File.WriteAllText(path, text);
+            var rows = CsvImport.Parse(path, out var bad);
+            return (rows, bad);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 
     [Fact]

@@ -16,7 +16,6 @@ static class TestHome
     internal static void PointHomeAtTempFolder()
     {
         Environment.SetEnvironmentVariable("HOME", Root);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
     }
 
     /// <summary>
@@ -32,9 +31,11 @@ static class TestHome
 }
 
 /// <summary>
-/// Tests that use the desktop folder, or the process-wide host address and hooks, run one at a time.
+/// Tests that use the desktop folder, or the process-wide host address and hooks, run one at a
+/// time; the temp home is removed after the last of them.
 /// </summary>
 [CollectionDefinition("desktop folder", DisableParallelization = true)]
-public class DesktopFolderCollection
+public class DesktopFolderCollection : ICollectionFixture<DesktopFolderCollection>, IDisposable
 {
+    public void Dispose() => Directory.Delete(TestHome.Root, true);
 }
