@@ -10,10 +10,15 @@ namespace Telreria.Tests;
 /// TechIDHost, the desktop's REST client, as the desktop uses it (a tech RSA key, signed calls),
 /// against the central host stand-in started in-process on a free 127.0.0.1 port. The host
 /// address is found the desktop's way: Consts.CentralHostAddress answers with the stand-in's own
-/// base address, so the tests in this class run one at a time.
+/// base address, so these tests share the collection of the others that set it.
 /// </summary>
-public class TechIDHostTests
+[Collection("desktop folder")]
+public class TechIDHostTests : IDisposable
 {
+    readonly string savedHostAddress = Consts.CentralHostAddress;
+
+    public void Dispose() => Consts.CentralHostAddress = savedHostAddress;
+
     const string ElevateSeed = """
         {
           "ElevateRequests": [
@@ -23,15 +28,18 @@ public class TechIDHostTests
         }
         """;
 
+    /// <summary>The stand-in, and a host client made as the desktop makes it, for a new tech key.</summary>
     static async Task<(WebApplication Host, TechIDHost Client, RSA Rsa, SimpleRSAWrapper Keys)> Connect(string? seed = null)
     {
         var host = await CentralHostStandIn.StartAsync("http://127.0.0.1:0", seed);
         Consts.CentralHostAddress = host.Urls.First() + "/";
         var rsa = new RSA();
         rsa.CreateKey();
-        var client = new TechIDHost(Guid.NewGuid().ToString(), rsa.PublicKey);
+        var keys = new KeysAES();
+        keys.AddKey(rsa, "Tech");
+        var client = new TechIDHost(Guid.NewGuid().ToString(), keys.PublicKey);
         Assert.Equal(host.Urls.First() + "/", client.BaseAddress);
-        return (host, client, rsa, new SimpleRSAWrapper(rsa));
+        return (host, client, rsa, keys.RSAWrapper);
     }
 
     [Fact]
