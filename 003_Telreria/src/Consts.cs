@@ -71,6 +71,8 @@ public class Consts
         }
     }
 
+    public readonly static int DefaultPageSize = 25;
+
     public static Guid DemoClientGuid = Guid.Parse("11111111-1111-1111-1111-111111111111");
     
     // 160 bits = 20 bytes

@@ -1,4 +1,4 @@
-using RESTData;
+using static Telreria.RESTData;
 
 namespace Telreria.TechClient
 {

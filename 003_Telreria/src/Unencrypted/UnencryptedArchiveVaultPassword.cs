@@ -4,7 +4,7 @@ namespace Telreria.Unencrypted;
 /// A server account, closely moddeled after the RESTData AccountInfo class.
 /// </summary>
 // Same fields as the UnencryptedVaultPassword, just an extra timestamp
-public class UnencryptedArchiveVaultPassword : UnencryptedVaultPassword
+public class UnencryptedArchiveVaultPassword : UnencryptedVaultAccount
 {
     public DateTime DateCreated { get; set; }
     public DateTime DateArchived { get; set; }
@@ -45,7 +45,7 @@ public class UnencryptedArchiveVaultPassword : UnencryptedVaultPassword
 
         return t;
     }
-    public void UpdateData(RESTData.VaultPasswordArchive tp, UnencryptedVaultPassword originalAccount)
+    public void UpdateData(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
     {
         DateCreated = tp.CreatedDateTime.ToLocalTime();
         DateArchived = tp.ArchivedDateTime.ToLocalTime();
@@ -73,11 +73,11 @@ public class UnencryptedArchiveVaultPassword : UnencryptedVaultPassword
         // needed
         VaultPasswordId = originalAccount.VaultPasswordId;
     }
-    public UnencryptedArchiveVaultPassword(RESTData.VaultPasswordArchive tp, UnencryptedVaultPassword originalAccount)
+    public UnencryptedArchiveVaultPassword(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
     {
         UpdateData(tp, originalAccount);
     }
-    public static IEnumerable<UnencryptedArchiveVaultPassword> FromRestData(UnencryptedVaultPassword originalAccount, IEnumerable<RESTData.VaultPasswordArchive> ais)
+    public static IEnumerable<UnencryptedArchiveVaultPassword> FromRestData(UnencryptedVaultAccount originalAccount, IEnumerable<RESTData.VaultPasswordArchive> ais)
     {
         return ais.Select(ai => new UnencryptedArchiveVaultPassword(ai, originalAccount));
     }

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Web;
 using System.Linq;
-using RESTData;
-using SqlRuleMaker;
-using TechIDClient.Mobile;
+using static Telreria.RESTData;
 
 namespace Telreria.Unencrypted {
 	/// <summary>

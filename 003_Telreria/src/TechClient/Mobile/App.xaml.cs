@@ -24,7 +24,7 @@ namespace Telreria.TechClient.Mobile
             }
         }
 
-        public static BasicLogger BasicLogger = new("TechClientMobile", BasicLogger.LogLevels.Info, Consts.PathForLogs, false, true);
+        public static BasicLogger BasicLogger = new("TechClientMobile", "", BasicLogger.LogLevels.Info, Consts.PathForLogs, false, true);
         public static AppViewModel AppViewModel = new AppViewModel();
         public static Window? Window { get; private set; }
         /// <summary>

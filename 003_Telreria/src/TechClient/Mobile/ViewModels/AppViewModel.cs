@@ -1,4 +1,3 @@
-using BasicLogger;
 
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -6,7 +5,7 @@ using Microsoft.Maui.Controls;
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
 
-using RESTData;
+using static Telreria.RESTData;
 
 using Telreria.Unencrypted;
 
@@ -27,7 +26,7 @@ public class AppViewModel : ViewModelBase
     public List<AccountLeaf> AccountLeafs { get; set; } = [];
     public List<UnencryptedManagedAccount> ItemsManaged { get; set; } = [];
     public List<UnencryptedTechAccount> ItemsTech { get; set; } = [];
-    public List<UnencryptedVaultPassword> ItemsVault { get; set; } = [];
+    public List<UnencryptedVaultAccount> ItemsVault { get; set; } = [];
     public List<LoginRequestRow> ItemsLoginRequests { get; set; } = [];
     public bool CanShowVaultTab = false;
     public bool CanShowUserTab = false;

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls;
-using RESTData;
+using static Telreria.RESTData;
 using Telreria.Unencrypted;
 using System;
 using System.Linq;

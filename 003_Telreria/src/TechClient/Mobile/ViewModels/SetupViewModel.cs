@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 
 using ZXing.Net.Maui;
-using RESTData;
+using static Telreria.RESTData;
 using Telreria;
 
 namespace Telreria.TechClient.Mobile.ViewModels;

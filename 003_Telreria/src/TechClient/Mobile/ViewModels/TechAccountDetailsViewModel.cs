@@ -1,4 +1,4 @@
-using RESTData;
+using static Telreria.RESTData;
 using Telreria.Unencrypted;
 using System.Linq;
 using System.Runtime.CompilerServices;

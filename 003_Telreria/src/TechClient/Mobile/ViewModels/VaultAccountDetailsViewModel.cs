@@ -1,4 +1,4 @@
-using RESTData;
+using static Telreria.RESTData;
 using Telreria.Unencrypted;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -9,7 +9,7 @@ namespace Telreria.TechClient.Mobile.ViewModels;
 /// <summary>
 /// Detail view for a vault password, looked up by VaultPasswordId.
 /// </summary>
-public class VaultAccountDetailsViewModel : AccountDetailsViewModel<UnencryptedVaultPassword>
+public class VaultAccountDetailsViewModel : AccountDetailsViewModel<UnencryptedVaultAccount>
 {
     /// <summary>
     /// The second factor is shown only for shared vault passwords that have one.

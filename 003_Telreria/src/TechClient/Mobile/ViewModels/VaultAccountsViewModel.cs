@@ -1,4 +1,4 @@
-using RESTData;
+using static Telreria.RESTData;
 using Telreria;
 using Telreria.Unencrypted;
 using System;
@@ -10,16 +10,16 @@ namespace Telreria.TechClient.Mobile.ViewModels;
 /// <summary>
 /// Vault list. It refreshes leafs, vault metadata and passwords, and caches each one separately.
 /// </summary>
-public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultPassword>
+public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultAccount>
 {
     public override string PagePath => Consts.MobilePages.Vault;
-    public override List<UnencryptedVaultPassword> AllItems { get => App.AppViewModel.ItemsVault; set => App.AppViewModel.ItemsVault = value; }
+    public override List<UnencryptedVaultAccount> AllItems { get => App.AppViewModel.ItemsVault; set => App.AppViewModel.ItemsVault = value; }
 
     /// <summary>
     /// The three caches are written in order. A failure part way through can leave newer leafs or
     /// vault data on disk alongside an older password cache.
     /// </summary>
-    public override async Task<List<UnencryptedVaultPassword>> LoadItems()
+    public override async Task<List<UnencryptedVaultAccount>> LoadItems()
     {
         List<VaultPassword> credentials = new();
         try
@@ -47,10 +47,10 @@ public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultPassword
                 InfoIsCached = true;
             }
         }
-        return [.. UnencryptedVaultPassword.FromRestData(credentials)];
+        return [.. UnencryptedVaultAccount.FromRestData(credentials)];
     }
 
-    protected override async void OnItemSelected(UnencryptedVaultPassword item)
+    protected override async void OnItemSelected(UnencryptedVaultAccount item)
     {
         if (Shell.Current.CurrentPage is not Views.VaultAccountDetailsPage)
             await Shell.Current.GoToAsync($"VaultDetails?Id={item.VaultPasswordId}");

@@ -1,5 +1,3 @@
-using Plugin.Fingerprint;
-using Telreria.TechClient.Mobile.Services;
 using Telreria.TechClient.Mobile.ViewModels;
 using Telreria.Unencrypted;
 
