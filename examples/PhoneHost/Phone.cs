@@ -74,8 +74,11 @@ public sealed class Phone
             phone.Window.Handler = new ContextOnlyHandler(context);
             phone.Shell = (AppShell)phone.Window.Page!;
             // The platform's shell renderer builds the page of the tab the shell is on, and again
-            // after every navigation.
-            phone.Shell.Navigated += (_, _) => phone.ShowCurrentContent();
+            // whenever the shell goes somewhere else.
+            phone.Shell.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(Shell.CurrentState)) phone.ShowCurrentContent();
+            };
             ((IWindow)phone.Window).Created();
             phone.ShowCurrentContent();
         });
@@ -97,11 +100,24 @@ public sealed class Phone
             content.GetOrCreateContent();
     }
 
-    /// <summary>The app comes to the foreground.</summary>
-    public void Activate() => Ui.Invoke(() => ((IWindow)Window).Activated());
+    /// <summary>Whether the app's window is in the foreground.</summary>
+    public bool InForeground { get; private set; }
 
-    /// <summary>The app goes to the background.</summary>
-    public void Deactivate() => Ui.Invoke(() => ((IWindow)Window).Deactivated());
+    /// <summary>The app comes to the foreground (nothing happens when it already is).</summary>
+    public void Activate() => Ui.Invoke(() =>
+    {
+        if (InForeground) return;
+        InForeground = true;
+        ((IWindow)Window).Activated();
+    });
+
+    /// <summary>The app goes to the background (nothing happens when it already is).</summary>
+    public void Deactivate() => Ui.Invoke(() =>
+    {
+        if (!InForeground) return;
+        InForeground = false;
+        ((IWindow)Window).Deactivated();
+    });
 
     /// <summary>The page on screen.</summary>
     public Page? CurrentPage => Ui.Invoke(() => Shell.CurrentPage);

@@ -14,7 +14,8 @@ namespace Telreria.TechClient.Mobile.ViewModels
         public Command Approve { get; }
         public Command Deny { get; }
         // annoying casting for setting domain - also only slightly different than other account info requests
-        public bool ShowDomainDetails { get; set; } = false;
+        bool showDomainDetails = false;
+        public bool ShowDomainDetails { get => showDomainDetails; set => SetProperty(ref showDomainDetails, value); }
 
         public LoginRequestsDetailsViewModel()
         {
@@ -39,8 +40,8 @@ namespace Telreria.TechClient.Mobile.ViewModels
         {
             if (Account == null)
                 return;
-            // check if item is in list
-            if (App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Managed.DomainId) == -1)
+            // check if item is in list; without the managed account there are no credentials to send
+            if (Account.Managed == null || App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Domain.DomainId) == -1)
                 return;
             // Credentials are encrypted with the requester's public key so only the requester can
             // read them.
@@ -60,7 +61,7 @@ namespace Telreria.TechClient.Mobile.ViewModels
             if (Account == null)
                 return;
             // check if item is in list
-            if (App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Managed.DomainId) == -1)
+            if (App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Domain.DomainId) == -1)
                 return;
             var request = Account.Original;
             // write over request

@@ -26,6 +26,7 @@ public class VaultAccountDetailsViewModel : AccountDetailsViewModel<UnencryptedV
         {
             Account = item;
             HasSecondFactor = !string.IsNullOrEmpty(Account?.SecondFactor);
+            OnPropertyChanged(nameof(IsSFVisible));
             if (postUsage == true) Account?.PostUsage("view mobile");
             RunTimer(true);
         }

@@ -4,8 +4,17 @@ using Microsoft.Maui.Controls;
 
 namespace Telreria.TechClient.Mobile.Views;
 
+[QueryProperty(nameof(Login), nameof(Login))]
 public partial class AboutPage : ContentPage
 {
+    /// <summary>
+    /// Set by the navigation that ends pairing (SetupViewModel), which asks for a login.
+    /// </summary>
+    public bool Login
+    {
+        set { if (value) App.AppViewModel.LoginCommand.Execute(null); }
+    }
+
     public AboutPage()
     {
         InitializeComponent();
