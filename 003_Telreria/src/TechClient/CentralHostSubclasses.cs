@@ -393,8 +393,8 @@ namespace Telreria.TechClient
             public RESTData.MobileShareResponse GetMobileShareResponse(string MSRName)
             {
                 // MSRName is only present for this request. If the Get throws, the Remove never
-                // runs and the header is left in place.
-                centralHost.nvc.Add("MSRName", MSRName);
+                // runs and the header is left in place; Set replaces it on the next try.
+                centralHost.nvc.Set("MSRName", MSRName);
                 var returnValue = centralHost.GetObjectUnsigned("/tech/mobileshareresponse", new RESTData.MobileShareResponse());
                 centralHost.nvc.Remove("MSRName");
                 return returnValue;

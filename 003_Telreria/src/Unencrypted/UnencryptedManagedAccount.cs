@@ -8,6 +8,7 @@ namespace Telreria.Unencrypted;
 public class UnencryptedManagedAccount : UnencryptedAccount
 {
     public int DomainId { get; set; }
+    public override int Id => DomainId;
     public System.Guid AgentGuid { get; set; }
     public string DomainName { get; set; } = string.Empty;
     public string MachineName { get; set; } = string.Empty;

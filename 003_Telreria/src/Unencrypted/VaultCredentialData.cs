@@ -7,9 +7,11 @@ public class VaultCredentialData : DataRow
     public string Description { get; set; }
     public DateTime CreatedDateTime { get; set; }
     public string AccountLeaf { get; set; }
+    public override int Id { get; }
 
     public VaultCredentialData(RESTData.VaultPassword p)
     {
+        Id = p.VaultPasswordId;
         Name = p.Name;
         Site = p.Site;
         Description = p.Description;

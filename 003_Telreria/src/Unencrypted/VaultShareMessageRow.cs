@@ -13,8 +13,10 @@ namespace Telreria.Unencrypted {
 	/// </summary>
 	public class VaultShareMessageRow : DataRow {
 		public VaultShareRequestMessage Original;
+		public override int Id { get; }
 		public VaultShareMessageRow(VaultShareRequestMessage vsrm) {
 			Original = vsrm;
+			Id = vsrm.Request.VaultShareRequestId;
 			ShareByManagerEmail = vsrm.Request.ShareByManagerEmail;
 			VaultName = vsrm.Vault.Name;
 			Description = vsrm.Vault.Description;

@@ -202,6 +202,9 @@ public class AppViewModel : ViewModelBase
         {
             await TryLogin();
         });
+        // The rows decrypt and report usage with the app's keys and host.
+        UnencryptedAccount.MainKeys = Keys;
+        UnencryptedAccount.VaultKeys = VaultKeys;
         // The directory must exist before Options.Load and the key check read from it.
         KeysAES.CreateTelreriaDirectory();
         Options.Load();
@@ -211,6 +214,7 @@ public class AppViewModel : ViewModelBase
     public void SetupCH()
     {
         CentralHost = new CentralHost(Keys.ClientGuid, Keys.PublicKey, App.LogMessage);
+        UnencryptedAccount.CentralHost = CentralHost;
     }
     /// <summary>
     /// Setup and login screens are mutually exclusive and both follow whether keys exist on the
