@@ -15,4 +15,6 @@ var page = phone.CurrentPage;
 Console.WriteLine($"Opened on {page?.GetType().Name ?? "no page"} ({phone.Location})");
 foreach (var ex in phone.Ui.Unhandled)
     Console.Error.WriteLine(ex);
+// The phone's key store lives only in this process, so its folders are of no use after it.
+try { Directory.Delete(phone.FileSystem.Root, true); } catch (IOException) { }
 return page == null ? 1 : 0;

@@ -43,12 +43,12 @@ public class PhoneJobTests(PhoneSession s)
     {
         s.LogIn();
         s.LockedInFront();
-        string? oldPassphrase = s.Phone.SecureStorage.GetAsync("TechClientMobilePP").Result;
+        string? oldPassphrase = s.StoredPassphrase();
         var prompts = s.Phone.Fingerprint.Prompts.Count;
 
         s.ScanOnSetupPage(s.DesktopShareQr());
 
-        s.WaitUntil(() => s.Phone.SecureStorage.GetAsync("TechClientMobilePP").Result != oldPassphrase && s.Phone.Shell.CurrentPage is not SetupPage, "new keys are saved and setup is left");
+        s.WaitUntil(() => s.StoredPassphrase() != oldPassphrase && s.Phone.Shell.CurrentPage is not SetupPage, "new keys are saved and setup is left");
         Assert.True(s.OnUi(() => s.AppVm.HasKeys));
         Assert.Equal(s.Desktop.ClientGuid, s.OnUi(() => s.AppVm.ClientGuid));
         Assert.True(File.Exists(Consts.AESPath));

@@ -258,8 +258,12 @@ public sealed class PhoneSession : IDisposable
             Store.Options[name] = value;
     }
 
+    /// <summary>The passphrase the app keeps in the phone's key store.</summary>
+    public string? StoredPassphrase() => Phone.SecureStorage.GetAsync("TechClientMobilePP").GetAwaiter().GetResult();
+
     public void Dispose()
     {
         CentralHost.StopAsync().GetAwaiter().GetResult();
+        try { Directory.Delete(Phone.FileSystem.Root, true); } catch (IOException) { }
     }
 }
