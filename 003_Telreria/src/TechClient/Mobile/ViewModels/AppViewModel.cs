@@ -1,4 +1,3 @@
-using BasicLogger;
 
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -6,7 +5,7 @@ using Microsoft.Maui.Controls;
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
 
-using RESTData;
+using static Telreria.RESTData;
 
 using Telreria.Unencrypted;
 
@@ -27,7 +26,7 @@ public class AppViewModel : ViewModelBase
     public List<AccountLeaf> AccountLeafs { get; set; } = [];
     public List<UnencryptedManagedAccount> ItemsManaged { get; set; } = [];
     public List<UnencryptedTechAccount> ItemsTech { get; set; } = [];
-    public List<UnencryptedVaultPassword> ItemsVault { get; set; } = [];
+    public List<UnencryptedVaultAccount> ItemsVault { get; set; } = [];
     public List<LoginRequestRow> ItemsLoginRequests { get; set; } = [];
     public bool CanShowVaultTab = false;
     public bool CanShowUserTab = false;
@@ -203,6 +202,9 @@ public class AppViewModel : ViewModelBase
         {
             await TryLogin();
         });
+        // The rows decrypt and report usage with the app's keys and host.
+        UnencryptedAccount.MainKeys = Keys;
+        UnencryptedAccount.VaultKeys = VaultKeys;
         // The directory must exist before Options.Load and the key check read from it.
         KeysAES.CreateTelreriaDirectory();
         Options.Load();
@@ -212,6 +214,7 @@ public class AppViewModel : ViewModelBase
     public void SetupCH()
     {
         CentralHost = new CentralHost(Keys.ClientGuid, Keys.PublicKey, App.LogMessage);
+        UnencryptedAccount.CentralHost = CentralHost;
     }
     /// <summary>
     /// Setup and login screens are mutually exclusive and both follow whether keys exist on the
