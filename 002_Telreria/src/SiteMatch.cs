@@ -74,7 +74,8 @@ namespace Telreria
                 return default;
             }
 
-            string host = uri.IdnHost.ToLowerInvariant().TrimEnd('.');
+            // An IPv6 host keeps its brackets, so "host:port" still reads.
+            string host = (uri.HostNameType == UriHostNameType.IPv6 ? uri.Host : uri.IdnHost).ToLowerInvariant().TrimEnd('.');
             if (host.Length == 0) { return default; }
             // A bare host got "http://" only so it could be read: its port counts as written
             // unless it is 80.
