@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Telreria
 {
-    public class OTPAuth
+    public partial class OTPAuth
     {
         public static string OTPHeader = @"otpauth://";
         private const int DefaultDigits = 6;
