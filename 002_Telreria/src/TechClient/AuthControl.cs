@@ -4,8 +4,6 @@ using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Telreria.TelreriaWpf;
-using TechIDLib;
 
 namespace Telreria.TechClient
 {

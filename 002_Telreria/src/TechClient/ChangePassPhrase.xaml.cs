@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Telreria.CryptoObfuscators;
 using Telreria.Events;
 using System;
 using System.Windows;

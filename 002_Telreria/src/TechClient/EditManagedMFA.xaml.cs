@@ -1,4 +1,3 @@
-using DongUtility;
 using Microsoft.Win32;
 using QRCoder;
 using Telreria.Events;

@@ -1,8 +1,6 @@
-using Consts;
-using Telreria.RS;
-using TechIDClient.Windows.Classes;
+using static Telreria.Consts;
 using Telreria.Unencrypted;
-using RESTData;
+using static Telreria.RESTData;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

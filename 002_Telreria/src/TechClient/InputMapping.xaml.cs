@@ -8,7 +8,6 @@ using System.Threading;
 using WindowsInput;
 using WindowsInput.Native;
 
-using TaskbarTools;
 using System.Collections.Generic;
 
 #endregion

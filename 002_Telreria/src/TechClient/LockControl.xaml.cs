@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using static Controls.GeneralFunctions;
 
 namespace Telreria.TechClient
 {

@@ -55,7 +55,7 @@ namespace Telreria.TechClient
         /// </summary>
         public void LogWatcher(string message, BasicLogger.LogLevels level)
         {
-            if ((level == BasicLogger.LogLevels.NotSet && cb_Unspecified_IsChecked) ||
+            if ((level == BasicLogger.LogLevels.Unspecified && cb_Unspecified_IsChecked) ||
                 (level == BasicLogger.LogLevels.Verbose && cb_Verbose_IsChecked) ||
                 (level == BasicLogger.LogLevels.Trace && cb_Trace_IsChecked) ||
                 (level == BasicLogger.LogLevels.Debug && cb_Unspecified_IsChecked) ||

@@ -1,4 +1,3 @@
-using RESTData = TechIDRESTServices.Data_Objects;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;

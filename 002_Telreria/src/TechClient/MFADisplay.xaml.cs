@@ -4,7 +4,6 @@ using System.Windows.Automation.Text;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using static Controls.GeneralFunctions;
 using static Telreria.TechClient.MinutesAgo;
 using System.Timers;
 using System.Runtime;

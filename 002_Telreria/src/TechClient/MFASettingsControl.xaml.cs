@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using OtpNet;
 using QRCoder;
-using RESTData;
+using static Telreria.RESTData;
 
 namespace Telreria.TechClient
 {

@@ -1,7 +1,4 @@
 using Telreria.Shared;
-using Telreria.TechClient.Resources;
-using Telreria.TechClient.Resources.Forms;
-using Telreria.Values;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,8 +17,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using TechIDClient.Windows.Classes;
-using WindowsInput;
 
 namespace Telreria.TechClient
 {
@@ -590,7 +585,7 @@ namespace Telreria.TechClient
             {
                 var action = BrowserHostRegistration.RequiredPolicyAction(Options, out var targets);
 
-                if (action == BrowserHostRegistration.PolicyAction.Nothing)
+                if (action == BrowserHostRegistration.PolicyAction.None)
                 {
                     BrowserExtensionSkipClean();
                     return;
@@ -599,7 +594,7 @@ namespace Telreria.TechClient
                 if (action == BrowserHostRegistration.PolicyAction.Remove)
                 {
                     // Removing what was added needs no elevation.
-                    if (BrowserHostRegistration.ApplyExtensionPolicy(Options, targets, elevate: false, out var removeError))
+                    if (BrowserHostRegistration.ApplyExtensionPolicy(Options, targets, install: false, out var removeError))
                     {
                         BrowserExtensionSkipClean();
                     }
@@ -632,7 +627,7 @@ namespace Telreria.TechClient
 
                 if (answer != QuestionResult.Yes) { return; }
 
-                if (BrowserHostRegistration.ApplyExtensionPolicy(Options, targets, elevate: true, out var error, out var cancelled))
+                if (BrowserHostRegistration.ApplyExtensionPolicy(Options, targets, install: true, out var error, out var cancelled))
                 {
                     BrowserExtensionSkipClean();
                     MessageBox.Show(
@@ -967,16 +962,16 @@ namespace Telreria.TechClient
         private void MainWindow_Activated(object sender, EventArgs e)
         {
             CachedIsActive = true;
-            // Request lists are refreshed on a background thread each time the window is activated
-            // while they are selected.
+            // Request lists are refreshed each time the window is activated while they are
+            // selected.
             if (LoginRequestsTab == MainTabControl.SelectedItem)
             {
-                LoginRequests.RefreshAccountInfo(newThread: true);
+                LoginRequests.RefreshAccountInfo(alwaysRefresh: true);
             }
 
             if (ElevateRequestsTab == MainTabControl.SelectedItem)
             {
-                ElevateRequests.RefreshAccountInfo(newThread: true);
+                ElevateRequests.RefreshAccountInfo(alwaysRefresh: true);
             }
         }
 
@@ -1428,9 +1423,9 @@ namespace Telreria.TechClient
 
         private bool CheckAuthorization(AuthContext context)
         {
-            // showX false offers no close button, so the prompt can only end with a verified
+            // Not a login, so no reset request comes back: the prompt can only end with a verified
             // result or a refusal.
-            var authResult = GetPassPhrase.ShowLoginPopup(showX: false, context);
+            var authResult = GetPassPhrase.ShowLoginPopup(isLogin: false, context);
 
             return authResult != null && authResult.Verified;
         }
@@ -2919,7 +2914,7 @@ namespace Telreria.TechClient
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            ManagedPasswords.AddItemToPoll(domainid, sendimmediately: true); // lower priority so more important things can cut in front
+                            ManagedPasswords.AddItemToPoll(domainid, pollnow: true); // lower priority so more important things can cut in front
                         }), DispatcherPriority.ApplicationIdle);
                     }
                 }

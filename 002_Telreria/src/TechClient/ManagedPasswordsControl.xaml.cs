@@ -1,4 +1,3 @@
-using RESTData = TechIDRESTServices.Data_Objects;
 using System.Resources;
 using System.Windows;
 using System.Windows.Controls;

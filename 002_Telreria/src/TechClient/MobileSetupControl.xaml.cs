@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using RESTData;
+using static Telreria.RESTData;
 
 namespace Telreria.TechClient
 {

@@ -103,9 +103,7 @@ namespace Telreria.TechClient
                     // The trailing slash is trimmed so the joined path has a single separator. If
                     // BaseAddress is null the URL starts directly with "/tech/onetimeshare/".
                     var path = MainWindow.TechIDHost.BaseAddress?.ToString().TrimEnd('/') + "/tech/onetimeshare/" + result.Data;
-                    // The returned task is discarded; the clipboard write runs without being
-                    // awaited.
-                    _ = clearingClipboard.SetClipboardWithAutoclear(path, 0, Consts.GetWhat.ShareURL);
+                    clearingClipboard.SetClipboardWithAutoclear(path, 0, Consts.GetWhat.ShareURL);
                     shared = true;
                     DescriptionText.Text = "Share URL copied to the clipboard. This url will only work once.";
                     ShareButton.Content = "Close";

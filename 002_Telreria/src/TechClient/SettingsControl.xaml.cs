@@ -1,4 +1,4 @@
-using Telreria.TechClient.RESTData;
+using static Telreria.RESTData;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -43,14 +43,14 @@ namespace Telreria.TechClient
             InputSimulatorHelper.keyboard_delay = MainWindow.Options.GetOptionInt("KeyboardDelay");
             if (InputSimulatorHelper.keyboard_delay <= 0)
             {
-                InputSimulatorHelper.keyboard_delay = InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT;
+                InputSimulatorHelper.keyboard_delay = InputSimulatorHelper.keyboard_delay_min;
             }
             // The Tab delay is read and defaulted the same way as the typing delay, independently
             // of it.
             InputSimulatorHelper.keyboard_tab_delay = MainWindow.Options.GetOptionInt("KeyboardTabDelay");
             if (InputSimulatorHelper.keyboard_tab_delay <= 0)
             {
-                InputSimulatorHelper.keyboard_tab_delay = InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT;
+                InputSimulatorHelper.keyboard_tab_delay = InputSimulatorHelper.keyboard_delay_min;
             }
             TypingDelayTextBox.Text = InputSimulatorHelper.keyboard_delay.ToString();
             TabDelayTextBox.Text = InputSimulatorHelper.keyboard_tab_delay.ToString();
@@ -425,7 +425,7 @@ namespace Telreria.TechClient
         {
             string txtTextValue = TypingDelayTextBox.Text;
 
-            int intTextValue = InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT;
+            int intTextValue = InputSimulatorHelper.keyboard_delay_min;
 
             if (int.TryParse(txtTextValue, out intTextValue))
             {
@@ -434,7 +434,7 @@ namespace Telreria.TechClient
             }
 
             string txtTextValueTab = TabDelayTextBox.Text;
-            int intTextValueTab = InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT;
+            int intTextValueTab = InputSimulatorHelper.keyboard_delay_min;
 
             if (int.TryParse(txtTextValueTab, out intTextValueTab))
             {
@@ -444,8 +444,8 @@ namespace Telreria.TechClient
 
             // The warning compares the stored options rather than the boxes, so a box with
             // unparsable text keeps showing the warning for its last stored value.
-            if (MainWindow.Options.GetOptionInt("KeyboardDelay") != InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT ||
-                MainWindow.Options.GetOptionInt("KeyboardTabDelay") != InputSimulatorHelper.KEYBOARD_DELAY_DEFAULT)
+            if (MainWindow.Options.GetOptionInt("KeyboardDelay") != InputSimulatorHelper.keyboard_delay_min ||
+                MainWindow.Options.GetOptionInt("KeyboardTabDelay") != InputSimulatorHelper.keyboard_delay_min)
             {
                 // The text names 50 as the default; it should stay in step with
                 // KEYBOARD_DELAY_DEFAULT.

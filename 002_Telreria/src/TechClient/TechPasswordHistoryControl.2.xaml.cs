@@ -4,9 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Telreria.Plugin;
 using Telreria.Unencrypted;
-using static RESTData.RestClientDTOs;
 
 namespace Telreria.TechClient
 {

@@ -36,39 +36,39 @@ public partial class TechPasswordsControl: RSDataGridInterface<Unencrypted.Unenc
 
         // The Name column is the default sort and also the first entry in AccountInfoColumns, so
         // both refer to the same object.
-        DefaultSortColumn = new Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
+        DefaultSortColumn = new AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
         {
             column = DataGridColumnName,
             name = "Name",
-            comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Name, y.Name); })
+            comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Name, y.Name); })
         };
         SortedColumn = DefaultSortColumn;
 
         AccountInfoColumns = [
             DefaultSortColumn,
-            new Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
+            new AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
             {
                 column = DataGridColumnSite,
                 name = "Site",
-                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Site, y.Site); })
+                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Site, y.Site); })
             },
-            new Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
+            new AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
             {
                 column = DataGridColumnDescription,
                 name = "Description",
-                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Description, y.Description); })
+                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.Description, y.Description); })
             },
-            new Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
+            new AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
             {
                 column = DataGridColumnUserName,
                 name = "UserName",
-                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.UserName, y.UserName); })
+                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.UserName, y.UserName); })
             },
-            new Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
+            new AccountInfoColumn<Unencrypted.UnencryptedTechAccount>
             {
                 column = DataGridColumnLastChanged,
                 name = "LastChanged",
-                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return Columns.AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.LastChanged, y.LastChanged); })
+                comparator = new Func<Unencrypted.UnencryptedTechAccount, Unencrypted.UnencryptedTechAccount, int>((x, y) => { return AccountInfoColumn<Unencrypted.UnencryptedTechAccount>.DefaultCompare(x.LastChanged, y.LastChanged); })
             }
         ];
 

@@ -1,4 +1,4 @@
-using RESTData;
+using static Telreria.RESTData;
 using Telreria.Unencrypted;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using System.Security;
 using System.Windows;
 using System.Windows.Controls;
-using Telreria.Plugin;
 using Telreria.Unencrypted;
-using static RESTData.RestClientDTOs;
 
 namespace Telreria.TechClient
 {

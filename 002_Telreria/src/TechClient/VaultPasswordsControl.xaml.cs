@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using Telreria.Unencrypted;
-using static Telreria.TechClient.SaveList;
 
 namespace Telreria.TechClient;
 
@@ -413,7 +412,7 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
 
                 (bool isLoaded, string? pKey) = LoadAndReturnVaultKey(vd.Id);
                 if (!isLoaded)
-                    UpdateVaultProgress.Report((vd, pKey));
+                    ((IProgress<(VaultData, string?)>)UpdateVaultProgress).Report((vd, pKey));
             }
         });
 
@@ -445,10 +444,10 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
                     return;
 
                 (var searchHash, var uname) = ui.GetUpdatedSearchHashAndUserName(MainWindow.VaultKeys);
-                UpdateAccountProgress.Report((ui, searchHash, uname));
+                ((IProgress<(UnencryptedVaultAccount?, List<string>?, string?)>)UpdateAccountProgress).Report((ui, searchHash, uname));
             }
             // null as a signal of being finished.
-            UpdateAccountProgress.Report((null, [], null));
+            ((IProgress<(UnencryptedVaultAccount?, List<string>?, string?)>)UpdateAccountProgress).Report((null, [], null));
         });
     }
 
@@ -836,7 +835,7 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
         if (!uai.IsShared)
             return;
 
-        EditVaultPassword dlg = new(uai, isChange: true, offline: VM.InfoIsCached, startOnNote: startOnNote);
+        EditVaultPassword dlg = new(uai, isEditing: true, isReadOnly: VM.InfoIsCached, startOnNote: startOnNote);
 
         var result = dlg.ShowDialog();
         // In offline mode the dialog still opens, but its result is thrown away. Nothing is

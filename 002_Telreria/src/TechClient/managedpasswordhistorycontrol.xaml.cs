@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 using Telreria.Unencrypted;
 
-using RESTData;
+using static Telreria.RESTData;
 
 namespace Telreria.TechClient
 {

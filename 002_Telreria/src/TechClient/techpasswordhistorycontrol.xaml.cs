@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 using Telreria.Unencrypted;
 
-using RESTData;
+using static Telreria.RESTData;
 
 namespace Telreria.TechClient
 {

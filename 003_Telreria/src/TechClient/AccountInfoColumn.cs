@@ -1,5 +1,5 @@
 namespace Telreria.TechClient {
-  public class AccountInfoColumn<T> {
+  public partial class AccountInfoColumn<T> {
     public required string name;
     public required Func<T, T, int> comparator;
 
