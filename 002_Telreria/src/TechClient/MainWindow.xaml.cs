@@ -2077,7 +2077,7 @@ namespace Telreria.TechClient
 
             // Every other command is refused while locked, so nothing is read or changed from the
             // vault without an unlocked session.
-            if (IsScreenLocked())
+            if (Dispatcher.Invoke(() => IsScreenLocked()))
             {
                 return "locked";
             }
