@@ -80,6 +80,7 @@ namespace Telreria.TechClient
             CheckBoxMinimizeOnSend.IsChecked = MainWindow.MinimizeOnSend;
             ElevateNotificationFlash.IsChecked = MainWindow.ElevateNotificationFlash;
             ElevateNotificationToast.IsChecked = MainWindow.ElevateNotificationToast;
+            ElevateNotificationPopup.IsChecked = MainWindow.ElevateNotificationPopup;
             ElevateNotificationSound.IsChecked = MainWindow.ElevateNotificationSound;
             ElevateSnoozeTextBox.Text = MainWindow.ElevateNotificationSnoozeSeconds.ToString();
 
