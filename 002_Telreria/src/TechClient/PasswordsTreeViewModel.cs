@@ -54,7 +54,7 @@ namespace Telreria.TechClient
             foreach (var leaf in leafs ?? new List<RESTData.AccountLeaf>())
             {
                 var path = leaf?.Path ?? "";
-                var parent = root;
+                AccountNode parent = root;
                 int start = 0;
                 while (start < path.Length)
                 {
