@@ -312,6 +312,7 @@ namespace Telreria.TechClient
 
             // log and logviewer setup
             basicLogger = new BasicLogger("TechIDManager", "client", BasicLogger.DefaultLogLevel, Consts.PathForLogs);
+            RESTClient.LoggingFunction = LogMessage;
             logViewer = new LogViewer();
             basicLogger.LogWatcher = logViewer.LogWatcher;
             // The log is started fresh on each launch, so the viewer does not load the previous
@@ -342,8 +343,12 @@ namespace Telreria.TechClient
 
             NotificationDispatcher.Initialize(this);
 
+            KeysAES.AlertUser = ShowMessageBoxAlert;
             Keys = new KeysAES();
             VaultKeys = new KeysAES { IsVault = true };
+            Telreria.Unencrypted.UnencryptedAccount.MainKeys = Keys;
+            Telreria.Unencrypted.UnencryptedAccount.VaultKeys = VaultKeys;
+            Telreria.Unencrypted.UnencryptedManagedAccount.ManagedAccountLookup = domainId => ManagedPasswords.GetUnencryptedManagedAccountById(domainId);
 
             // No stored keys means first run. The wizard creates them, and Setup can run without a
             // lock screen because the passphrase was just entered.
@@ -752,6 +757,7 @@ namespace Telreria.TechClient
                     ClientGuid = res.ClientGuid,
                 };
                 Keys.AddKey(new RSA { PrivateKey = res.PrivateKey, PublicKey = res.PublicKey }, "Tech");
+                Telreria.Unencrypted.UnencryptedAccount.MainKeys = Keys;
                 // Keys brought in during the wizard, such as imported ones, are copied in
                 // alongside the new Tech key.
                 Keys.CopyKeyStore(res.SetupKeys);
