@@ -29,7 +29,7 @@ namespace Telreria.TechClient
 
             ReadArguments(e.Args);
 
-            instanceMutex = new Mutex(true, "TechIDClient-" + Environment.UserName, out bool createdNew);
+            instanceMutex = new Mutex(true, @"Global\TechIDClient-" + Environment.UserName, out bool createdNew);
             IsUnique = createdNew;
             if (!IsUnique)
             {
