@@ -69,7 +69,6 @@ namespace CentralHostStub
             // --- management, unsigned ---
             app.MapGet("/management/host/clientguid", (HttpRequest r) => Results.Text($"{r.Scheme}://{r.Host}{r.PathBase}/", "text/plain"));
             app.MapGet("/management/time", () => Results.Text(DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), "text/plain"));
-            app.MapGet("/standin/state", () => Locked(store, () => Json(store.Snapshot())));
 
             app.MapGet("/tech/options/all", () => Locked(store, () => Json(store.Options)));
             app.MapGet("/tech/firebaseconfig", () => Locked(store, () => Json(store.FirebaseConfig)));

@@ -182,43 +182,5 @@ namespace CentralHostStub
         /// </summary>
         public static JsonNode Now() => JsonValue.Create(DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Unspecified));
 
-        /// <summary>
-        /// Everything the stand-in holds, for a person checking what the clients sent.
-        /// </summary>
-        public JsonObject Snapshot()
-        {
-            JsonObject ByKey<TKey>(Dictionary<TKey, JsonArray> d) where TKey : notnull => new JsonObject(d.Select(kv => KeyValuePair.Create(kv.Key.ToString()!, (JsonNode?)kv.Value.DeepClone())));
-            JsonObject ByKeyObj(Dictionary<string, JsonObject> d) => new JsonObject(d.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)kv.Value.DeepClone())));
-
-            return new JsonObject
-            {
-                ["Options"] = Options.DeepClone(),
-                ["AllowMFAReset"] = AllowMFAReset,
-                ["AccountInfo"] = AccountInfo.DeepClone(),
-                ["AccountInfoHistory"] = ByKey(AccountInfoHistory),
-                ["Vaults"] = Vaults.DeepClone(),
-                ["VaultPasswords"] = VaultPasswords.DeepClone(),
-                ["VaultPasswordHistory"] = ByKey(VaultPasswordHistory),
-                ["VaultShareRequests"] = VaultShareRequests.DeepClone(),
-                ["VaultShareKeys"] = VaultShareKeys.DeepClone(),
-                ["LoginRequests"] = LoginRequests.DeepClone(),
-                ["LoginAnswers"] = LoginAnswers.DeepClone(),
-                ["ElevateRequests"] = ElevateRequests.DeepClone(),
-                ["ElevateAnswers"] = ElevateAnswers.DeepClone(),
-                ["Techs"] = ByKeyObj(Techs),
-                ["TechPasswords"] = ByKey(TechPasswords),
-                ["TechPasswordHistory"] = ByKey(TechPasswordHistory),
-                ["DeviceTokens"] = ByKeyObj(DeviceTokens),
-                ["MobileShareRequests"] = ByKeyObj(MobileShareRequests),
-                ["MobileShareResponses"] = ByKeyObj(MobileShareResponses),
-                ["OneTimeShares"] = ByKeyObj(OneTimeShares),
-                ["Usage"] = Usage.DeepClone(),
-                ["JitRequests"] = JitRequests.DeepClone(),
-                ["HideRequests"] = HideRequests.DeepClone(),
-                ["SecondFactorUpdates"] = SecondFactorUpdates.DeepClone(),
-                ["ForcePasswordRotations"] = ForcePasswordRotations.DeepClone(),
-                ["MfaSets"] = MfaSets.DeepClone(),
-            };
-        }
     }
 }
