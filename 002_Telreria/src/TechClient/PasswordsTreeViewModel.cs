@@ -9,8 +9,6 @@ namespace Telreria.TechClient
     /// </summary>
     public class PasswordsTreeViewModel<RowClass> : RSDataGridViewModel<RowClass> where RowClass : IdRow
     {
-        private static readonly char[] PathSeparators = { '/', '\\' };
-
         private ObservableCollection<AccountNode> tree = new ObservableCollection<AccountNode>();
         public ObservableCollection<AccountNode> Tree
         {
@@ -40,8 +38,8 @@ namespace Telreria.TechClient
         }
 
         /// <summary>
-        /// Rebuilds the tree under one root from the leaf paths; a node's Path is the leaf path up
-        /// to and including its own part, so an account is on a node's branch when its leaf starts
+        /// Rebuilds the tree under one root from the leaf paths; a node's Path is the (unescaped)
+        /// leaf path up to and including its own name, so an account is on a node's branch when its leaf starts
         /// with that Path. Expansion and selection of nodes that are still there are kept.
         /// </summary>
         public void ComputeTree(List<RESTData.AccountLeaf> leafs)
@@ -53,31 +51,24 @@ namespace Telreria.TechClient
 
             foreach (var leaf in leafs ?? new List<RESTData.AccountLeaf>())
             {
-                var path = leaf?.Path ?? "";
                 AccountNode parent = root;
-                int start = 0;
-                while (start < path.Length)
+                string nodePath = "";
+                foreach (var name in SplitLeafPath(leaf?.Path ?? ""))
                 {
-                    int end = path.IndexOfAny(PathSeparators, start);
-                    if (end < 0) { end = path.Length; }
-                    if (end > start)
+                    nodePath = nodePath == "" ? name : nodePath + "." + name;
+                    if (!nodes.TryGetValue(nodePath, out var node))
                     {
-                        var nodePath = path.Substring(0, end);
-                        if (!nodes.TryGetValue(nodePath, out var node))
+                        node = new AccountNode { Name = name, Path = nodePath, ParentPath = parent.Path };
+                        if (before.TryGetValue(nodePath, out var old))
                         {
-                            node = new AccountNode { Name = path.Substring(start, end - start), Path = nodePath, ParentPath = parent.Path };
-                            if (before.TryGetValue(nodePath, out var old))
-                            {
-                                node.UserExpanded = old.UserExpanded;
-                                node.IsExpanded = old.UserExpanded;
-                                node.IsSelected = old.IsSelected;
-                            }
-                            nodes[nodePath] = node;
-                            parent.Children.Add(node);
+                            node.UserExpanded = old.UserExpanded;
+                            node.IsExpanded = old.UserExpanded;
+                            node.IsSelected = old.IsSelected;
                         }
-                        parent = node;
+                        nodes[nodePath] = node;
+                        parent.Children.Add(node);
                     }
-                    start = end + 1;
+                    parent = node;
                 }
             }
 
@@ -88,6 +79,17 @@ namespace Telreria.TechClient
 
             Tree = new ObservableCollection<AccountNode> { root };
             FilterTree();
+        }
+
+        /// <summary>
+        /// The names along a leaf path: dot-separated, a dot inside a name escaped as "\." (the
+        /// vault grid unescapes leaves the same way before it compares them with a node's Path).
+        /// </summary>
+        private static IEnumerable<string> SplitLeafPath(string path)
+        {
+            return System.Text.RegularExpressions.Regex.Split(path, @"(?<!\\)\.")
+                .Where(part => part != "")
+                .Select(part => part.Replace(@"\.", "."));
         }
 
         /// <summary>
