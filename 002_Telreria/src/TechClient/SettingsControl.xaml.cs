@@ -449,7 +449,7 @@ namespace Telreria.TechClient
                 MainWindow.Options.GetOptionInt("KeyboardTabDelay") != InputSimulatorHelper.keyboard_delay_min)
             {
                 // The text names 50 as the default; it should stay in step with
-                // KEYBOARD_DELAY_DEFAULT.
+                // keyboard_delay_min.
                 TypingWarningLabel.Content = "Default: 50, other values can cause issues";
                 TypingWarningLabel.Visibility = Visibility.Visible;
             }
