@@ -30,10 +30,11 @@ public class RESTClient
     private DateTime lastExceptionTime;
     private string lastExceptionContext = "";
 
-    /// <param name="setupLater">true: no host until Setup; false: the central host address.</param>
+    /// <summary>
+    /// No host until Setup.
+    /// </summary>
     public RESTClient(bool setupLater)
     {
-        if (!setupLater) Setup(Consts.CentralHostAddress);
     }
 
     public RESTClient(string baseAddress, int timeoutSeconds)
@@ -79,15 +80,10 @@ public class RESTClient
     public string Post(string path, HttpContent content) => Send(HttpMethod.Post, path, content);
 
     /// <summary>
-    /// Sends content, or jsonBody serialized when there is no content, with method (GET without a
-    /// body, POST with one, when method is null).
+    /// Sends content with method (GET without a body, POST with one, when method is null).
     /// </summary>
     public string SendConnected(string path, HttpContent content, object jsonBody, HttpMethod method)
     {
-        if (content == null && jsonBody != null)
-        {
-            content = new StringContent(JSON.Serialize(jsonBody), System.Text.Encoding.UTF8, "application/json");
-        }
         return Send(method ?? (content == null ? HttpMethod.Get : HttpMethod.Post), path, content);
     }
 
