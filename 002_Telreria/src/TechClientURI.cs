@@ -52,11 +52,7 @@ namespace Telreria
                 int eq = pair.IndexOf('=');
                 string key = eq < 0 ? pair : pair.Substring(0, eq);
                 string value = eq < 0 ? "" : pair.Substring(eq + 1);
-                try
-                {
-                    query[Uri.UnescapeDataString(key.Replace('+', ' '))] = Uri.UnescapeDataString(value.Replace('+', ' '));
-                }
-                catch (UriFormatException) { }
+                query[Uri.UnescapeDataString(key.Replace('+', ' '))] = Uri.UnescapeDataString(value.Replace('+', ' '));
             }
             return query;
         }
