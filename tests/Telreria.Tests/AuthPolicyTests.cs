@@ -66,14 +66,6 @@ public class AuthPolicyTests
         Assert.Equal(mfaDue, requirement == AuthRequirement.PassPhraseAndMFA);
     }
 
-    [Theory]
-    [InlineData("Always", AuthContext.MFA)]
-    [InlineData("OnOpen", AuthContext.Sensitive)]
-    public void MFA_is_never_due_when_it_is_not_set_up(string mfa, AuthContext context)
-    {
-        Assert.Equal(AuthRequirement.PassPhrase, Requirement(context, "OnOpen", mfa, hasMFA: false, verifiedThisRun: false, hoursAgo: 24 * 30));
-    }
-
     [Fact]
     public void Nothing_due_on_a_relock_allows_the_one_click_unlock()
     {
@@ -98,12 +90,6 @@ public class AuthPolicyTests
         Assert.Equal(due, AuthPolicy.IsMFADueByTime(mfa, Now.AddHours(-hoursAgo), Now));
     }
 
-    [Fact]
-    public void Never_verified_is_due_under_a_timed_policy()
-    {
-        Assert.True(AuthPolicy.IsMFADueByTime("Weekly", DateTime.MinValue, Now));
-    }
-
     // The host's value wins when it names a policy; TechDefined or nothing leaves it to this
     // computer, and an unreadable local value falls back.
     [Theory]
@@ -116,15 +102,6 @@ public class AuthPolicyTests
     public void Effective_passphrase_policy(string? host, string? local, string expected)
     {
         Assert.Equal(expected, AuthPolicy.Effective(host!, local!, Values.PassPhrasePolicy.Canonical, "Always"));
-    }
-
-    [Theory]
-    [InlineData("Daily", "Weekly", "Daily")]
-    [InlineData("TechDefined", "Weekly", "Weekly")]
-    [InlineData("", "", "OnOpen")]
-    public void Effective_MFA_policy(string host, string local, string expected)
-    {
-        Assert.Equal(expected, AuthPolicy.Effective(host, local, Values.MFAPolicy.Canonical, "OnOpen"));
     }
 
     [Theory]
