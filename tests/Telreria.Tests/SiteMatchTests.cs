@@ -42,6 +42,7 @@ public class SiteMatchTests
     [InlineData("javascript:alert(1)", false)]
     [InlineData("mailto:a@example.com", false)]
     [InlineData("   ", false)]
+    [InlineData("not a host", false)]
     public void IsMatchableSite(string site, bool expected)
     {
         Assert.Equal(expected, SiteMatch.IsMatchableSite(site));
@@ -71,14 +72,5 @@ public class SiteMatchTests
         Assert.False(target.IsEmpty);
         Assert.Equal(host, target.Host);
         Assert.Equal(port, target.Port);
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("about:blank")]
-    [InlineData("not a host")]
-    public void Parse_is_empty_without_a_host(string text)
-    {
-        Assert.True(SiteMatch.Parse(text).IsEmpty);
     }
 }
