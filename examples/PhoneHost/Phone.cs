@@ -42,13 +42,13 @@ public sealed class Phone
 
     /// <summary>
     /// Starts the app once per process against the central host at <paramref name="centralHostAddress"/>,
-    /// with its folders under <paramref name="dataFolder"/> (a new temporary folder when null).
+    /// with its folders under a new temporary folder.
     /// </summary>
-    public static Phone Start(string centralHostAddress, string? dataFolder = null)
+    public static Phone Start(string centralHostAddress)
     {
         if (started != null)
             throw new InvalidOperationException("The app keeps its state in statics: one phone per process.");
-        var phone = new Phone(dataFolder ?? Directory.CreateTempSubdirectory("TechClientMobile.").FullName);
+        var phone = new Phone(Directory.CreateTempSubdirectory("TechClientMobile.").FullName);
 
         // Device services first: Consts reads the app folders in its static initializer.
         DispatcherProvider.SetCurrent(phone.Ui);

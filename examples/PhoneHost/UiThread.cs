@@ -59,8 +59,6 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
     public void Invoke(Action action) => Invoke(() => { action(); return true; });
 
     /// <summary>Starts <paramref name="func"/> on the UI thread and waits until its task ends.</summary>
-    public T InvokeAsync<T>(Func<Task<T>> func) => Invoke(func).GetAwaiter().GetResult();
-
     public void InvokeAsync(Func<Task> func) => Invoke(func).GetAwaiter().GetResult();
 
     // IDispatcher
