@@ -11,8 +11,7 @@ public interface IFingerprint
 public enum FingerprintAvailability
 {
     Available,
-    NoImplementation,
-    NoSensor
+    NoImplementation
 }
 
 public enum FingerprintAuthenticationResultStatus
@@ -40,5 +39,4 @@ public class FingerprintAuthenticationResult
     /// <summary>True only when the reader recognised the finger.</summary>
     public bool Authenticated => Status == FingerprintAuthenticationResultStatus.Succeeded;
     public FingerprintAuthenticationResultStatus Status { get; set; }
-    public string ErrorMessage { get; set; } = "";
 }

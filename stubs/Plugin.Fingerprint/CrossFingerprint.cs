@@ -7,7 +7,6 @@ namespace Plugin.Fingerprint;
 public static class CrossFingerprint
 {
     static IFingerprint? current;
-    static Func<object>? activityResolver;
 
     /// <summary>
     /// The fingerprint reader of this device. Until one is set, the device has none
@@ -19,15 +18,12 @@ public static class CrossFingerprint
         set => current = value;
     }
 
-    /// <summary>Android only: gives the plugin the activity that shows the system prompt.</summary>
-    public static void SetCurrentActivityResolver(Func<object> resolver) => activityResolver = resolver;
-
     sealed class NoFingerprintReader : IFingerprint
     {
         public Task<FingerprintAvailability> GetAvailabilityAsync(bool allowAlternativeAuthentication = false)
             => Task.FromResult(FingerprintAvailability.NoImplementation);
 
         public Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig, CancellationToken cancellationToken = default)
-            => Task.FromResult(new FingerprintAuthenticationResult { Status = FingerprintAuthenticationResultStatus.NotAvailable, ErrorMessage = "No fingerprint reader." });
+            => Task.FromResult(new FingerprintAuthenticationResult { Status = FingerprintAuthenticationResultStatus.NotAvailable });
     }
 }
