@@ -71,7 +71,6 @@ namespace CentralHostStub
             app.MapGet("/management/time", () => Results.Text(DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), "text/plain"));
 
             app.MapGet("/tech/options/all", () => Locked(store, () => Json(store.Options)));
-            app.MapGet("/tech/firebaseconfig", () => Locked(store, () => Json(store.FirebaseConfig)));
             app.MapGet("/release/{product}/{platform}/{stability}", (string product, string platform, string stability) =>
                 Locked(store, () => Json(store.Releases[$"{product}/{platform}/{stability}"] ?? new JsonObject())));
             app.MapGet("/tech/image/{**path}", (string path) => Locked(store, () =>
@@ -290,32 +289,7 @@ namespace CentralHostStub
                 });
             });
 
-            // --- device tokens (phone), per tech ---
-            app.MapPut("/tech/devicetoken", async (HttpRequest r) =>
-            {
-                var token = await Body(r);
-                if (token == null) return BadBody();
-                return Locked(store, () =>
-                {
-                    store.DeviceTokens[TechKey(r) + "\n" + StandInStore.Str(token, "Platform")] = token;
-                    return Ok();
-                });
-            });
-            app.MapDelete("/tech/devicetoken/{platform}", (HttpRequest r, string platform) => Locked(store, () =>
-                store.DeviceTokens.Remove(TechKey(r) + "\n" + platform) ? Ok() : Fail($"No device token for platform '{platform}'.")));
-
             // --- pairing a phone, one-time shares ---
-            app.MapPut("/tech/mobilesharerequest", async (HttpRequest r) =>
-            {
-                var msr = await Body(r);
-                if (msr == null) return BadBody();
-                return Locked(store, () =>
-                {
-                    store.MobileShareRequests[Header(r, "ClientGuid")] = msr;
-                    return Ok();
-                });
-            });
-            app.MapGet("/tech/mobilesharerequest", (HttpRequest r) => Locked(store, () => JsonOr404(store.MobileShareRequests.GetValueOrDefault(Header(r, "ClientGuid")))));
             app.MapPut("/tech/mobileshareresponse", async (HttpRequest r) =>
             {
                 var msr = await Body(r);
@@ -344,11 +318,6 @@ namespace CentralHostStub
 
             // --- MFA ---
             app.MapGet("/tech/mfareset", () => Locked(store, () => Ok(data: store.AllowMFAReset ? "true" : "false")));
-            app.MapGet("/tech/mfaset", (HttpRequest r) => Locked(store, () =>
-            {
-                store.MfaSets.Add(new JsonObject { ["TechPublicKey"] = TechKey(r), ["CreatedDateTime"] = StandInStore.Now() });
-                return Ok();
-            }));
 
             // --- login requests (seeded) and their answers ---
             app.MapGet("/login/account/info/requests", () => Locked(store, () => Json(store.LoginRequests)));

@@ -9,7 +9,6 @@
 // {
 //   "Options":          { "<name>": "<string value>", ... },     GET /tech/options/all
 //   "AllowMFAReset":    true | false,                            GET /tech/mfareset (Data "true"/"false")
-//   "FirebaseConfig":   { FirebaseClientConfig },                GET /tech/firebaseconfig
 //   "Releases":         { "<product>/<platform>/<stability>": { ReleaseInformation } },
 //                                                                GET /release/{product}/{platform}/{stability} ({} when absent)
 //   "Images":           { "<path>": "<base64 bytes>" },          GET /tech/image/{path}
@@ -31,7 +30,7 @@
 // }
 //
 // Managed accounts, leafs, vaults, vault credentials and requests are the same for every caller.
-// Tech passwords, tech info, device tokens and vault keys shared to a tech are kept per tech, keyed
+// Tech passwords, tech info and vault keys shared to a tech are kept per tech, keyed
 // by the TechPublicKey header (or the body's PublicKey / TechPublicKey), as the clients key them.
 
 using System.Text.Json;
@@ -52,7 +51,6 @@ namespace CentralHostStub
         // Supplied by the seed (other machines, managers).
         public JsonObject Options = new JsonObject(NodeOptions);
         public bool AllowMFAReset;
-        public JsonObject FirebaseConfig = new JsonObject(NodeOptions);
         public JsonObject Releases = new JsonObject(NodeOptions);
         public JsonObject Images = new JsonObject(NodeOptions);
         public JsonArray AccountInfo = new JsonArray(NodeOptions);
@@ -72,8 +70,6 @@ namespace CentralHostStub
         public Dictionary<string, JsonArray> TechPasswords = new Dictionary<string, JsonArray>();
         public Dictionary<int, JsonArray> TechPasswordHistory = new Dictionary<int, JsonArray>();
         public JsonArray VaultShareKeys = new JsonArray(NodeOptions);
-        public Dictionary<string, JsonObject> DeviceTokens = new Dictionary<string, JsonObject>();
-        public Dictionary<string, JsonObject> MobileShareRequests = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, JsonObject> MobileShareResponses = new Dictionary<string, JsonObject>();
         public Dictionary<string, JsonObject> OneTimeShares = new Dictionary<string, JsonObject>();
         public JsonArray Usage = new JsonArray(NodeOptions);
@@ -81,7 +77,6 @@ namespace CentralHostStub
         public JsonArray HideRequests = new JsonArray(NodeOptions);
         public JsonArray SecondFactorUpdates = new JsonArray(NodeOptions);
         public JsonArray ForcePasswordRotations = new JsonArray(NodeOptions);
-        public JsonArray MfaSets = new JsonArray(NodeOptions);
         public JsonArray LoginAnswers = new JsonArray(NodeOptions);
         public JsonArray ElevateAnswers = new JsonArray(NodeOptions);
 
@@ -106,7 +101,6 @@ namespace CentralHostStub
 
             store.Options = TakeObject(seed, "Options") ?? store.Options;
             store.AllowMFAReset = seed["AllowMFAReset"] is JsonValue mfa && mfa.TryGetValue(out bool allow) && allow;
-            store.FirebaseConfig = TakeObject(seed, "FirebaseConfig") ?? store.FirebaseConfig;
             store.Releases = TakeObject(seed, "Releases") ?? store.Releases;
             store.Images = TakeObject(seed, "Images") ?? store.Images;
             store.AccountInfo = TakeArray(seed, "AccountInfo") ?? store.AccountInfo;
