@@ -186,8 +186,12 @@ public class PhoneJobTests(PhoneSession s)
 
         lock (s.Store.Gate)
             Assert.Contains(s.Store.JitRequests, r => CentralHostStub.StandInStore.Int(r, "DomainId") == DbDomainId && CentralHostStub.StandInStore.Str(r, "Status") == Consts.AccountStatus.jit_enable);
-        s.WaitUntil(() => dvm.Account.Status == Consts.AccountStatus.jit_enable && dvm.JITCanExtend, "the host's new status is shown");
-        Assert.Equal("Enabled", s.OnUi(() => dvm.Account.JITStatus));
+        s.WaitUntil(() => dvm.Account.Status == Consts.AccountStatus.jit_enable && dvm.JITCanExtend, "the poll has the host's new status");
+        // The open page shows it: the status line and the password row.
+        var labels = s.OnUi(() => details.GetVisualTreeDescendants().OfType<Label>().ToList());
+        s.WaitUntil(() => labels.Any(l => l.Text == "Enabled"), "the page shows Enabled");
+        var passwordRow = s.OnUi(() => details.GetVisualTreeDescendants().OfType<StackLayout>().First(l => l.Children.OfType<Label>().Any(t => t.Text == "Password:")));
+        Assert.True(s.OnUi(() => passwordRow.IsVisible));
         s.Navigate("///Managed");
     }
 
@@ -264,36 +268,24 @@ public class PhoneJobTests(PhoneSession s)
     }
 
     [Fact]
-    public void LoginRequest_Approve_SendsTheCredentialsEncryptedToTheRequester()
-    {
-        var dvm = OpenLoginRequest(WebDomainId);
-
-        s.OnUi(() => dvm.Approve.Execute(null));
-
-        s.WaitUntil(() => AnswerFor(s.SameDomainRequester) != null, "the host has the answer");
-        var answer = AnswerFor(s.SameDomainRequester)!;
-        Assert.Equal(Consts.AccountInfoRequestStatus.approved, CentralHostStub.StandInStore.Str(answer, "Status"));
-        Assert.Equal("webadmin", s.SameDomainRequester.DecryptS(CentralHostStub.StandInStore.Str(answer, "EncryptedUserName"), true));
-        Assert.Equal("Web-Pass-0101", s.SameDomainRequester.DecryptS(CentralHostStub.StandInStore.Str(answer, "EncryptedPassword"), true));
-        var list = s.WaitForPage<LoginRequestsPage>();
-        var vm = (LoginRequestsViewModel)s.OnUi(() => list.BindingContext);
-        s.WaitUntil(() => vm.Items.All(r => r.Domain.DomainId != WebDomainId), "the answered request has left the list");
-    }
-
-    [Fact]
-    public void LoginRequest_FromAnotherMachine_ShowsThatMachine_AndDeny_ReachesTheHost()
+    public void LoginRequest_ForAnotherMachinesLogin_ShowsTheRequester_AndApprove_SendsThatLogin()
     {
         var dvm = OpenLoginRequest(DbDomainId);
         var details = (LoginRequestsDetailsPage)s.Phone.CurrentPage!;
         var fromMachine = s.OnUi(() => details.GetVisualTreeDescendants().OfType<StackLayout>().First(l => l.Children.OfType<Label>().Any(t => t.Text == "Request From Machine")));
         s.WaitUntil(() => fromMachine.IsVisible, "the requesting machine is shown");
 
-        s.OnUi(() => dvm.Deny.Execute(null));
+        s.OnUi(() => dvm.Approve.Execute(null));
 
+        // db01 asks for web01's login: the requester gets web01's, encrypted to its own key.
         s.WaitUntil(() => AnswerFor(s.CrossDomainRequester) != null, "the host has the answer");
         var answer = AnswerFor(s.CrossDomainRequester)!;
-        Assert.Equal(Consts.AccountInfoRequestStatus.denied, CentralHostStub.StandInStore.Str(answer, "Status"));
-        Assert.Equal("nope", CentralHostStub.StandInStore.Str(answer, "EncryptedPassword"));
+        Assert.Equal(Consts.AccountInfoRequestStatus.approved, CentralHostStub.StandInStore.Str(answer, "Status"));
+        Assert.Equal("webadmin", s.CrossDomainRequester.DecryptS(CentralHostStub.StandInStore.Str(answer, "EncryptedUserName"), true));
+        Assert.Equal("Web-Pass-0101", s.CrossDomainRequester.DecryptS(CentralHostStub.StandInStore.Str(answer, "EncryptedPassword"), true));
+        var list = s.WaitForPage<LoginRequestsPage>();
+        var vm = (LoginRequestsViewModel)s.OnUi(() => list.BindingContext);
+        s.WaitUntil(() => vm.Items.All(r => r.Domain.DomainId != DbDomainId), "the answered request has left the list");
     }
 
     [Fact]

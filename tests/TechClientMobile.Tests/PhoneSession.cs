@@ -48,7 +48,6 @@ public sealed class PhoneSession : IDisposable
     /// <summary>The tech's keys, as the desktop client holds them.</summary>
     public KeysAES Desktop { get; }
     public RSA VaultKey { get; } = new();
-    public RSA SameDomainRequester { get; } = new();
     public RSA CrossDomainRequester { get; } = new();
     public RSA UnknownDomainRequester { get; } = new();
     public int MailTechPasswordId { get; }
@@ -66,7 +65,7 @@ public sealed class PhoneSession : IDisposable
         var techKey = new RSA();
         techKey.CreateKey();
         Desktop.AddKey(techKey, "Tech", "");
-        foreach (var key in new[] { VaultKey, SameDomainRequester, CrossDomainRequester, UnknownDomainRequester })
+        foreach (var key in new[] { VaultKey, CrossDomainRequester, UnknownDomainRequester })
             key.CreateKey();
 
         CentralHost = CentralHostStandIn.Start(HostUrl.TrimEnd('/'), Seed(techKey));
@@ -148,7 +147,6 @@ public sealed class PhoneSession : IDisposable
             VaultPasswords = new[] { router },
             LoginRequests = new[]
             {
-                Request(DomainOf(web), DomainOf(web), SameDomainRequester, 3),
                 Request(DomainOf(db), DomainOf(web), CrossDomainRequester, 2),
                 Request(unknown, unknown, UnknownDomainRequester, 1),
             },

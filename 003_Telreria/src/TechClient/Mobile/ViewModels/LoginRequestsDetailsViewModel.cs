@@ -40,16 +40,16 @@ namespace Telreria.TechClient.Mobile.ViewModels
         {
             if (Account == null)
                 return;
-            // check if item is in list; without the managed account there are no credentials to send
-            if (Account.Managed == null || App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Domain.DomainId) == -1)
+            // check if item is in list; without the asked-for managed account there are no credentials to send
+            if (Account.ToManaged == null || App.AppViewModel.ItemsLoginRequests.FindIndex(x => x.Domain.DomainId == Account.Domain.DomainId) == -1)
                 return;
             // Credentials are encrypted with the requester's public key so only the requester can
             // read them.
             var rsa = new RSA() { PublicKey = Account.RequestPublicKey };
             var request = Account.Original;
             // write over request and encrypt with request's public key
-            request.EncryptedUserName = rsa.EncryptS(Account.Managed.UserName);
-            request.EncryptedPassword = rsa.EncryptS(Account.Managed.Password);
+            request.EncryptedUserName = rsa.EncryptS(Account.ToManaged.UserName);
+            request.EncryptedPassword = rsa.EncryptS(Account.ToManaged.Password);
             request.Status = AccountInfoRequestStatus.approved;
             App.AppViewModel.CentralHost!.login.PutRequestReply(App.AppViewModel.Keys.RSAWrapper, request);
             // post to database

@@ -96,6 +96,7 @@ public class ManagedAccountDetailsViewModel : AccountDetailsViewModel<Unencrypte
                 // A change was found, so polling stops here and the view is rebuilt from the
                 // updated list entry.
                 LoadItem();
+                OnPropertyChanged("Account");
             }
         }
         else if (updateAttempts < MaxUpdates)
