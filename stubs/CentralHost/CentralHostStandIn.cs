@@ -1,8 +1,9 @@
 // A plain stand-in for the central host, a server that manages other machines and is not in the
-// repository. It answers the REST endpoints the clients call (notes/pipe-and-rest.md §8), keeps in
-// memory what they send and gives it back; what other machines would supply comes from the seed
-// (StandInStore.cs). It signs nothing and checks no signatures.
+// repository. It answers the REST endpoints the clients call and the desktop's live-refresh socket
+// (ws/techidclient), keeps in memory what they send and gives it back; what other machines would
+// supply comes from the seed (StandInStore.cs). It signs nothing and checks no signatures.
 
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -44,6 +45,7 @@ namespace CentralHostStub
                 Console.WriteLine($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} {context.Request.Method} {context.Request.Path} {context.Response.StatusCode}");
             });
             app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("Central host stand-in listening on " + string.Join(", ", app.Urls)));
+            app.UseWebSockets();
 
             Map(app, store);
             return app;
@@ -69,6 +71,37 @@ namespace CentralHostStub
             // --- management, unsigned ---
             app.MapGet("/management/host/clientguid", (HttpRequest r) => Results.Text($"{r.Scheme}://{r.Host}{r.PathBase}/", "text/plain"));
             app.MapGet("/management/time", () => Results.Text(DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), "text/plain"));
+
+            // --- live refresh: a client that has sent {"type":"register",...} is sent the refresh messages ---
+            app.Map("/ws/techidclient", async (HttpContext context) =>
+            {
+                if (!context.WebSockets.IsWebSocketRequest)
+                {
+                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                    return;
+                }
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                // Ended by the client or by the stand-in stopping (which would otherwise wait for the socket).
+                using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, app.Lifetime.ApplicationStopping);
+                var buffer = new byte[65536];
+                try
+                {
+                    while (true)
+                    {
+                        var message = await socket.ReceiveAsync(buffer.AsMemory(), ended.Token);
+                        if (message.MessageType == WebSocketMessageType.Close) break;
+                        if (StandInStore.Str(JsonNode.Parse(buffer.AsSpan(0, message.Count)), "type") == "register")
+                        {
+                            lock (store.Gate) store.Sockets.TryAdd(socket, Task.CompletedTask);
+                        }
+                    }
+                }
+                catch (Exception e) when (e is WebSocketException or OperationCanceledException or System.Text.Json.JsonException) { }
+                finally
+                {
+                    lock (store.Gate) store.Sockets.Remove(socket);
+                }
+            });
 
             app.MapGet("/tech/options/all", () => Locked(store, () => Json(store.Options)));
             app.MapGet("/release/{product}/{platform}/{stability}", (string product, string platform, string stability) =>
@@ -187,19 +220,20 @@ namespace CentralHostStub
                 {
                     Archive(store.AccountInfoHistory, StandInStore.Int(a, "DomainId"), a);
                     a["EncryptedSecondFactor"] = StandInStore.Str(body, "EncryptedSecondFactor");
-                }));
+                    a["CreatedDateTime"] = body["CreatedDateTime"]?.DeepClone();
+                }, refresh: true));
             });
             app.MapPut("/tech/account/jitrequest/{domainId:int}", async (HttpRequest r, int domainId) =>
             {
                 var body = await Body(r);
                 if (body == null) return BadBody();
-                return Locked(store, () => ChangeAccounts(store, domainId, store.JitRequests, body, a => a["Status"] = StandInStore.Str(body, "Status")));
+                return Locked(store, () => ChangeAccounts(store, domainId, store.JitRequests, body, a => a["Status"] = StandInStore.Str(body, "Status"), refresh: true));
             });
             app.MapPut("/tech/account/{domainId:int}/ishidden", async (HttpRequest r, int domainId) =>
             {
                 var body = await Body(r);
                 if (body == null) return BadBody();
-                return Locked(store, () => ChangeAccounts(store, domainId, store.HideRequests, body, a => a["IsHidden"] = StandInStore.Int(body, "int_data") != 0));
+                return Locked(store, () => ChangeAccounts(store, domainId, store.HideRequests, body, a => a["IsHidden"] = StandInStore.Int(body, "int_data") != 0, refresh: true));
             });
             app.MapGet("/tech/forcepasswordrotation/{domainId:int}", (HttpRequest r, int domainId) => Locked(store, () =>
                 ChangeAccounts(store, domainId, store.ForcePasswordRotations, new JsonObject { ["DomainId"] = domainId, ["TechPublicKey"] = TechKey(r), ["CreatedDateTime"] = StandInStore.Now() }, a => a["ForcePasswordRotationRequest"] = true)));
@@ -255,6 +289,12 @@ namespace CentralHostStub
                     var archived = Archive(store.VaultPasswordHistory, vaultPasswordId, old);
                     archived["AccountLeafPath"] = StandInStore.Str(old, "AccountLeaf");
                     vp["VaultPasswordId"] = vaultPasswordId;
+                    // The edit sends no guid (all zeros): the stored one stays, with whatever else it does not send.
+                    vp.Remove("VaultPasswordGuid");
+                    foreach (var (name, value) in old.Where(f => !vp.ContainsKey(f.Key)))
+                    {
+                        vp[name] = value?.DeepClone();
+                    }
                     store.VaultPasswords[store.VaultPasswords.IndexOf(old)] = vp;
                     return Ok(vaultPasswordId);
                 });
@@ -332,6 +372,7 @@ namespace CentralHostStub
                     if (pending == null) return Fail("Unknown login request (no pending request has this RequestPublicKey).");
                     store.LoginRequests.Remove(pending);
                     store.LoginAnswers.Add(answer);
+                    Refresh(store, "loginrequest", "");
                     return Ok();
                 });
             });
@@ -349,6 +390,7 @@ namespace CentralHostStub
                     if (pending == null) return Fail($"Unknown ElevateRequestId ({id}).");
                     store.ElevateRequests.Remove(pending);
                     store.ElevateAnswers.Add(answer);
+                    Refresh(store, "elevaterequest", id.ToString());
                     return Ok(id);
                 });
             });
@@ -458,7 +500,7 @@ namespace CentralHostStub
         /// <summary>
         /// Applies a tech's request to every seeded account row of the agent, and keeps the request.
         /// </summary>
-        static IResult ChangeAccounts(StandInStore store, int domainId, JsonArray requests, JsonObject request, Action<JsonObject> change)
+        static IResult ChangeAccounts(StandInStore store, int domainId, JsonArray requests, JsonObject request, Action<JsonObject> change, bool refresh = false)
         {
             var accounts = Accounts(store, domainId);
             if (accounts.Count == 0) return Fail($"Unknown DomainId ({domainId}).");
@@ -467,7 +509,21 @@ namespace CentralHostStub
                 change(a);
             }
             requests.Add(request);
+            if (refresh) Refresh(store, "managedaccount", domainId.ToString());
             return Ok(domainId);
+        }
+
+        /// <summary>
+        /// Sends {"type":"refresh","target":target,"data":data} to every registered socket, after
+        /// what is already being sent to it (one send at a time per socket). Called under store.Gate.
+        /// </summary>
+        static void Refresh(StandInStore store, string target, string data)
+        {
+            var message = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = "refresh", ["target"] = target, ["data"] = data }.ToJsonString());
+            foreach (var socket in store.Sockets.Keys.ToList())
+            {
+                store.Sockets[socket] = store.Sockets[socket].ContinueWith(_ => socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None)).Unwrap();
+            }
         }
 
         static IResult RecordUsage(StandInStore store, HttpRequest r, string accountType, int id, string how)

@@ -79,6 +79,8 @@ namespace CentralHostStub
         public JsonArray ForcePasswordRotations = new JsonArray(NodeOptions);
         public JsonArray LoginAnswers = new JsonArray(NodeOptions);
         public JsonArray ElevateAnswers = new JsonArray(NodeOptions);
+        // Live-refresh sockets that have registered, each with its last send.
+        public Dictionary<System.Net.WebSockets.WebSocket, Task> Sockets = new Dictionary<System.Net.WebSockets.WebSocket, Task>();
 
         int lastId;
 
