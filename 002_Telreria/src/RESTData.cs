@@ -205,17 +205,17 @@ namespace Telreria
             /// </summary>
             public string AccountTypeDescription => (AccountType != null && Consts.AccountType.AccountTypeDescriptions.ContainsKey(AccountType)) ? Consts.AccountType.AccountTypeDescriptions[AccountType ?? ""] : "Unknown";
             public string AgentTypeDescription => (AgentType != null && Consts.AgentType.AgentTypeDescriptions.ContainsKey(AgentType)) ? Consts.AgentType.AgentTypeDescriptions[AgentType ?? ""] : "Unknown";
-            public string FriendlyName = "";
-            public string RmmName = "";
-            public string Name = "";
-            public string Status = "";
-            public string MachineName="";
+            public string FriendlyName { get; set; } = "";
+            public string RmmName { get; set; } = "";
+            public string Name { get; set; } = "";
+            public string Status { get; set; } = "";
+            public string MachineName { get; set; } = "";
             public string AccountType="";
             public string AgentType = Consts.AgentType.Managed;
             public List<Machine> Machines = new List<Machine>();
             public string Version = ""; // The version of the TechID software returned, if present.
             public string OU = "";
-            public string UserName = "";
+            public string UserName { get; set; } = "";
             public string DisplayName = "";
             public string AccountDescription = "";
             public string IPAddress = "";

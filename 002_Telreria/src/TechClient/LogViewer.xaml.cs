@@ -29,6 +29,7 @@ namespace Telreria.TechClient
         /// </summary>
         public bool cb_Verbose_IsChecked = false;
         public bool cb_Trace_IsChecked = false;
+        public bool cb_Debug_IsChecked = false;
         public bool cb_Unspecified_IsChecked = false;
         public bool cb_Info_IsChecked = false;
         public bool cb_Warning_IsChecked = false;
@@ -58,7 +59,7 @@ namespace Telreria.TechClient
             if ((level == BasicLogger.LogLevels.Unspecified && cb_Unspecified_IsChecked) ||
                 (level == BasicLogger.LogLevels.Verbose && cb_Verbose_IsChecked) ||
                 (level == BasicLogger.LogLevels.Trace && cb_Trace_IsChecked) ||
-                (level == BasicLogger.LogLevels.Debug && cb_Unspecified_IsChecked) ||
+                (level == BasicLogger.LogLevels.Debug && cb_Debug_IsChecked) ||
                 (level == BasicLogger.LogLevels.Info && cb_Info_IsChecked) ||
                 (level == BasicLogger.LogLevels.Warning && cb_Warning_IsChecked) ||
                 (level == BasicLogger.LogLevels.Error && cb_Error_IsChecked) ||
@@ -100,6 +101,7 @@ namespace Telreria.TechClient
             // The null checks allow this to run before the named controls exist.
             cb_Verbose_IsChecked = cb_Verbose?.IsChecked ?? false;
             cb_Trace_IsChecked = cb_Trace?.IsChecked ?? false;
+            cb_Debug_IsChecked = cb_Debug?.IsChecked ?? false;
             cb_Unspecified_IsChecked = cb_Unspecified?.IsChecked ?? false;
             cb_Info_IsChecked = cb_Info?.IsChecked ?? false;
             cb_Warning_IsChecked = cb_Warning?.IsChecked ?? false;

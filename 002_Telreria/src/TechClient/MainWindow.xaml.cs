@@ -1244,13 +1244,13 @@ namespace Telreria.TechClient
         {
             LogMessage("Run: MainWindow.RefreshAll " + DateTime.Now.ToLocalTime());
 
-            if (CanShowManagedPasswordTab) ManagedPasswords.RefreshAccountInfo();
-            if (CanShowUserPasswordTab) TechPasswords.RefreshAccountInfo();
-            if (CanShowVaultPasswordTab) VaultPasswords.RefreshAccountInfo();
+            if (CanShowManagedPasswordTab) ManagedPasswords.RefreshAccountInfo(alwaysRefresh: true);
+            if (CanShowUserPasswordTab) TechPasswords.RefreshAccountInfo(alwaysRefresh: true);
+            if (CanShowVaultPasswordTab) VaultPasswords.RefreshAccountInfo(alwaysRefresh: true);
 
             VaultPasswords.RefreshAccountInfo();
-            if (CanShowLoginRequestTab) LoginRequests.RefreshAccountInfo();
-            if (CanShowElevateRequestTab) ElevateRequests.RefreshAccountInfo();
+            if (CanShowLoginRequestTab) LoginRequests.RefreshAccountInfo(alwaysRefresh: true);
+            if (CanShowElevateRequestTab) ElevateRequests.RefreshAccountInfo(alwaysRefresh: true);
 
             // Runs after the lists load, so an item named in a deferred URI can be found.
             CheckForPassedURI();
@@ -2900,7 +2900,7 @@ namespace Telreria.TechClient
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        ElevateRequests.RefreshAccountInfo(); // lower priority so more important things can cut in front
+                        ElevateRequests.RefreshAccountInfo(alwaysRefresh: true); // lower priority so more important things can cut in front
                     }), DispatcherPriority.ApplicationIdle);
                     return;
                 }
@@ -2909,7 +2909,7 @@ namespace Telreria.TechClient
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        LoginRequests.RefreshAccountInfo(); // lower priority so more important things can cut in front
+                        LoginRequests.RefreshAccountInfo(alwaysRefresh: true); // lower priority so more important things can cut in front
                     }), DispatcherPriority.ApplicationIdle);
                     return;
                 }
