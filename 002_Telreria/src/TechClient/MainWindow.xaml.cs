@@ -1228,7 +1228,8 @@ namespace Telreria.TechClient
             ElevateRequestsTab.Dispatcher.Invoke(() =>
             {
                 // Invoke lets callers on any thread change the tab; it waits for the UI thread.
-                return ElevateRequestsTab.Background = blink ? Brushes.Red : Brushes.Black;
+                // No news: the header goes back to its own look (a black one would hide its black text).
+                if (blink) ElevateRequestsTab.Background = Brushes.Red; else ElevateRequestsTab.ClearValue(BackgroundProperty);
             });
         }
 
@@ -1236,7 +1237,7 @@ namespace Telreria.TechClient
         {
             LoginRequestsTab.Dispatcher.Invoke(() =>
             {
-                return LoginRequestsTab.Background = blink ? System.Windows.Media.Brushes.Orange : System.Windows.Media.Brushes.Black;
+                if (blink) LoginRequestsTab.Background = System.Windows.Media.Brushes.Orange; else LoginRequestsTab.ClearValue(BackgroundProperty);
             });
         }
 
