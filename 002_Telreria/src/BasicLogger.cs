@@ -358,7 +358,7 @@ namespace Telreria
 
             // Simple values go on one line at the requested level. Any other object is dumped
             // member by member.
-            if (obj.GetType().IsPrimitive || obj is string || obj is decimal || obj is DateTime || obj is Guid || obj is Enum)
+            if (obj != null && (obj.GetType().IsPrimitive || obj is string || obj is decimal || obj is DateTime || obj is Guid || obj is Enum))
             {
                 Log($"  Parameter {name} : {obj}", logLevel);
                 return;
