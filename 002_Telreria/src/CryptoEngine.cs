@@ -157,12 +157,21 @@ public class CryptoEngineTripleDES
             return false;
         }
 
+        private static byte[] KeyBytes(string sq, string _key)
+        {
+            byte[] keyBytes = UTF8Encoding.UTF8.GetBytes(sq)[..sq.Length];
+            if (TripleDES.IsWeakKey(keyBytes)) {
+                keyBytes = SHA256.HashData(UTF8Encoding.UTF8.GetBytes(_key))[..sq.Length];
+            }
+            return keyBytes;
+        }
+
         public static string Encrypt(string input, string _key)
         {
             string sq = MakeKeyTheRightSize(_key);
             byte[] inputArray = UTF8Encoding.UTF8.GetBytes(input);
             using (TripleDES tripleDES = TripleDES.Create()) {
-                tripleDES.Key = UTF8Encoding.UTF8.GetBytes(sq);
+                tripleDES.Key = KeyBytes(sq, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 ICryptoTransform cTransform = tripleDES.CreateEncryptor();
@@ -177,7 +186,7 @@ public class CryptoEngineTripleDES
             string sq = MakeKeyTheRightSize(_key);
             byte[] inputArray = Convert.FromBase64String(input);
             using (TripleDES tripleDES = TripleDES.Create()) {
-                tripleDES.Key = UTF8Encoding.UTF8.GetBytes(sq);
+                tripleDES.Key = KeyBytes(sq, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 ICryptoTransform cTransform = tripleDES.CreateDecryptor();
