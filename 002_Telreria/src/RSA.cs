@@ -455,7 +455,7 @@ namespace Telreria
             {
                 using (SHA256 SHA256 = SHA256.Create())
                 {
-                    using (FileStream fileStream = System.IO.File.Open(path, System.IO.FileMode.Open))
+                    using (FileStream fileStream = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                     {
                         var sha256 = SHA256.ComputeHash(fileStream);
                         var result = string.Join("", sha256.Select(b => b.ToString("x2")));
