@@ -80,6 +80,11 @@ namespace Telreria.Shared
                 }
                 catch (OperationCanceledException)
                 {
+                    // Drop both pipes so a late reply cannot be read by the next request.
+                    try { _resp?.Dispose(); } catch { /* ignore */ }
+                    try { _req?.Dispose(); } catch { /* ignore */ }
+                    _resp = null;
+                    _req = null;
                     // A cancelled read is reported as a timeout; the token starts counting only
                     // after connecting and writing.
                     throw new TimeoutException("Timed out waiting for response.");
