@@ -84,6 +84,7 @@ namespace Telreria.TechClient
                 PasswordConfirmation = initialValue;
             }
             IsInitializingPasswordProperty = false;
+            CheckPasswordsMatch();
         }
         
         /// <summary>
