@@ -74,7 +74,7 @@ namespace Telreria.TechClient
 
         private void CheckOTPCopyable()
         {
-            IsOTPCopyable = OTPAuth.ValidateOTPUri(EditedAccount?.SecondFactor);
+            IsOTPCopyable = OTPAuth.ValidateOTPUri(OriginalAccount?.SecondFactor);
         }
 
         private void CheckNewOTPCopyable()
@@ -116,7 +116,7 @@ namespace Telreria.TechClient
         }
 
         /// <summary>
-        /// Both copy flags are rechecked on every change, so the OTP buttons follow the entered
+        /// Both copy flags are rechecked on every change, so the new OTP button follows the entered
         /// value.
         /// </summary>
         private void SecondFactorChanged(string newValue, string oldValue)
@@ -182,7 +182,7 @@ namespace Telreria.TechClient
         /// </summary>
         private void EditManagedMFA_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (OkPressed)
+            if (OkPressed || DialogResult.HasValue)
                 return;
 
             if (PreventClosing)
