@@ -15,6 +15,7 @@ public partial class EditTechPassword : NoMinMaxWindow
 	/// </summary>
 	private bool PreventClosing = false;
 	private bool OkPressed = false;
+	private bool CancelConfirmed = false;
 	private MainWindow MainWindow;
 	public bool IsEditing
 	{
@@ -302,7 +303,7 @@ public partial class EditTechPassword : NoMinMaxWindow
 	}
 	private void EditTechPassword_Closing(object? sender, CancelEventArgs e)
 	{
-		if (OkPressed)
+		if (OkPressed || CancelConfirmed)
 		{
 			return;
 		}
@@ -326,8 +327,9 @@ public partial class EditTechPassword : NoMinMaxWindow
 		}
 		PreventClosing = false;
 		EditedAccount = new();
-		// Setting DialogResult closes the window, which raises Closing again; PreventClosing is
-		// false here, so that second pass calls Cancel once more.
+		// Setting DialogResult closes the window, which raises Closing again; CancelConfirmed
+		// lets that second pass through without calling Cancel once more.
+		CancelConfirmed = true;
 		DialogResult = false;
 	}
 
@@ -347,9 +349,8 @@ public partial class EditTechPassword : NoMinMaxWindow
 		{
 			MainWindow.PostUsage(OriginalAccount, Consts.UsageType.CopyOTP);
 		}
-		// Copies the code from the stored account, not from the edited secret, the same as
-		// CopyOldOTP.
-		Clipboard.SetDataObject(OriginalAccount.OTPCode);
+		// Copies the code from the edited secret, which SecondFactorChanged keeps on EditedAccount.
+		Clipboard.SetDataObject(EditedAccount.OTPCode);
 	}
 	private void CopyOldOTP(object sender, RoutedEventArgs e)
 	{
