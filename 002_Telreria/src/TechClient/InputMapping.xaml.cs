@@ -201,6 +201,7 @@ namespace Telreria.TechClient
         private void ButtonStart_Click(object sender, RoutedEventArgs e)
         {
             mapping = true;
+            run = true;
             // Two steps for each listed key, plus headroom for the modifier checks that run
             // afterwards. Example: 74 keys give a maximum of 158.
             ProgressBarKeys.Maximum = keycodes.Count*2 + 10;
@@ -326,9 +327,9 @@ namespace Telreria.TechClient
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
                 InputSimulatorHelper.SendKey(input_sim, keycode);
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
-                // The delay after this call gives SaveText time to update text before it is read
-                // below; if the delay is too short, the previous key's text may be read.
-                this.Dispatcher.BeginInvoke(() =>
+                // This call waits for SaveText to update text on the UI thread before it is read
+                // below.
+                this.Dispatcher.Invoke(() =>
                 {
                     SaveText();
                 });
@@ -354,7 +355,7 @@ namespace Telreria.TechClient
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
                 InputSimulatorHelper.SendShiftKey(input_sim, keycode);
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
-                this.Dispatcher.BeginInvoke(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     SaveText();
                 });
@@ -506,7 +507,7 @@ namespace Telreria.TechClient
                     InputSimulatorHelper.SendKey(input_sim, VirtualKeyCode.SPACE);
                     InputSimulatorHelper.KeyBoardDelay(input_sim);
                 }
-                this.Dispatcher.BeginInvoke(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     SaveText();
                 });
