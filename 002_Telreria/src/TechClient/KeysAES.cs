@@ -670,10 +670,8 @@ public class KeysAES
             UserData.TOTPRemovalCode = RemovalCode ?? "";
         }
         
-        // The result of Save is not passed on; true is returned once the passphrase is usable.
-        Save(ShowMessages);
-
-        return true;
+        // The result of Save is passed on, so a profile failing Verify reports false.
+        return Save(ShowMessages);
     }
 
     public void ExportPlain(string path)
@@ -738,8 +736,11 @@ public class KeysAES
                 UserData.CopyKeys(newUserData);
             }
 
-            // Save's return value is ignored, so a profile failing Verify still reports success.
-            Save();
+            // A profile failing Verify is not saved and reports failure.
+            if (!Save())
+            {
+                return false;
+            }
         }
         catch (Exception ex)
         {
