@@ -186,7 +186,7 @@ namespace Telreria.TechClient
                 {
                     string RemovalCode;
                     string temp_totp_s = this.GetTOTPSecret(out RemovalCode);
-                    if (this.TOTP.ToLower() == RemovalCode.ToLower())
+                    if (RemovalCode != "" && this.TOTP.ToLower() == RemovalCode.ToLower())
                     {
                         this.TOTPReset = true;
                         Authed = true;
@@ -454,7 +454,7 @@ namespace Telreria.TechClient
             this.LastName = this.LoadValue("LastName", ShowMessages);
             this.Email = this.LoadValue("Email", ShowMessages);
             this.Phone = this.LoadValue("Phone", ShowMessages);
-            if (doVerify) { return true; } else { return (this.Verify(ShowMessages)); }
+            if (!doVerify) { return true; } else { return (this.Verify(ShowMessages)); }
 
         }
         #endregion
@@ -508,7 +508,7 @@ namespace Telreria.TechClient
                         break;
                 }
             }
-            if (PrivateKey != null && PrivateKey != String.Empty)
+            if (prv_key != null && prv_key != String.Empty)
             {
                 this.AddKey(new RSA { PrivateKey = prv_key, PublicKey = pub_key }, "Tech", "");
                 return true;
