@@ -67,16 +67,22 @@ namespace Telreria.TechClient
             {
                 if (IsVisible)
                 {
-                    log.Append($"{level}({DateTime.Now}): {message}{Environment.NewLine}");
-                    // The oldest characters are dropped. Example: at 300120 characters, the first
-                    // 120 are removed.
-                    if (log.Length > 300000)
+                    lock (log)
                     {
-                        log.Remove(0, log.Length - 300000);
+                        log.Append($"{level}({DateTime.Now}): {message}{Environment.NewLine}");
+                        // The oldest characters are dropped. Example: at 300120 characters, the first
+                        // 120 are removed.
+                        if (log.Length > 300000)
+                        {
+                            log.Remove(0, log.Length - 300000);
+                        }
                     }
                     // Invoke blocks the logging thread until the text box has been updated.
                     Application.Current.Dispatcher.Invoke(() => {
-                        LogOutputTextBox.Text = log.ToString();
+                        lock (log)
+                        {
+                            LogOutputTextBox.Text = log.ToString();
+                        }
                     });
                 }
             }
