@@ -143,8 +143,8 @@ namespace Telreria.TechClient
             }
             /// <summary>
             /// Only TOTP secrets run the one-second timer. Any other kind, or a missing OTPAuth,
-            /// stops the timer and leaves the last code as it is. The code is computed right away
-            /// when the timer starts, so the display does not wait for the first tick.
+            /// stops the timer and clears the code. The code is computed right away when the
+            /// timer is asked to run, so the display does not wait for the first tick.
             /// </summary>
             public void RunTimer(bool doRun = false)
             {
@@ -160,15 +160,16 @@ namespace Telreria.TechClient
                         CheckOTPExpiryTimer.Stop();
                         return;
                     }
-                    else if (!CheckOTPExpiryTimer.IsEnabled)
+                    else
                     {
-                        CheckOTPExpiryTimer.Start();
+                        if (!CheckOTPExpiryTimer.IsEnabled) CheckOTPExpiryTimer.Start();
                         UpdateOTPCode();
                     }
                 }
                 else
                 {
                     CheckOTPExpiryTimer?.Stop();
+                    OTPCode = "";
                 }
             }
             private void CheckOTPExpiry(object? sender, EventArgs e)
