@@ -101,12 +101,11 @@ namespace Telreria.TechClient
                 ExportKeysButton.Visibility = Visibility.Hidden;
             }
 
-            // A positive difference means the local clock is ahead of the host. Example: 90
-            // seconds ahead shows "0 hour(s) 1 minute(s) 30 second(s)" and the TOTP warning.
-            TimeSpan difference = DateTime.UtcNow - MainWindow.TechIDHost.GetTime();
+            // The difference is the size of the drift, whether the local clock is ahead of or behind
+            // the host. Example: 90 seconds off shows "0 hour(s) 1 minute(s) 30 second(s)" and the TOTP warning.
+            TimeSpan difference = (DateTime.UtcNow - MainWindow.TechIDHost.GetTime()).Duration();
             string diffString = "";
-            // Days are added only for a positive difference of a full day or more. A clock behind
-            // the host gives negative fields, which still reach the seconds branch.
+            // Days are added only for a difference of a full day or more.
             if (difference.Days > 0)
             {
                 diffString += $"{difference.Days} day(s)";
@@ -318,7 +317,11 @@ namespace Telreria.TechClient
                 }
                 // The new pass phrase is set before saving so the key file is written under it.
                 MainWindow.Keys.PP = changePassPhrase.NewPassword ?? throw new Exception("Change Pass Phrase dialogue returned a null New Password.");
-                MainWindow.Keys.Save(true);
+                if (!MainWindow.Keys.Save(true))
+                {
+                    MessageBox.Show("The new PassPhrase could not be saved. Please fix the issue and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 _ = MessageBox.Show("PassPhrase changed! Make sure to remember the new PassPhrase.");
             }
         }
