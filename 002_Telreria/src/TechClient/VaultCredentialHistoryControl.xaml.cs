@@ -39,6 +39,8 @@ namespace Telreria.TechClient
         /// </summary>
         public void ShowHistory(UnencryptedVaultAccount vaultAccount)
         {
+            if (VaultAccount?.VaultPasswordId != vaultAccount?.VaultPasswordId)
+                UnfilteredAccountInfo = new();
             VaultAccount = vaultAccount;
             RefreshAccountInfo();
         }
@@ -126,7 +128,9 @@ namespace Telreria.TechClient
             }
             try
             {
-                UnfilteredAccountInfo = UnencryptedVaultArchive.FromRestData(VaultAccount, LoadPasswords(VaultAccount.VaultPasswordId)).ToList();
+                var passwords = LoadPasswords(VaultAccount.VaultPasswordId);
+                if (!VM.InfoIsCached)
+                    UnfilteredAccountInfo = UnencryptedVaultArchive.FromRestData(VaultAccount, passwords).ToList();
                 DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
 
                 // LoadPasswords sets InfoIsCached inside the call above, so this reflects the
