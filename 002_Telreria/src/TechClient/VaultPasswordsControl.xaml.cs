@@ -189,10 +189,10 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
 
         try
         {
-            // The early return still lands on the selection restore and UpdateAccountsBegin below,
+            // The early exit still lands on the selection restore and UpdateAccountsBegin below,
             // because those lines sit after the try block.
             if (!alwaysRefresh && !IsVisible)
-                return;
+                goto RestoreAfterRefresh;
             MainWindow.LogMessage($"Refreshing Vault Passwords at {DateTime.Now.ToLocalTime()}", BasicLogger.LogLevels.Unspecified);
             // The running key/search-hash update is cancelled before the dictionary is rebuilt
             // under the lock. UpdateAccountsBegin at the end starts a fresh pass over the new
@@ -248,6 +248,7 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
             MainWindow.LogMessage($"Error in VaultPasswordsControl.RefreshAccountInfo: {ex.Message} {ex.StackTrace}.");
             MessageBox.Show("Error in VaultPasswordsControl.RefreshAccountInfo: " + ex.Message + " " + ex.StackTrace);
         }
+    RestoreAfterRefresh:
         // Ids that are zero or less are never restored, so both "nothing selected" (-1) and an
         // unsaved row (0) are skipped.
         if (SelectedBeforeRefresh > 0 && VM.AccountsDict.TryGetValue(SelectedBeforeRefresh, out foundSelected))
@@ -346,7 +347,7 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
             // The cached key is reused only if the key ring holds exactly that key under this
             // vault's names. This stops a stale vd.PrivateKey from counting as loaded after
             // ClearKeyRing.
-            if (!string.IsNullOrEmpty(vd.PrivateKey) && MainWindow.Keys.HasExactKey(vd.PrivateKey, $"Vault{vd.Vault.VaultId}", $"{vd.Vault.VaultId}"))
+            if (!string.IsNullOrEmpty(vd.PrivateKey) && MainWindow.VaultKeys.HasExactKey(vd.PrivateKey, $"Vault{vd.Vault.VaultId}", $"{vd.Vault.VaultId}"))
             {
                 // the path where we already have it, and don't need to overwrite
                 return (true, vd.PrivateKey);
@@ -434,11 +435,17 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
             newData.Item1.OverrideSetUserName(newData.Item3);
         });
 
+        List<UnencryptedVaultAccount> vaultAccountsSnapshot;
+        lock (UnfilteredAccountInfoLock)
+        {
+            vaultAccountsSnapshot = [.. VM.AccountsDict.Values];
+        }
+
         await Task.Run(() =>
         {
-            // This pass walks VM.AccountsDict.Values live, without a snapshot or lock, unlike the
+            // This pass walks a snapshot of VM.AccountsDict.Values taken under the lock, like the
             // vault pass above.
-            foreach (var ui in VM.AccountsDict.Values)
+            foreach (var ui in vaultAccountsSnapshot)
             {
                 if (updateAccountsCancellationToken is not null && updateAccountsCancellationToken.Value.IsCancellationRequested)
                     return;
