@@ -77,6 +77,8 @@ namespace Telreria.TechClient
         /// </summary>
         public void ShowHistory(UnencryptedManagedAccount value)
         {
+            if (HistoryPassword?.DomainId != value?.DomainId)
+                UnfilteredAccountInfo = new();
             HistoryPassword = value;
             RefreshAccountInfo();
         }
@@ -88,7 +90,7 @@ namespace Telreria.TechClient
         public void ClearHistory()
         {
             HistoryPassword = null;
-            UnfilteredAccountInfo.Clear();
+            UnfilteredAccountInfo = new();
             DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
         }
 
@@ -194,8 +196,10 @@ namespace Telreria.TechClient
             try
             {
                 // LoadPasswords runs first and sets VM.InfoIsCached, which the label check below
-                // depends on. If the load fails, the grid is rebound to an empty list.
-                UnfilteredAccountInfo = UnencryptedManagedArchive.FromRestData(HistoryPassword, LoadPasswords(HistoryPassword.DomainId)).ToList();
+                // depends on. If the load fails, the rows already shown stay.
+                var passwords = LoadPasswords(HistoryPassword.DomainId);
+                if (!VM.InfoIsCached)
+                    UnfilteredAccountInfo = UnencryptedManagedArchive.FromRestData(HistoryPassword, passwords).ToList();
                 DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
 
                 // Tells the technician that the rows shown may be stale because the server could
