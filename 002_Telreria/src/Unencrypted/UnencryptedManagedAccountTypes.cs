@@ -110,7 +110,7 @@ namespace Telreria.Unencrypted
             var localLastChanged = src.CreatedDateTime.ToLocalTime(); // Date returned in UTC
             if (LastChanged != localLastChanged) LastChanged = localLastChanged;
 
-            // The cached normalized name is cleared only when the encrypted user name changes.
+            // The cached normalized name is cleared when the encrypted user name, machine name or account type changes.
             if (EncryptedUserName != src.EncryptedUserName)
             {
                 normalizedUserName = null; // Cache clear
@@ -122,10 +122,10 @@ namespace Telreria.Unencrypted
 
             if (AccountLeaf != src.AccountLeaf) AccountLeaf = src.AccountLeaf;
             if (DomainName != src.DomainName) DomainName = src.DomainName;
-            if (MachineName != src.MachineName) MachineName = src.MachineName;
+            if (MachineName != src.MachineName) { MachineName = src.MachineName; normalizedUserName = null; }
             if (FriendlyName != src.FriendlyName) FriendlyName = src.FriendlyName;
             if (RmmName != src.RmmName) RmmName = src.RmmName;
-            if (AccountType != src.AccountType) AccountType = src.AccountType;
+            if (AccountType != src.AccountType) { AccountType = src.AccountType; normalizedUserName = null; }
             if (Status != src.Status) Status = src.Status;
             if (AgentType != src.AgentType) AgentType = src.AgentType;
             if (AgentGuid != src.DomainGuid) AgentGuid = src.DomainGuid;
