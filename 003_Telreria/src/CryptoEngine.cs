@@ -135,13 +135,24 @@ namespace Telreria
             }
             return false;
         }
+        private static byte[] KeyBytes(string key, string _key)
+        {
+            var keyBytes = new byte[24];
+            Array.Copy(UTF8Encoding.UTF8.GetBytes(key), keyBytes, 24);
+            if (System.Security.Cryptography.TripleDES.IsWeakKey(keyBytes))
+            {
+                using (var sha = SHA256.Create())
+                    Array.Copy(sha.ComputeHash(UTF8Encoding.UTF8.GetBytes(_key)), keyBytes, 24);
+            }
+            return keyBytes;
+        }
         public static string Encrypt(string input, string _key)
         {
             var key = MakeKeyTheRightSize(_key);
             var inputArray = UTF8Encoding.UTF8.GetBytes(input);
             using (var tripleDES = System.Security.Cryptography.TripleDES.Create())
             {
-                tripleDES.Key = UTF8Encoding.UTF8.GetBytes(key);
+                tripleDES.Key = KeyBytes(key, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 var cTransform = tripleDES.CreateEncryptor();
@@ -156,7 +167,7 @@ namespace Telreria
             var inputArray = Convert.FromBase64String(input);
             using (var tripleDES = System.Security.Cryptography.TripleDES.Create())
             {
-                tripleDES.Key = UTF8Encoding.UTF8.GetBytes(key);
+                tripleDES.Key = KeyBytes(key, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 var cTransform = tripleDES.CreateDecryptor();
