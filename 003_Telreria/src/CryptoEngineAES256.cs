@@ -35,7 +35,7 @@ public class CryptoEngineAES256 {
         else {
             // keys from Android, etc, where a seed value goes in the MSB key truncated
             var key_old = MakeKeyTheRightSize(passphrase, 0);
-            return DecryptBytesToString(testBytes, Encoding.UTF8.GetBytes(key_old));
+            return DecryptBytesToString(testBytes, KeyStringToBytes(key_old));
         }
     }
     public static string EncryptNew(string input, string passphrase, bool deb = false) {
@@ -66,6 +66,11 @@ public class CryptoEngineAES256 {
         }
 
         return key.Substring(0, size);
+    }
+
+    private static byte[] KeyStringToBytes(string key) {
+        var bytes = Encoding.UTF8.GetBytes(key);
+        return bytes.Length > KeySize ? bytes[..KeySize] : bytes;
     }
 
     public static bool KeyCheck(string _key, out string message) {
@@ -157,7 +162,7 @@ public class CryptoEngineAES256 {
         byte[] inputArray = UTF8Encoding.UTF8.GetBytes(input);
 
         using (Aes aes = Aes.Create()) {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = KeyStringToBytes(key);
             aes.GenerateIV();
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
@@ -198,7 +203,7 @@ public class CryptoEngineAES256 {
         byte[] inputArray = Convert.FromBase64String(input);
 
         using (Aes aes = Aes.Create()) {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = KeyStringToBytes(key);
 
             int blockSize = aes.BlockSize / 8; // 16
             var iv = new byte[blockSize];
