@@ -804,10 +804,9 @@ namespace Telreria.TechClient
                 this.UserData.TOTPSecret = totpsecret;
                 this.UserData.TOTPRemovalCode = RemovalCode;
             }
-            // The result of Save is ignored, so true is returned even when Verify fails and
+            // The result of Save is returned, so false is returned when Verify fails and
             // nothing is written.
-            Save(ShowMessages);
-            return true;
+            return Save(ShowMessages);
         }
 
         public void ExportPlain(string path)
@@ -862,8 +861,11 @@ namespace Telreria.TechClient
                     UserData.CopyKeys(ImportedData);
                 }
 
-                // The result of Save is ignored; a failed Verify still leads to true.
-                Save();
+                // A failed Verify means nothing is saved, so false is returned.
+                if (!Save())
+                {
+                    return false;
+                }
             }
             catch (System.Exception e)
             {
