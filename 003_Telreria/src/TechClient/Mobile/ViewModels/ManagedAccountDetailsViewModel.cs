@@ -82,8 +82,8 @@ public class ManagedAccountDetailsViewModel : AccountDetailsViewModel<Unencrypte
         // current when checked against the server copy.
         _ = Account.Status;
         _ = Account.Password;
-        var items = await App.AppViewModel.CentralHost.tech.GetAccountInfoAsync(Account.DomainId, App.AppViewModel.Keys.RSAWrapper);
-        var updatedItem = items.FirstOrDefault();
+        var updatedItem = await App.AppViewModel.CentralHost.tech.GetAccountInfoAsync(Account.DomainId, App.AppViewModel.Keys.RSAWrapper)
+            .ContinueWith(t => t.IsCompletedSuccessfully ? t.Result.FirstOrDefault() : default);
         if (updatedItem != null && 
             (updatedItem.Status != Account.Status || updatedItem.EncryptedPassword != Account.EncryptedPassword))
         {
