@@ -65,6 +65,8 @@ public class SetupViewModel : ViewModelBase
                 if (response.UserData == "")
                 {
                     ErrorText = "Response UserData is empty.";
+                    ContactingCH = false;
+                    BeScanning = true;
                     return;
                 }
                 ContactingCH = false;
@@ -89,6 +91,8 @@ public class SetupViewModel : ViewModelBase
                 // Server errors are told apart only by the text of the message.
                 if (ex.Message.Contains("NotFound")) ErrorText = "Request not found; please restart the process on the desktop.";
                 else ErrorText = $"An exception occurred while trying to find user data on the server; please close the app and try again. Exception: '{ex.Message}'" ;
+                ContactingCH = false;
+                BeScanning = true;
             }
         }
         else ErrorText = "CentralHost was not properly set up; please restart the application and try again.";
