@@ -119,7 +119,7 @@ namespace Telreria.TechClient
         {
             return KeyRing.Any((k) =>
             {
-                return (k.Name == Name) || (k.Id == Id);
+                return (k.Name == Name) || ((Id != "") && (k.Id == Id));
             });
         }
 
