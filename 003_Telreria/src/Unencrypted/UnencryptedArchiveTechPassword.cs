@@ -79,13 +79,11 @@ public class UnencryptedArchiveTechPassword : UnencryptedTechAccount
     }
     public override bool PostUsage(string usageType)
     {
-        // This reports through the account-usage endpoint with TechPasswordId as the id, not
-        // through the tech-password endpoint that the base class uses.
+        // This reports through the tech-password endpoint that the base class uses, with the
+        // parent's TechPasswordId as the id.
         return
-            CentralHost.tech.PostAccountUsageSigned(
-                TechPasswordId,
-                usageType + "history",
-                MainKeys.RSAWrapper);
+            base.PostUsage(
+                usageType + "history");
     }
 
 }
