@@ -81,6 +81,7 @@ public class UnencryptedVaultAccount : UnencryptedAccount
         AccountLeaf = utp.AccountLeaf;
         IsShared = utp.IsShared;
         VaultCredentialGuid = utp.VaultCredentialGuid;
+        VaultName = utp.VaultName;
     }
     public void UpdateData(RESTData.VaultPassword ai)
     {
