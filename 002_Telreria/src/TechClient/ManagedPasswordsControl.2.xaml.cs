@@ -258,11 +258,11 @@ namespace Telreria.TechClient
 
             try
             {
-                // This return sits inside the try, so the code after the try/catch still runs:
+                // This exit jumps past the catch, so the code after the try/catch still runs:
                 // selection restore, filter restore, sort, and the background search-hash update.
                 if (!alwaysRefresh && !IsVisible)
                 {
-                    return;
+                    goto RestoreAfterRefresh;
                 }
                 MainWindow.LogMessage($"Refreshing Managed Passwords at {DateTime.Now.ToLocalTime()}");
                 // Stop the background search-hash pass and the poll timer before the dictionary is
@@ -338,6 +338,7 @@ namespace Telreria.TechClient
                 MainWindow.LogMessage($"Error in ManagedPasswordsControl.RefreshAccountInfo: {e.Message} {e.StackTrace}.");
             }
 
+        RestoreAfterRefresh:
             // Ids of 0 or below are treated as "no selection".
             if (SelectedBeforeRefresh > 0 && VM.AccountsDict.TryGetValue(SelectedBeforeRefresh, out var sba))
             {
