@@ -290,7 +290,7 @@ namespace Telreria.TechClient {
         /// Cancel.
         /// </summary>
         private void EditVaultPassword_Closing(object? sender, CancelEventArgs e) {
-            if (OkPressed) { return; }
+            if (OkPressed || DialogResult.HasValue) { return; }
             if (PreventClosing) {
                 e.Cancel = true;
                 return;
