@@ -74,6 +74,11 @@ public sealed class TwoPipeClient : IDisposable
             }
             catch (OperationCanceledException)
             {
+                // Drop both pipes so a late reply cannot be read by the next request.
+                try { _resp?.Dispose(); } catch { }
+                try { _req?.Dispose(); } catch { }
+                _resp = null;
+                _req = null;
                 throw new TimeoutException("Timed out waiting for response.");
             }
         }
