@@ -41,8 +41,8 @@ public class UnencryptedManagedAccount : UnencryptedAccount
         SearchHashGuids = [AgentGuid.ToString()];
     }
     /// <summary>
-    /// Computed once on first read and then cached; later changes to UserName, AccountType or
-    /// MachineName are not reflected here.
+    /// Computed on first read and then cached; UpdateData clears the cache, so a refresh that
+    /// changes UserName, AccountType or MachineName is reflected here.
     /// </summary>
     private string normalizedUserName;
     public string NormalizedUserName
@@ -128,6 +128,7 @@ public class UnencryptedManagedAccount : UnencryptedAccount
     /// </summary>
     public void UpdateData(UnencryptedManagedAccount src)
     {
+        normalizedUserName = null;
         LastChanged = src.LastChanged;
 
         EncryptedUserName = src.EncryptedUserName;
@@ -149,6 +150,7 @@ public class UnencryptedManagedAccount : UnencryptedAccount
     }
     public void UpdateData(RESTData.AccountInfo src)
     {
+        normalizedUserName = null;
         // The server time is converted to local time for display; ToRESTData-style round trips
         // elsewhere convert back with ToUniversalTime.
         LastChanged = src.CreatedDateTime.ToLocalTime();
