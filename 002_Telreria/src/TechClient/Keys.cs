@@ -176,7 +176,7 @@ public class UserData
 
     public bool HasKey(string Name, string Id = "")
     {
-        return KeyRing.Any(k => (k.Name == Name) || (k.Id == Id));
+        return KeyRing.Any(k => (k.Name == Name) || ((Id != "") && (k.Id == Id)));
     }
 
     public bool HasExactKey(string privateKey, string Name, string Id = "")
