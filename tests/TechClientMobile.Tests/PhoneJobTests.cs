@@ -68,6 +68,8 @@ public class PhoneJobTests(PhoneSession s)
         var vm = (SetupViewModel)s.OnUi(() => page.BindingContext);
         s.WaitUntil(() => vm.ErrorText != "", "an error is shown");
         Assert.Equal("Request not found; please restart the process on the desktop.", s.OnUi(() => vm.ErrorText));
+        Assert.False(s.OnUi(() => vm.ContactingCH));
+        Assert.True(s.OnUi(() => vm.BeScanning));
         Assert.True(s.OnUi(() => s.AppVm.HasKeys));
         s.Navigate("///About");
     }

@@ -99,6 +99,53 @@ public class KeysTests
     }
 
     [Fact]
+    public void Keys_that_fail_verification_are_neither_saved_nor_imported()
+    {
+        var keys = new KeysAES { PP = PassPhrase, FirstName = "Ada", LastName = "Lovelace", TechName = "ada", ClientGuid = "not a guid" };
+        keys.AddKey(NewRSA(), "Tech");
+        Assert.False(keys.SavePP(false));
+        Assert.False(File.Exists(Consts.AESPath));
+
+        string exported = Path.Combine(TestHome.Root, "TechClientExport.txt");
+        keys.Export(exported, "export password");
+        Assert.False(new KeysAES().Import(exported, "export password", true));
+        Assert.False(File.Exists(Consts.AESPath));
+    }
+
+    [Fact]
+    public void Legacy_3DES_exports_are_imported_with_their_password()
+    {
+        var rsa = NewRSA();
+        // A legacy export from a key ring that held no keys beside the tech's own: name and value
+        // lines, 3DES-encrypted with the export password. Blank
+        // lines are skipped on import; they make the cipher text an odd number of 8-byte blocks,
+        // which the AES attempt always refuses before the legacy one runs.
+        string lines = string.Join("\n", "ClientGuid", ClientGuid, "TechName", "ada", "FirstName", "Ada", "LastName", "Lovelace", "Email", "ada@example.test", "KeyStore", "[]", "PrivateKey", rsa.PrivateKey, "PublicKey", rsa.PublicKey);
+        while (System.Text.Encoding.UTF8.GetByteCount(lines) / 8 % 2 != 0)
+            lines += "\n";
+        string exported = Path.Combine(TestHome.Root, "TechClientExport.txt");
+        File.WriteAllText(exported, CryptoEngineTripleDES.Encrypt(lines, "export password"));
+
+        var imported = new KeysAES();
+        Assert.True(imported.Import(exported, "export password", true));
+        Assert.Equal(rsa.PrivateKey, imported.PrivateKey);
+        Assert.Equal("ada", imported.TechName);
+    }
+
+    [Fact]
+    public void Legacy_keys_with_a_TOTP_secret_and_no_removal_code_refuse_an_empty_code()
+    {
+        string secret = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+        var legacy = new KeysPPDES { PP = PassPhrase, ClientGuid = ClientGuid, TechName = "ada", FirstName = "Ada", LastName = "Lovelace", Email = "ada@example.test", KeyStore = new() };
+        legacy.AddKey(NewRSA(), "Tech", "", false);
+        Assert.True(legacy.SavePP(false, secret, ""));
+        Assert.True(legacy.Save(false));
+
+        Assert.False(new KeysAES().TryLogin(new AuthResult { Password = PassPhrase, SecondFactorCode = "" }));
+        Assert.True(KeysPPDES.CheckForTripleDESVersion());
+    }
+
+    [Fact]
     public void Legacy_3DES_key_files_are_upgraded_on_the_first_unlock()
     {
         var rsa = NewRSA();
