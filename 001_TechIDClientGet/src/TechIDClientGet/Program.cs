@@ -52,30 +52,30 @@ class Program
                 Console.Error.WriteLine("Usage: passphrase [passphrase]");
                 return 1;
             }
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
             // The reply is printed as received, and the exit code is 0 whatever it says.
             // Exceptions from SendAndReceive are not caught in these branches.
-            var res = _cut.SendAndReceive("passphrase:" + args[1]);
+            var res = client.SendAndReceive("passphrase:" + args[1]);
             Console.WriteLine(res);
             return 0;
         }
         else if (arg1 == "lock")
         {
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
-            var res = _cut.SendAndReceive("lock");
+            var res = client.SendAndReceive("lock");
             Console.WriteLine(res);
             return 0;
         }
         else if (arg1 == "elevaterequest.list")
         {
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
-            var res = _cut.SendAndReceive("elevaterequest.list");
+            var res = client.SendAndReceive("elevaterequest.list");
             Console.Write(res);
             return 0;
         }
@@ -93,10 +93,10 @@ class Program
                 Console.Error.WriteLine("Invalid ElevateRequestId. Must be an integer.");
                 return 1;
             }
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
-            var res = _cut.SendAndReceive($"elevaterequest.approve:{elevateRequestId}");
+            var res = client.SendAndReceive($"elevaterequest.approve:{elevateRequestId}");
             Console.Write(res);
             return 0;
         }
@@ -112,10 +112,10 @@ class Program
                 Console.Error.WriteLine("Invalid ElevateRequestId. Must be an integer.");
                 return 1;
             }
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
-            var res = _cut.SendAndReceive($"elevaterequest.deny:{elevateRequestId}");
+            var res = client.SendAndReceive($"elevaterequest.deny:{elevateRequestId}");
             Console.Write(res);
             return 0;
         }
@@ -134,12 +134,12 @@ class Program
         // 1) Conjure response from TechIDClient
         try
         {
-            var _cut = new TwoPipeClient(
+            var client = new TwoPipeClient(
                 "TechIDClient-" + Environment.UserName
             );
             // Any failure, including a timeout after the default 5000 ms, is reported as no
             // response.
-            raw = _cut.SendAndReceive("techclientlink.get:" + techClientUri);
+            raw = client.SendAndReceive("techclientlink.get:" + techClientUri);
         }
         catch (Exception ex)
         {
