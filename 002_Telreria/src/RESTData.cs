@@ -20,9 +20,9 @@ namespace Telreria
             /// </summary>
             public override bool Equals(object? obj)
             {
-                if (obj is TechGroup index)
+                if (obj is TechGroup other)
                 {
-                    return TechGroupId == index.TechGroupId;
+                    return TechGroupId == other.TechGroupId;
                 }
 
                 return base.Equals(obj);
@@ -53,9 +53,9 @@ namespace Telreria
 
             public override bool Equals(object? obj)
             {
-                if (obj is DomainGroup index)
+                if (obj is DomainGroup other)
                 {
-                    return DomainGroupId == index.DomainGroupId;
+                    return DomainGroupId == other.DomainGroupId;
                 }
 
                 return base.Equals(obj);
@@ -80,9 +80,9 @@ namespace Telreria
 
             public override bool Equals(object? obj)
             {
-                if (obj is Right index)
+                if (obj is Right other)
                 {
-                    return RightId == index.RightId;
+                    return RightId == other.RightId;
                 }
 
                 return base.Equals(obj);
@@ -112,9 +112,9 @@ namespace Telreria
 
             public override bool Equals(object? obj)
             {
-                if (obj is RightGroup index)
+                if (obj is RightGroup other)
                 {
-                    return RightGroupId == index.RightGroupId;
+                    return RightGroupId == other.RightGroupId;
                 }
 
                 return base.Equals(obj);
@@ -169,9 +169,9 @@ namespace Telreria
             /// </summary>
             public override bool Equals(object? obj)
             {
-                if (obj is Tech index)
+                if (obj is Tech other)
                 {
-                    return TechId == index.TechId;
+                    return TechId == other.TechId;
                 }
 
                 return base.Equals(obj);
@@ -244,7 +244,7 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         CentralHostDateTimeString,
                         Name,
@@ -252,8 +252,6 @@ namespace Telreria
                         RmmName,
                         MachineName
                     };
-
-                    return rtn;
                 }
             }
 
@@ -263,9 +261,9 @@ namespace Telreria
             /// </summary>
             public override bool Equals(object? obj)
             {
-                if (obj is Domain index)
+                if (obj is Domain other)
                 {
-                    return DomainId == index.DomainId;
+                    return DomainId == other.DomainId;
                 }
 
                 return base.Equals(obj);
@@ -297,9 +295,9 @@ namespace Telreria
             /// </summary>
             public override bool Equals(object? obj)
             {
-                if (obj is TechGroupRightGroupDomainGroup index)
+                if (obj is TechGroupRightGroupDomainGroup other)
                 {
-                    return TechGroupRightGroupDomainGroupId == index.TechGroupRightGroupDomainGroupId;
+                    return TechGroupRightGroupDomainGroupId == other.TechGroupRightGroupDomainGroupId;
                 }
 
                 return base.Equals(obj);
@@ -325,9 +323,9 @@ namespace Telreria
 
             public override bool Equals(object? obj)
             {
-                if (obj is ElevateTechGroupDomainGroup index)
+                if (obj is ElevateTechGroupDomainGroup other)
                 {
-                    return ElevateTechGroupDomainGroupId == index.ElevateTechGroupDomainGroupId;
+                    return ElevateTechGroupDomainGroupId == other.ElevateTechGroupDomainGroupId;
                 }
 
                 return base.Equals(obj);
@@ -735,15 +733,13 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         CentralHostDateTimeString,
                         MachineDateTimeString,
                         IPAddress,
                         Status
                     };
-
-                    return rtn;
                 }
             }
         }
@@ -780,7 +776,7 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         StatusType,
                         User,
@@ -789,8 +785,6 @@ namespace Telreria
                         HumanReadable,
                         Status
                     };
-
-                    return rtn;
                 }
             }
             // Used by REST and the Endpoints
@@ -858,8 +852,8 @@ namespace Telreria
             /// Length and WordCount both have defaults; which one applies is left to Style and the
             /// generator that reads these settings.
             /// </summary>
-            public int Length = 16;
-            public int WordCount = 5;
+            public int Length = PasswordGenerator.DefaultLength;
+            public int WordCount = PasswordGenerator.DefaultWordCount;
             public bool IncludeSymbols = true;
             public bool IncludeNumbers = true;
             public bool IncludeUpperCase = true;
@@ -933,7 +927,7 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         TechName,
                         VaultName,
@@ -941,8 +935,6 @@ namespace Telreria
                         AccessSource,
                         HasKey ? "Yes" : "No"
                     };
-
-                    return rtn;
                 }
             }
             public string TechName = "";
@@ -984,7 +976,7 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         TechName,
                         TechGroupName,
@@ -997,8 +989,6 @@ namespace Telreria
                         AgentType,
                         DomainAccountType
                     };
-
-                    return rtn;
                 }
             }
         }
@@ -1044,7 +1034,7 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         TechName,
                         TechGroupName,
@@ -1053,8 +1043,6 @@ namespace Telreria
                         ElevateTechGroupDomainGroupName,
                         AgentType
                     };
-
-                    return rtn;
                 }
             }
         }
@@ -1079,15 +1067,13 @@ namespace Telreria
             {
                 get
                 {
-                    List<string> rtn = new()
+                    return new()
                     {
                         TechName,
                         DomainName,
                         CreatedDateTimeString,
                         AgentType
                     };
-
-                    return rtn;
                 }
             }
         }
