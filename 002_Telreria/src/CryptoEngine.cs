@@ -145,9 +145,9 @@ public class CryptoEngineTripleDES
         {
             message = "";
             try {
-                string r = Encrypt(CryptoEngine.TestInputShort, _key);
-                string d = Decrypt(r, _key);
-                if (CryptoEngine.TestInputShort == d) {
+                string encrypted = Encrypt(CryptoEngine.TestInputShort, _key);
+                string decrypted = Decrypt(encrypted, _key);
+                if (CryptoEngine.TestInputShort == decrypted) {
                     return true;
                 }
             }
@@ -157,21 +157,21 @@ public class CryptoEngineTripleDES
             return false;
         }
 
-        private static byte[] KeyBytes(string sq, string _key)
+        private static byte[] KeyBytes(string sizedKey, string _key)
         {
-            byte[] keyBytes = UTF8Encoding.UTF8.GetBytes(sq)[..sq.Length];
+            byte[] keyBytes = UTF8Encoding.UTF8.GetBytes(sizedKey)[..sizedKey.Length];
             if (TripleDES.IsWeakKey(keyBytes)) {
-                keyBytes = SHA256.HashData(UTF8Encoding.UTF8.GetBytes(_key))[..sq.Length];
+                keyBytes = SHA256.HashData(UTF8Encoding.UTF8.GetBytes(_key))[..sizedKey.Length];
             }
             return keyBytes;
         }
 
         public static string Encrypt(string input, string _key)
         {
-            string sq = MakeKeyTheRightSize(_key);
+            string sizedKey = MakeKeyTheRightSize(_key);
             byte[] inputArray = UTF8Encoding.UTF8.GetBytes(input);
             using (TripleDES tripleDES = TripleDES.Create()) {
-                tripleDES.Key = KeyBytes(sq, _key);
+                tripleDES.Key = KeyBytes(sizedKey, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 ICryptoTransform cTransform = tripleDES.CreateEncryptor();
@@ -183,10 +183,10 @@ public class CryptoEngineTripleDES
 
         public static string Decrypt(string input, string _key)
         {
-            string sq = MakeKeyTheRightSize(_key);
+            string sizedKey = MakeKeyTheRightSize(_key);
             byte[] inputArray = Convert.FromBase64String(input);
             using (TripleDES tripleDES = TripleDES.Create()) {
-                tripleDES.Key = KeyBytes(sq, _key);
+                tripleDES.Key = KeyBytes(sizedKey, _key);
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
                 ICryptoTransform cTransform = tripleDES.CreateDecryptor();
