@@ -16,9 +16,9 @@ namespace Telreria
             {
                 throw new ArgumentNullException("Null Input");
             }
-            int getMod;
-            Math.DivRem(input.Length, 8, out getMod);
-            if (getMod != 0)
+            int remainder;
+            Math.DivRem(input.Length, 8, out remainder);
+            if (remainder != 0)
             {
                 throw new ArgumentOutOfRangeException("Input must be a multiple of 8.");
             }
