@@ -19,8 +19,7 @@ namespace Telreria
         public static List<string> GetEnumValues(Type enumType)
         {
             if (!enumType.IsEnum) { return new (); }
-            var enumValues = Enum.GetNames(enumType).ToList();
-            return enumValues;
+            return Enum.GetNames(enumType).ToList();
         }
 
         public static class ElevateStatus
@@ -93,9 +92,9 @@ namespace Telreria
             /// </summary>
             public static (string SortParam, string Order, string NavOrder) ValuesFromNav(string nav, string oldsort = "", string orderDefault = "asc")
             {
-                var quer = System.Web.HttpUtility.ParseQueryString(nav);
-                string sort = quer?.Get("sort") ?? oldsort;
-                var order = quer?.Get("order") ?? orderDefault;
+                var query = System.Web.HttpUtility.ParseQueryString(nav);
+                string sort = query?.Get("sort") ?? oldsort;
+                var order = query?.Get("order") ?? orderDefault;
 
                 if (oldsort != sort)
                 {
@@ -108,12 +107,12 @@ namespace Telreria
 
             public static (string turn, int offset) ValuesFromPage(string page)
             {
-                var quer = System.Web.HttpUtility.ParseQueryString(page);
+                var query = System.Web.HttpUtility.ParseQueryString(page);
                 // A missing or non-numeric offset gives 0. Negative values pass through, so use
                 // ClampOffset.
-                int.TryParse(quer?.Get("offset") ?? "0", out int offset);
+                int.TryParse(query?.Get("offset") ?? "0", out int offset);
 
-                return (turn: quer?.Get("turn")??"", offset);
+                return (turn: query?.Get("turn")??"", offset);
             }
 
             public static int ClampLimit(int limit, bool allowLimitZero = false)
