@@ -348,16 +348,16 @@ namespace Telreria
             // assume it's the old
             if (IsOldStringFormat(s))
             {
-                var bytes = s.Split('-');
-                var result = new byte[bytes.Length];
-                for (int i = 0; i < bytes.Length; i++)
+                var hexPairs = s.Split('-');
+                var result = new byte[hexPairs.Length];
+                for (int i = 0; i < hexPairs.Length; i++)
                 {
                     try
                     {
                         // Each pair is parsed as hex and its low byte is kept. A pair that fails
                         // to parse leaves a zero byte in its slot instead of shortening the
                         // result.
-                        var x = int.Parse(bytes[i], NumberStyles.HexNumber);
+                        var x = int.Parse(hexPairs[i], NumberStyles.HexNumber);
                         var bytesX = BitConverter.GetBytes(x);
                         result[i] = bytesX[0];
                     }
@@ -370,8 +370,7 @@ namespace Telreria
                 return result;
             }
 
-            var bytes2 = Convert.FromBase64String(s);
-            return bytes2;
+            return Convert.FromBase64String(s);
 	    }
 
         private static string string_from_byte_array(byte[] bytes)
@@ -408,8 +407,7 @@ namespace Telreria
         private byte[] GetStringSHA256 (string plaintext)
         {
             SHA256 hash = System.Security.Cryptography.SHA256.Create();
-            byte[] hashedBytes = hash.ComputeHash(ByteConverter.GetBytes(plaintext));
-            return hashedBytes;
+            return hash.ComputeHash(ByteConverter.GetBytes(plaintext));
         }
 
         private RSACryptoServiceProvider GetProviderFromXML (string xml)
@@ -428,8 +426,7 @@ namespace Telreria
             byte[] hashedBytes = GetStringSHA256(plaintext);
             var Formatter = new RSAPKCS1SignatureFormatter(GetProviderFromXML(PrivateKey));
             Formatter.SetHashAlgorithm("SHA256");
-            string Signature_Base64 = string_from_byte_array(Formatter.CreateSignature(hashedBytes));
-            return Signature_Base64;
+            return string_from_byte_array(Formatter.CreateSignature(hashedBytes));
         }
 
         /// <summary>
@@ -507,8 +504,7 @@ namespace Telreria
                 throw new Exception("No Modulus in key to fingerprint!");
             }
             var hash = SHA256.HashData(Parameters.Modulus);
-            var result = BitConverter.ToString(hash);
-            return result;
+            return BitConverter.ToString(hash);
         }
 
         public static string ConvertStringFormatToNewStringFormat(string s)
