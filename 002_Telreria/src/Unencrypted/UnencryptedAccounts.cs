@@ -123,9 +123,9 @@ namespace Telreria.Unencrypted
     public UnencryptedManagedArchive()
     {
     }
-    public UnencryptedManagedArchive(RESTData.ArchiveAccountInfo tp, UnencryptedManagedAccount originalAccount)
+    public UnencryptedManagedArchive(RESTData.ArchiveAccountInfo archive, UnencryptedManagedAccount originalAccount)
     {
-      UpdateData(tp, originalAccount);
+      UpdateData(archive, originalAccount);
     }
     /// <summary>
     /// The result is a lazy Select, so archives are built on each enumeration and originalAccount
@@ -191,9 +191,9 @@ namespace Telreria.Unencrypted
     {
       UpdateData(tp, originalAccount);
     }
-    public static IEnumerable<UnencryptedTechArchive> FromRestData(UnencryptedTechAccount originalAccount, IEnumerable<RESTData.TechPasswordArchive> ais)
+    public static IEnumerable<UnencryptedTechArchive> FromRestData(UnencryptedTechAccount originalAccount, IEnumerable<RESTData.TechPasswordArchive> archives)
     {
-      return ais.Select(ai => new UnencryptedTechArchive(ai, originalAccount));
+      return archives.Select(archive => new UnencryptedTechArchive(archive, originalAccount));
     }
     public override void UpdateSearchHash()
     {
@@ -249,20 +249,20 @@ namespace Telreria.Unencrypted
       }
     }
 
-    public void UpdateData(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
+    public void UpdateData(RESTData.VaultPasswordArchive archive, UnencryptedVaultAccount originalAccount)
     {
-      DateCreated = tp.CreatedDateTime.ToLocalTime();
-      DateArchived = tp.ArchivedDateTime.ToLocalTime();
-      Name = tp.Name;
-      Site = tp.Site;
-      Description = tp.Description;
-      EncryptedUserName = tp.EncryptedUserName;
-      EncryptedPassword = tp.EncryptedPassword;
-      EncryptedSecondFactor = tp.EncryptedSecondFactor;
-      EncryptedNote = tp.EncryptedNote;
+      DateCreated = archive.CreatedDateTime.ToLocalTime();
+      DateArchived = archive.ArchivedDateTime.ToLocalTime();
+      Name = archive.Name;
+      Site = archive.Site;
+      Description = archive.Description;
+      EncryptedUserName = archive.EncryptedUserName;
+      EncryptedPassword = archive.EncryptedPassword;
+      EncryptedSecondFactor = archive.EncryptedSecondFactor;
+      EncryptedNote = archive.EncryptedNote;
       // VaultId must be set before the HasKey check, because VaultKeyName and VaultKeyId are taken
       // from the vault.
-      VaultId = tp.VaultId;
+      VaultId = archive.VaultId;
       // An archive is marked shared only when the key store already holds this vault's key. Keys
       // loaded later do not change this flag until UpdateData runs again.
       if (UnencryptedAccount.VaultKeys.HasKey(VaultKeyName, VaultKeyId))
@@ -276,13 +276,13 @@ namespace Telreria.Unencrypted
       VaultPasswordId = originalAccount.VaultPasswordId;
     }
 
-    public UnencryptedVaultArchive(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
+    public UnencryptedVaultArchive(RESTData.VaultPasswordArchive archive, UnencryptedVaultAccount originalAccount)
     {
-      UpdateData(tp, originalAccount);
+      UpdateData(archive, originalAccount);
     }
-    public static IEnumerable<UnencryptedVaultArchive> FromRestData(UnencryptedVaultAccount originalAccount, IEnumerable<RESTData.VaultPasswordArchive> ais)
+    public static IEnumerable<UnencryptedVaultArchive> FromRestData(UnencryptedVaultAccount originalAccount, IEnumerable<RESTData.VaultPasswordArchive> archives)
     {
-      return ais.Select(ai => new UnencryptedVaultArchive(ai, originalAccount));
+      return archives.Select(archive => new UnencryptedVaultArchive(archive, originalAccount));
     }
   }
 
@@ -353,9 +353,9 @@ namespace Telreria.Unencrypted
     public string VaultKeyId { get { return $"{Original.Vault.VaultId}"; } }
     public int VaultId { get { return Original.Vault.VaultId; } }
 
-    public static IEnumerable<VaultShareMessageRow> FromRestData(IEnumerable<RESTData.VaultShareRequestMessage> ais)
+    public static IEnumerable<VaultShareMessageRow> FromRestData(IEnumerable<RESTData.VaultShareRequestMessage> messages)
     {
-      return ais.Select(ai => new VaultShareMessageRow(ai));
+      return messages.Select(message => new VaultShareMessageRow(message));
     }
 
     public bool IsHidden { get; }
@@ -395,9 +395,9 @@ namespace Telreria.Unencrypted
       RequestDateTime = src.RequestCentralHostDateTime.ToLocalTime();
       Id = src.ElevateRequestId;
     }
-    public static IEnumerable<ElevateRequestRow> FromRestData(IEnumerable<RESTData.ElevateRequest> ais)
+    public static IEnumerable<ElevateRequestRow> FromRestData(IEnumerable<RESTData.ElevateRequest> requests)
     {
-      return ais.Select(ai => new ElevateRequestRow(ai));
+      return requests.Select(request => new ElevateRequestRow(request));
     }
   }
 
