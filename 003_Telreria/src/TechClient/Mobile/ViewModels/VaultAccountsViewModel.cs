@@ -29,8 +29,8 @@ public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultAccount>
             SaveCacheList(Consts.PathForVaultLeafCacheFile, App.AppViewModel.AccountLeafs);
             App.AppViewModel.VaultsData = await App.AppViewModel.CentralHost.RefreshVaultsAsync(App.AppViewModel.Keys.RSAWrapper);
             SaveCacheList(Consts.PathForVaultCacheFile, App.AppViewModel.VaultsData);
-            var cidlist = await App.AppViewModel.CentralHost.GetVaultPasswordListAsync(App.AppViewModel.Keys.RSAWrapper);
-            credentials = cidlist.OrderByDescending(w => w.CreatedDateTime).ToList();
+            var vaultPasswords = await App.AppViewModel.CentralHost.GetVaultPasswordListAsync(App.AppViewModel.Keys.RSAWrapper);
+            credentials = vaultPasswords.OrderByDescending(w => w.CreatedDateTime).ToList();
             SaveCacheList(Consts.PathForVaultPasswordCacheFile, credentials);
             InfoIsCached = false;
             LastUpdate = DateTime.Now;
