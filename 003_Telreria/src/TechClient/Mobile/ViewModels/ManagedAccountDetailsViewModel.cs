@@ -131,9 +131,9 @@ public class ManagedAccountDetailsViewModel : AccountDetailsViewModel<Unencrypte
             : Consts.AccountStatus.jit_enable;
         // The local entry is first set to the transitional status (enabling or disabling) so that
         // the UI reacts at once. Polling then replaces it once the server reports the real state.
-        var option = newStatus == Consts.AccountStatus.jit_enable ? Consts.AccountStatus.jit_enabling : Consts.AccountStatus.jit_disabling;
+        var transitionalStatus = newStatus == Consts.AccountStatus.jit_enable ? Consts.AccountStatus.jit_enabling : Consts.AccountStatus.jit_disabling;
         App.AppViewModel.CentralHost.tech.PostAccountRequest(Account.DomainId, newStatus, App.AppViewModel.Keys.RSAWrapper);
-        App.AppViewModel.ItemsManaged[index].Status = option;
+        App.AppViewModel.ItemsManaged[index].Status = transitionalStatus;
         // IsChanged flags the entry for the list view, which refreshes it in CheckRefreshItems.
         App.AppViewModel.ItemsManaged[index].IsChanged = true;
         LoadItem();
