@@ -243,15 +243,15 @@ public class AppViewModel : ViewModelBase
     }
     public async Task Login()
     {
-        bool keysExist = await Keys.GetPPAndLogin();
-        if (keysExist)
+        bool keysLoaded = await Keys.GetPPAndLogin();
+        if (keysLoaded)
         {
             CheckIfHasKeys();
             // Check if client options allow mobile
             Dictionary<string, string> opts = CentralHost!.tech.GetOptionsCached(ref Options);
             // A missing or null option counts as "Yes", so only an explicit non-yes value blocks
             // the mobile client.
-            if (!Consts.IsStringYesOrEmpty(opts.TryGetValue("ShowMobileTab", out var val1) && val1 != null ? val1 : "Yes"))
+            if (!Consts.IsStringYesOrEmpty(opts.TryGetValue("ShowMobileTab", out var mobileTabOption) && mobileTabOption != null ? mobileTabOption : "Yes"))
             {
                 // unLogin
                 HasLoggedIn = false;
@@ -268,9 +268,9 @@ public class AppViewModel : ViewModelBase
             }
             ShowLogin = false;
             HasLoggedIn = true;
-            CanShowUserTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("UserPasswordTab", out var val2) && val2 != null ? val2 : "Yes");
-            CanShowVaultTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("VaultPasswordTab", out var val3) && val3 != null ? val3 : "Yes");
-            CanShowLoginRequestTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("ShowLoginRequestTab", out var val4) && val4 != null ? val4 : "Yes");
+            CanShowUserTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("UserPasswordTab", out var userTabOption) && userTabOption != null ? userTabOption : "Yes");
+            CanShowVaultTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("VaultPasswordTab", out var vaultTabOption) && vaultTabOption != null ? vaultTabOption : "Yes");
+            CanShowLoginRequestTab = Consts.IsStringYesOrEmpty(opts.TryGetValue("ShowLoginRequestTab", out var loginRequestTabOption) && loginRequestTabOption != null ? loginRequestTabOption : "Yes");
             ShowUserTab = true;
             ShowVaultTab = true;
             ShowLoginRequestsTab = true;
@@ -279,7 +279,7 @@ public class AppViewModel : ViewModelBase
             await GoToLast();
             // Set after navigation, so the page opened by GoToLast may still read the previous
             // caching value.
-            AllowAccountCaching = Consts.IsStringYesOrEmpty(opts.TryGetValue("AllowAccountCaching", out var val) && val != null ? val : "Yes");
+            AllowAccountCaching = Consts.IsStringYesOrEmpty(opts.TryGetValue("AllowAccountCaching", out var cachingOption) && cachingOption != null ? cachingOption : "Yes");
         }
     }
     public async Task GoToLast()
