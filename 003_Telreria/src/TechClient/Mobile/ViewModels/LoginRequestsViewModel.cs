@@ -15,21 +15,21 @@ public class LoginRequestsViewModel : AccountsViewModel<LoginRequestRow>
     }
     public override async Task<List<LoginRequestRow>> LoadItems()
     {
-        List<AccountInfoRequest> credentials = [];
+        List<AccountInfoRequest> requests = [];
         try
         {
             App.AppViewModel.CentralHost!.CheckConnection(true);
             List<AccountInfoRequest> list = await App.AppViewModel.CentralHost!.login.GetRequestListAsync(App.AppViewModel.Keys.RSAWrapper);
             // Newest requests first, by central host time.
-            credentials = [.. list.OrderByDescending(a => a.RequestCentralHostDateTime)];
+            requests = [.. list.OrderByDescending(a => a.RequestCentralHostDateTime)];
             InfoIsCached = false;
             LastUpdate = DateTime.Now;
-            return [.. LoginRequestRow.FromRestData(credentials)];
+            return [.. LoginRequestRow.FromRestData(requests)];
         }
         catch (Exception )
         {
         }
-        return [.. LoginRequestRow.FromRestData(credentials)];
+        return [.. LoginRequestRow.FromRestData(requests)];
     }
     protected override async void OnItemSelected(LoginRequestRow item)
     {
