@@ -64,11 +64,7 @@ public abstract class AccountDetailsViewModel<AccountTypeClass> : ViewModelBase 
             // Built lazily on first read. When TryCreateAuth fails the field stays null, so
             // parsing is retried on every read.
             if (otpAuth == null && !string.IsNullOrEmpty(Account?.SecondFactor)) {
-                OTPAuth auth = OTPAuth.TryCreateAuth(Account.SecondFactor);
-                if (auth != null)
-                    OTPAuth = auth;
-                else
-                    OTPAuth = null;
+                OTPAuth = OTPAuth.TryCreateAuth(Account.SecondFactor);
             }
             return otpAuth;
         }
