@@ -65,7 +65,7 @@ namespace Telreria.TechClient
       {
         // Set once at start, so the 10 s limit counts from thread start rather than from when this
         // window gained focus.
-        DateTime cancelTime = DateTime.Now;
+        DateTime startTime = DateTime.Now;
         WaitingMessage wm = new WaitingMessage();
         while (CurrentSecondsRemaining > 0 && !ct.IsCancellationRequested)
         {
@@ -76,7 +76,7 @@ namespace Telreria.TechClient
             SetMessage(wm.Message);
             if (ct.IsCancellationRequested) break;
             ct.WaitHandle.WaitOne(new TimeSpan(0, 0, 0, 0, 150));
-            if ((DateTime.Now - cancelTime).TotalSeconds > 10)
+            if ((DateTime.Now - startTime).TotalSeconds > 10)
             {
               CurrentSecondsRemaining = -1;
               SetMessage("Aborting");//ensure sending cancels eventually
