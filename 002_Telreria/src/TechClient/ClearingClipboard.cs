@@ -10,7 +10,7 @@ namespace Telreria.TechClient
     public class ClearingClipboard
     {
         private RSKeyerClipper HostControl;
-        private System.Threading.Timer? ClipboardClear = null;
+        private System.Threading.Timer? ClipboardClearTimer = null;
         private DateTime ClearAtTime;
         private string MessageBeforeSeconds = "Password Copied\n(Cleared in ";
         private string MessageAfterSeconds = "s)";
@@ -25,11 +25,11 @@ namespace Telreria.TechClient
         {
             // The timer is stopped before the clipboard is touched, so no later tick acts on
             // contents that are already cleared.
-            if (ClipboardClear != null)
+            if (ClipboardClearTimer != null)
             {
-                ClipboardClear.Change(Timeout.Infinite, Timeout.Infinite);
-                ClipboardClear.Dispose();
-                ClipboardClear = null;
+                ClipboardClearTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                ClipboardClearTimer.Dispose();
+                ClipboardClearTimer = null;
             }
             try
             {
@@ -51,7 +51,7 @@ namespace Telreria.TechClient
         public void CancelTimer()
         {
             // This makes the timer fire at once rather than stopping it.
-            ClipboardClear?.Change(0, Timeout.Infinite);
+            ClipboardClearTimer?.Change(0, Timeout.Infinite);
         }
         private static string MessageBeforeSeconds_Password = "Password Copied\n(Cleared in ";
         private static string MessageAfterSeconds_Password = "s)";
@@ -79,16 +79,16 @@ namespace Telreria.TechClient
                     else
                     {
                         TimeSpan ts = ClearAtTime.Subtract(DateTime.Now);
-                        if (ClipboardClear == null)
+                        if (ClipboardClearTimer == null)
                         {
                             // The timer is one-shot and rearmed on every tick, so a slow tick
                             // never overlaps the next one.
-                            ClipboardClear = new System.Threading.Timer(ClearClipboardWithAccess, newContents, 1000, Timeout.Infinite);
+                            ClipboardClearTimer = new System.Threading.Timer(ClearClipboardWithAccess, newContents, 1000, Timeout.Infinite);
                             newMessage = MessageBeforeSeconds + ts.TotalSeconds.ToString("0") + MessageAfterSeconds;
                         }
                         else
                         {
-                            ClipboardClear.Change(1000, Timeout.Infinite);
+                            ClipboardClearTimer.Change(1000, Timeout.Infinite);
                             newMessage = MessageBeforeSeconds + ts.TotalSeconds.ToString("0") + MessageAfterSeconds;
                         }
                     }
@@ -114,11 +114,11 @@ namespace Telreria.TechClient
             {
                 // A copy still waiting to be cleared is cleared now, before the new contents
                 // replace it.
-                if (ClipboardClear != null)
+                if (ClipboardClearTimer != null)
                 {
-                    ClipboardClear.Change(Timeout.Infinite, Timeout.Infinite);
-                    ClipboardClear.Dispose();
-                    ClipboardClear = null;
+                    ClipboardClearTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    ClipboardClearTimer.Dispose();
+                    ClipboardClearTimer = null;
                     System.Windows.Clipboard.Clear();
                 }
                 if (getWhat == Consts.GetWhat.Password)
@@ -136,7 +136,7 @@ namespace Telreria.TechClient
                 {
                     // For example, a delay of 30 makes the first tick, 1 second later, show "29s".
                     ClearAtTime = DateTime.Now.AddSeconds(AutoClearSeconds);
-                    ClipboardClear = new System.Threading.Timer(ClearClipboardWithAccess, newContents, 1000, Timeout.Infinite);
+                    ClipboardClearTimer = new System.Threading.Timer(ClearClipboardWithAccess, newContents, 1000, Timeout.Infinite);
                 }
                 else
                 {
