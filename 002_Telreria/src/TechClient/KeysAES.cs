@@ -500,14 +500,14 @@ public class KeysAES
         return TryDecryptSBase(enc_text, "Tech", "", defaultReturn);
     }
 
-    public string EncryptS(string enc_text, string Name = "Tech", string Id = "")
+    public string EncryptS(string plainText, string Name = "Tech", string Id = "")
     {
         var keys = UserData.GetKeys(Name, Id);
         foreach (var key in keys)
         {
             try
             {
-                return key.Key.EncryptS(enc_text);
+                return key.Key.EncryptS(plainText);
             }
             catch
             {
@@ -527,7 +527,7 @@ public class KeysAES
     public bool VerifyPPIsUsable(bool ShowMessages = false)
     {
         // Minimum length of 8; the round trip then checks that the engine accepts the passphrase.
-        if (string.IsNullOrEmpty(PP) || PP.Length < 8)
+        if (string.IsNullOrEmpty(PP) || PP.Length < Consts.PassphraseMinimumLength)
         {
             if (ShowMessages)
             {
