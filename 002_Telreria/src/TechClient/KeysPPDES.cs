@@ -21,7 +21,6 @@ namespace Telreria.TechClient
         public string LastName = "";
         public string Email = "";
         public string Phone = "";
-        private const int TOTP_Limit = 2;
         public KeysPPDES()
         {
         }
@@ -85,13 +84,13 @@ namespace Telreria.TechClient
             throw (new Exception("Error Decrypting"));
         }
 
-        public string EncryptS(string enc_text, string Name = "Tech", string Id = "")
+        public string EncryptS(string plainText, string Name = "Tech", string Id = "")
         {
             foreach (RSA k in GetKeys(Name, Id))
             {
                 try
                 {
-                    return k.EncryptS(enc_text);
+                    return k.EncryptS(plainText);
                 }
                 catch (Exception x) { }
             }
@@ -122,8 +121,7 @@ namespace Telreria.TechClient
         }
         public void LoadKeyFile()
         {
-            string m = LoadValue("KeyRing");
-            this.KeyStore = JSON.Deserialize<List<TelreriaRSAKey>>(m);
+            this.KeyStore = JSON.Deserialize<List<TelreriaRSAKey>>(LoadValue("KeyRing"));
             if (this.KeyStore == null) { this.KeyStore = new List<TelreriaRSAKey>(); }
             this.KeyStore.RemoveAll((x) => x.Private == ""); //get rid of legacy entries.
             this.KeyStore.Sort((x, y) => -x.AcquiredDateTime.CompareTo(y.AcquiredDateTime));
@@ -185,7 +183,7 @@ namespace Telreria.TechClient
                 else if (k_cn.StartsWith(this.PP))
                 {
                     string RemovalCode;
-                    string temp_totp_s = this.GetTOTPSecret(out RemovalCode);
+                    string totpSecret = this.GetTOTPSecret(out RemovalCode);
                     if (RemovalCode != "" && this.TOTP.ToLower() == RemovalCode.ToLower())
                     {
                         this.TOTPReset = true;
@@ -194,9 +192,9 @@ namespace Telreria.TechClient
                     }
                     else
                     {
-                        var totp = new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(temp_totp_s), 30, OtpNet.OtpHashMode.Sha1);
+                        var totp = new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(totpSecret), 30, OtpNet.OtpHashMode.Sha1);
                         long outTimeStepMatched;
-                        var window = new VerificationWindow(TOTP_Limit, TOTP_Limit); // configures verification to accept codes from two TOTP_Limit time-steps in past and future
+                        var window = new VerificationWindow(Consts.TOTP_Limit, Consts.TOTP_Limit); // configures verification to accept codes from two TOTP_Limit time-steps in past and future
                         Authed = totp.VerifyTotp(this.TOTP, out outTimeStepMatched, window);
                     }
                 }
@@ -213,8 +211,7 @@ namespace Telreria.TechClient
             get
             {
                 string RemovalCode;
-                string x = this.GetTOTPSecret(out RemovalCode);
-                if (x != "") { return true; }
+                if (this.GetTOTPSecret(out RemovalCode) != "") { return true; }
                 return false;
             }
         }
@@ -305,8 +302,7 @@ namespace Telreria.TechClient
                 return "";
             }
             string fileOutput = File.ReadAllText(path);
-            string s = CryptoEngineTripleDES.Decrypt(fileOutput, test_pp);
-            return s;
+            return CryptoEngineTripleDES.Decrypt(fileOutput, test_pp);
         }
 
         public void DeleteSaveValue(string Name)
@@ -599,8 +595,8 @@ namespace Telreria.TechClient
         }
         public static bool CheckForTripleDESVersion()
         {
-            string true_path = Path.Combine(Consts.TelreriaSoftwarePath, Consts.TIDCPathPrepension + "." + "CompanyName" + ".pp");
-            return File.Exists(true_path);
+            string companyNameFilePath = Path.Combine(Consts.TelreriaSoftwarePath, Consts.TIDCPathPrepension + "." + "CompanyName" + ".pp");
+            return File.Exists(companyNameFilePath);
         }
         public static bool LegacyKeysExist()
         {
@@ -609,9 +605,9 @@ namespace Telreria.TechClient
 
         public static UserData ImportThenExportUserData(string pp, string data_enc)
         {
-            KeysPPDES TmpCrypt = new KeysPPDES { PP = pp };
-            TmpCrypt.Import(data_enc, pp);
-            return KeysPPDES.ExportUserData(TmpCrypt);
+            KeysPPDES legacyKeys = new KeysPPDES { PP = pp };
+            legacyKeys.Import(data_enc, pp);
+            return KeysPPDES.ExportUserData(legacyKeys);
         }
         public static UserData ExportUserData(KeysPPDES oldKeys)
         {
@@ -626,9 +622,9 @@ namespace Telreria.TechClient
         }
         public static UserData ExportUserData(string pp)
         {
-            KeysPPDES TmpCrypt = new KeysPPDES { PP = pp };
-            TmpCrypt.Load(false, false);
-            return ExportUserData(TmpCrypt);
+            KeysPPDES legacyKeys = new KeysPPDES { PP = pp };
+            legacyKeys.Load(false, false);
+            return ExportUserData(legacyKeys);
         }
         public static void ArchiveDESPPs()
         {
