@@ -37,7 +37,7 @@ namespace Telreria.TechClient
         }
         private static void SecondFactorPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
-            if (sender is EditManagedMFA utp) { utp.SecondFactorChanged((string)args.NewValue, (string)args.OldValue); }
+            if (sender is EditManagedMFA dialog) { dialog.SecondFactorChanged((string)args.NewValue, (string)args.OldValue); }
         }
         public static readonly DependencyProperty UserNameValueProperty = DependencyProperty.Register(nameof(UserNameValue), typeof(string), typeof(EditManagedMFA), new PropertyMetadata(""));
         public string UserNameValue
@@ -88,7 +88,7 @@ namespace Telreria.TechClient
         public string NewSecondFactor { get; private set; } = "";
 
 
-        public EditManagedMFA(UnencryptedManagedAccount utp)
+        public EditManagedMFA(UnencryptedManagedAccount account)
         {
             Closing += EditManagedMFA_Closing;
 
@@ -101,8 +101,8 @@ namespace Telreria.TechClient
             IsEditing = true;
             // Both copies are taken from the caller's account, so OriginalAccount keeps the values
             // shown and compared against while EditedAccount follows the edits.
-            OriginalAccount = new UnencryptedManagedAccount(utp);
-            EditedAccount = new UnencryptedManagedAccount(utp);
+            OriginalAccount = new UnencryptedManagedAccount(account);
+            EditedAccount = new UnencryptedManagedAccount(account);
             // This raises SecondFactorChanged, which writes to EditedAccount. EditedAccount must
             // therefore be set before this line.
             SecondFactorValue = OriginalAccount.SecondFactor;
