@@ -118,22 +118,22 @@ public partial class ElevateRequestsControl : RSDataGridInterface<ElevateRequest
 	/// Any failure is logged and an empty list is returned. A failed load therefore looks the same
 	/// as having no pending requests.
 	/// </summary>
-	private List<ElevateRequest> LoadPasswords()
+	private List<ElevateRequest> LoadRequests()
 	{
 		MainWindow.LogMessage($"Run: ElevateRequestsControl.LoadPasswords {DateTime.Now.ToLocalTime()}", BasicLogger.LogLevels.Unspecified);
-		List<ElevateRequest> lst = [];
+		List<ElevateRequest> requests = [];
 		try
 		{
 			MainWindow.LogMessage("Elevate Requests Refreshing", BasicLogger.LogLevels.Unspecified);
             MainWindow.TechIDHost.CheckConnection(true);
-            lst = MainWindow.TechIDHost.elevate.GetRequestList(MainWindow.Keys.RSAWrapper);
+            requests = MainWindow.TechIDHost.elevate.GetRequestList(MainWindow.Keys.RSAWrapper);
 		}
 		catch (Exception e)
 		{
 			MainWindow.LogMessage(@"Failed loading Account Requests: " + e.Message + @".", BasicLogger.LogLevels.Unspecified);
 		}
 
-		return lst;
+		return requests;
 	}
 
 	public void Showing()
@@ -162,7 +162,7 @@ public partial class ElevateRequestsControl : RSDataGridInterface<ElevateRequest
 			{
                 // The whole dictionary is replaced with the reloaded list rather than edited in
                 // place.
-                VM.AccountsDict = new(ElevateRequestRow.FromRestData(LoadPasswords()));
+                VM.AccountsDict = new(ElevateRequestRow.FromRestData(LoadRequests()));
 			}
 
             SortDataGrid();
@@ -245,20 +245,20 @@ public partial class ElevateRequestsControl : RSDataGridInterface<ElevateRequest
 	/// The reply changes the status on the row's original request object. The refresh afterwards
 	/// reloads the list from the host.
 	/// </summary>
-	private void ApproveRequest(ElevateRequestRow lsr)
+	private void ApproveRequest(ElevateRequestRow row)
 	{
-		var erq = lsr.Original;
-		erq.Status = ElevateRequestStatus.approved;
-		MainWindow.TechIDHost.elevate.PostRequestReply(MainWindow.Keys.RSAWrapper, erq);
+		var request = row.Original;
+		request.Status = ElevateRequestStatus.approved;
+		MainWindow.TechIDHost.elevate.PostRequestReply(MainWindow.Keys.RSAWrapper, request);
 
 		RefreshAccountInfo();
     }
 
-	private void DenyRequest(ElevateRequestRow lsr)
+	private void DenyRequest(ElevateRequestRow row)
 	{
-        var erq = lsr.Original;
-		erq.Status = ElevateRequestStatus.denied;
-        MainWindow.TechIDHost.elevate.PostRequestReply(MainWindow.Keys.RSAWrapper, erq);
+        var request = row.Original;
+		request.Status = ElevateRequestStatus.denied;
+        MainWindow.TechIDHost.elevate.PostRequestReply(MainWindow.Keys.RSAWrapper, request);
 
         RefreshAccountInfo();
     }
@@ -291,17 +291,17 @@ public partial class ElevateRequestsControl : RSDataGridInterface<ElevateRequest
 	/// </summary>
 	private void ApproveRequest()
 	{
-		if (DataGridUsernamesPasswords.SelectedItem is ElevateRequestRow lpr)
+		if (DataGridUsernamesPasswords.SelectedItem is ElevateRequestRow row)
 		{
-			ApproveRequest(lpr);
+			ApproveRequest(row);
 		}
 	}
 
 	private void DenyRequest()
 	{
-		if (DataGridUsernamesPasswords.SelectedItem is ElevateRequestRow lpr)
+		if (DataGridUsernamesPasswords.SelectedItem is ElevateRequestRow row)
 		{
-			DenyRequest(lpr);
+			DenyRequest(row);
 		}
 	}
 
