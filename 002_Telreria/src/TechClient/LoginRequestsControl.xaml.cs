@@ -125,22 +125,22 @@ namespace Telreria.TechClient
 		protected override void LoadSpecialOptions()
 		{ }
 
-		private List<RESTData.AccountInfoRequest> LoadPasswords(int unused = -1)
+		private List<RESTData.AccountInfoRequest> LoadRequests(int unused = -1)
 		{
 			MainWindow.LogMessage($"Run: LoginRequestsControl.LoadPasswords {DateTime.Now.ToLocalTime()}");
 
-			List<RESTData.AccountInfoRequest> passwordsLocal = new List<RESTData.AccountInfoRequest>();
+			List<RESTData.AccountInfoRequest> requests = new List<RESTData.AccountInfoRequest>();
 			try
 			{
 				MainWindow.LogMessage("Account Requests Refreshing");
 				MainWindow.TechIDHost.CheckConnection(log: true);
-				passwordsLocal = MainWindow.TechIDHost.login.GetRequestList(MainWindow.Keys.RSAWrapper);
+				requests = MainWindow.TechIDHost.login.GetRequestList(MainWindow.Keys.RSAWrapper);
 			}
 			catch (Exception e)
 			{
 				MainWindow.LogMessage("Failed loading Account Requests: " + e.Message + ".");
 			}
-			return passwordsLocal;
+			return requests;
 		}
 
 		public void Showing()
@@ -167,13 +167,13 @@ namespace Telreria.TechClient
 				// outside.
 				lock (UnfilteredAccountInfoLock)
 				{
-					// LoadPasswords returns an empty list when the host call throws, so a failed
+					// LoadRequests returns an empty list when the host call throws, so a failed
 					// fetch empties the grid rather than keeping the old rows.
-					var passwordsFromHost = LoginRequestRow.FromRestData(LoadPasswords()).ToList();
+					var requestsFromHost = LoginRequestRow.FromRestData(LoadRequests()).ToList();
 
-					passwordsFromHost.ForEach(request => request.ResolveManaged());
+					requestsFromHost.ForEach(request => request.ResolveManaged());
 
-					VM.AccountsDict = new RSObservableDictionary<LoginRequestRow>(passwordsFromHost);
+					VM.AccountsDict = new RSObservableDictionary<LoginRequestRow>(requestsFromHost);
 				}
 
 				SortDataGrid();
@@ -232,21 +232,21 @@ namespace Telreria.TechClient
 			}
 		}
 
-		private void ApproveRequest(LoginRequestRow lsr)
+		private void ApproveRequest(LoginRequestRow row)
 		{
 			// Without a resolved managed account there is nothing to encrypt, so approval silently
 			// does nothing.
-			if(lsr.ToManaged is null)
+			if(row.ToManaged is null)
 			{
 				return;
 			}
 			// Encrypting with the requester's public key means only the requester can read the
 			// reply; the user name and password are each encrypted separately.
-			RSA clientRSA = new RSA() { PublicKey = lsr.RequestPublicKey};
+			RSA clientRSA = new RSA() { PublicKey = row.RequestPublicKey};
 			// The row's original request object is modified in place and sent back as the reply.
-			RESTData.AccountInfoRequest request = lsr.Original;
-			request.EncryptedUserName = clientRSA.EncryptS(lsr.ToManaged.UserName);
-			request.EncryptedPassword = clientRSA.EncryptS(lsr.ToManaged.Password);
+			RESTData.AccountInfoRequest request = row.Original;
+			request.EncryptedUserName = clientRSA.EncryptS(row.ToManaged.UserName);
+			request.EncryptedPassword = clientRSA.EncryptS(row.ToManaged.Password);
 			request.Status = Consts.AccountInfoRequestStatus.approved;
 			MainWindow.TechIDHost.login.PutRequestReply(MainWindow.Keys.RSAWrapper, request);
 			// The reload after sending drops the answered request if the host no longer lists it,
@@ -254,9 +254,9 @@ namespace Telreria.TechClient
 			RefreshAccountInfo();
 		}
 
-		private void DenyRequest(LoginRequestRow lsr)
+		private void DenyRequest(LoginRequestRow row)
 		{
-			RESTData.AccountInfoRequest request = lsr.Original;
+			RESTData.AccountInfoRequest request = row.Original;
 			// A denied reply still carries non-empty placeholder values in place of encrypted
 			// fields.
 			request.EncryptedUserName = "nope";
