@@ -153,14 +153,14 @@ namespace Telreria.TechClient
 
             Activated += InputMapping_Activated;
             Deactivated += InputMapping_Deactivated;
-            SourceInitialized += MainWindow_SourceInitialized;
+            SourceInitialized += InputMapping_SourceInitialized;
           
             // The fixed height includes the caption so the client area keeps the same size under
             // any title bar height.
             Height = 250 + SystemParameters.CaptionHeight;
         }
 
-        private void MainWindow_SourceInitialized(object? sender, EventArgs e)
+        private void InputMapping_SourceInitialized(object? sender, EventArgs e)
         {
             var helper = new WindowInteropHelper(this);
             // The hook needs a window handle, so it can only be added once SourceInitialized has
