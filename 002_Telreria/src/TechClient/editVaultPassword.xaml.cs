@@ -138,9 +138,8 @@ namespace Telreria.TechClient {
             // Vault and folder lists are loaded only when creating, since only then are the vault
             // and folder combos read.
             if (!IsEditing) {
-                MainWindow mainWindow = (MainWindow)Application.Current.MainWindow;
-                Vaults = mainWindow.VaultPasswords.ForceUpdateVaultData();
-                Leafs = [.. mainWindow.AccountLeafsVault.Select(leaf => leaf.Path)];
+                Vaults = MainWindow.VaultPasswords.ForceUpdateVaultData();
+                Leafs = [.. MainWindow.AccountLeafsVault.Select(leaf => leaf.Path)];
             }
             EditedAccount = new(OriginalAccount);
 
@@ -234,9 +233,9 @@ namespace Telreria.TechClient {
 
             if (!IsEditing) {
                 int? requestedVault = null;
-                VaultData? dat = VaultSelected.SelectedItem as VaultData;
-                if (dat != null) {
-                    requestedVault = dat.Vault?.VaultId;
+                VaultData? selectedVault = VaultSelected.SelectedItem as VaultData;
+                if (selectedVault != null) {
+                    requestedVault = selectedVault.Vault?.VaultId;
                 }
                 if (!requestedVault.HasValue) {
                     ErrorText = "Please select a vault for storing this credential.";
