@@ -38,19 +38,19 @@ namespace Telreria.TechClient {
         /// returned.
         /// </summary>
         public static AuthResult? ShowLoginPopup(bool isLogin = false, AuthContext context = AuthContext.Confirm) {
-            return ShowGPPPopup(true, true, isLogin, null, null, context);
+            return ShowPassPhrasePopup(true, true, isLogin, null, null, context);
         }
         public static AuthResult? ShowAuthorizationPopup(string? message = null, string? prompt = null, AuthContext context = AuthContext.Confirm) {
-            return ShowGPPPopup(true, false, false, message, prompt, context);
+            return ShowPassPhrasePopup(true, false, false, message, prompt, context);
         }
         /// <summary>
         /// Just collects a passphrase; nothing is verified and Verified is always false in the
         /// result.
         /// </summary>
         public static AuthResult? QueryNonAuthPassword(string? message = null, string? prompt = null) {
-            return ShowGPPPopup(false, false, false, message, prompt);
+            return ShowPassPhrasePopup(false, false, false, message, prompt);
         }
-        public static AuthResult? ShowGPPPopup(bool requiresAuth = true, bool checkResetMFA = false, bool isLogin = false, string? message = null, string? prompt = null, AuthContext context = AuthContext.Confirm) {
+        public static AuthResult? ShowPassPhrasePopup(bool requiresAuth = true, bool checkResetMFA = false, bool isLogin = false, string? message = null, string? prompt = null, AuthContext context = AuthContext.Confirm) {
             GetPassPhrase passPhrase = new(requiresAuth, checkResetMFA, isLogin, message, prompt) {
                 Context = context,
             };
@@ -75,8 +75,8 @@ namespace Telreria.TechClient {
             Icon = ((App)Application.Current).IconImage;
         }
 
-        private void OKClicked(object sender) {
-            if (sender is AuthResult result) {
+        private void OKClicked(object parameter) {
+            if (parameter is AuthResult result) {
                 // When MFA is skipped only the password is checked, against temporary keys built
                 // from empty values.
                 if (RequiresAuth && result.MFASkipped) {
@@ -105,11 +105,11 @@ namespace Telreria.TechClient {
             } else {
                 // The control handed back something other than an AuthResult; it is logged and the
                 // dialog closes as cancelled.
-                MainWindow.LogMessage($"AuthControl returned AuthResult with unusual state: it doesn't work. Culprit: {sender}.", BasicLogger.LogLevels.Debug);
+                MainWindow.LogMessage($"AuthControl returned AuthResult with unusual state: it doesn't work. Culprit: {parameter}.", BasicLogger.LogLevels.Debug);
                 DialogResult = false;
             }
         }
-        private void CancelClicked(object sender) {
+        private void CancelClicked(object parameter) {
             AuthResult = null;
             DialogResult = false;
         }
