@@ -253,7 +253,7 @@ namespace Telreria.TechClient
                 // message in the reply.
                 if (MainWindow.TechIDHost.HasLastException())
                 {
-                    MainWindow.TechIDHost.GetLastException(out Exception ex, out DateTime dt, out string headers);
+                    MainWindow.TechIDHost.GetLastException(out Exception ex, out DateTime dt, out string context);
                     MessageBox.Show($"Unable to upload information because {(ex != null ? ex.ToString() : "Exception was null, no info available")}. Nothing will be saved. Try to \"{UploadInformationButton.Content}\" again or exit and restart to reload old information.");
                 }
                 else
@@ -281,13 +281,11 @@ namespace Telreria.TechClient
 
         private void SendDelayTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = SendDelayTextBox.Text;
-
             // The initial 5 is overwritten by TryParse in every case, so it never reaches the
             // options.
             int intTextValue = 5;
 
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(SendDelayTextBox.Text, out intTextValue))
             {
                 // Zero, negative and unparsable text are ignored and the last stored delay is
                 // kept.
@@ -338,13 +336,11 @@ namespace Telreria.TechClient
 
         private void IdleLockTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = IdleLockTextBox.Text;
-
             int intTextValue = 5;
 
             // Any integer is stored as typed, including zero or negative; text that does not parse
             // leaves the stored value as it is.
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(IdleLockTextBox.Text, out intTextValue))
             {
                 MainWindow.Options.SetOptionInt("IdleLockMinutes", intTextValue, true);
             }
@@ -427,20 +423,17 @@ namespace Telreria.TechClient
         /// </summary>
         private void TypingDelayTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = TypingDelayTextBox.Text;
-
             int intTextValue = InputSimulatorHelper.keyboard_delay_min;
 
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(TypingDelayTextBox.Text, out intTextValue))
             {
                 MainWindow.Options.SetOptionInt("KeyboardDelay", intTextValue, true);
                 InputSimulatorHelper.keyboard_delay = intTextValue;
             }
 
-            string txtTextValueTab = TabDelayTextBox.Text;
             int intTextValueTab = InputSimulatorHelper.keyboard_delay_min;
 
-            if (int.TryParse(txtTextValueTab, out intTextValueTab))
+            if (int.TryParse(TabDelayTextBox.Text, out intTextValueTab))
             {
                 MainWindow.Options.SetOptionInt("KeyboardTabDelay", intTextValueTab, true);
                 InputSimulatorHelper.keyboard_tab_delay = intTextValueTab;
@@ -519,12 +512,11 @@ namespace Telreria.TechClient
 
         private void ElevateSnoozeTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string txt = ElevateSnoozeTextBox.Text;
             int secs = Consts.Defaults.ElevateSnoozeSeconds;
 
             // Any integer that parses is applied, including zero or negative; other text leaves
             // the current snooze unchanged.
-            if (int.TryParse(txt, out secs))
+            if (int.TryParse(ElevateSnoozeTextBox.Text, out secs))
             {
                 // Save new value
                 MainWindow.ElevateNotificationSnoozeSeconds = secs;
