@@ -409,11 +409,11 @@ public partial class TechPasswordsControl: RSDataGridInterface<Unencrypted.Unenc
         // rather than an earlier one.
         if (MainWindow.TechIDHost.HasLastException())
         {
-            MainWindow.TechIDHost.GetLastException(out var lastException, out DateTime ltime, out var lmessage);
-            MainWindow.LogMessage($"Exception updating user password at {ltime}: {lastException?.Message ?? "Exception was null"} / {lmessage}.", BasicLogger.LogLevels.Unspecified);
+            MainWindow.TechIDHost.GetLastException(out var lastException, out DateTime ltime, out var context);
+            MainWindow.LogMessage($"Exception updating user password at {ltime}: {lastException?.Message ?? "Exception was null"} / {context}.", BasicLogger.LogLevels.Unspecified);
             // The exception message is preferred; the logged message is used when there is no
             // exception object.
-            error = lastException?.Message ?? lmessage;
+            error = lastException?.Message ?? context;
             return false;
         }
 
