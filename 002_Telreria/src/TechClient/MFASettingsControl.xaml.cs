@@ -142,10 +142,10 @@ DependencyProperty.Register("MFAForceBrush", typeof(System.Windows.Media.Brush),
             // saved if the user leaves before confirming.
             byte[] key = KeyGeneration.GenerateRandomKey(Consts.OTPByteLengthDefault);
             TOTPSecret = Base32Encoding.ToString(key);
-            var username = Environment.MachineName;
+            var machineName = Environment.MachineName;
             // The otpauth URI uses the machine name as the account label. Base32 output is
             // URI-safe, so the secret is not escaped.
-            var uriString = $"otpauth://totp/{Uri.EscapeDataString(username)}?secret={TOTPSecret}&issuer={Uri.EscapeDataString("TechIDManager")}";
+            var uriString = $"otpauth://totp/{Uri.EscapeDataString(machineName)}?secret={TOTPSecret}&issuer={Uri.EscapeDataString("TechIDManager")}";
             QrCode.Source = QRGen.Generate(uriString);
             QrCode.ToolTip = uriString;
         }
@@ -174,14 +174,14 @@ DependencyProperty.Register("MFAForceBrush", typeof(System.Windows.Media.Brush),
             var totp = new Totp(Base32Encoding.ToBytes(TOTPSecret));
             // Accepts the code for the current time step or one step before or after, which
             // tolerates about 30 seconds of clock drift in either direction.
-            bool result = totp.VerifyTotp(ConfirmTextBox.Text, out long var, new VerificationWindow(1, 1));
+            bool result = totp.VerifyTotp(ConfirmTextBox.Text, out _, new VerificationWindow(1, 1));
             if (result)
             {
                 //Generate random pass for removal:
-                var pass = new PasswordGenerator(new PasswordCriteria { Length = 12, IncludeDashes = false, IncludeLowerCase = true, IncludeNumbers = true, IncludeSimilarCharacters = false, IncludeSymbols = false, IncludeUpperCase = false });
+                var removalCodeGenerator = new PasswordGenerator(new PasswordCriteria { Length = 12, IncludeDashes = false, IncludeLowerCase = true, IncludeNumbers = true, IncludeSimilarCharacters = false, IncludeSymbols = false, IncludeUpperCase = false });
                 // The removal code has 12 characters from lowercase letters and digits only. The
                 // result is lowercased so it matches whatever case the user later types.
-                TOTPRemovalCode = pass.CreatePassword(0).ToLower();
+                TOTPRemovalCode = removalCodeGenerator.CreatePassword(0).ToLower();
                 TOTPRequired = true;
 
                 MainWindow.Keys.SavePP(true, TOTPSecret, TOTPRemovalCode);
