@@ -522,9 +522,9 @@ namespace Telreria.TechClient
 
             // A valid host value replaces the local idle timeout without saving. A missing or
             // non-numeric value keeps the local one.
-            if (int.TryParse(settings["IdleLockMinutes"], out int intidleTime))
+            if (int.TryParse(settings["IdleLockMinutes"], out int idleLockMinutes))
             {
-                Options.SetOptionInt("IdleLockMinutes", intidleTime, false);
+                Options.SetOptionInt("IdleLockMinutes", idleLockMinutes, false);
             }
         }
 
@@ -695,20 +695,20 @@ namespace Telreria.TechClient
                     // Accepting an update clears any skipped version.
                     SkipClean();
 
-                    string downloadLocale = Path.Combine(Path.GetTempPath(), "TechIDClient-Setup-" + ri.Version + ".msi");
+                    string downloadPath = Path.Combine(Path.GetTempPath(), "TechIDClient-Setup-" + ri.Version + ".msi");
 
-                    TechIDHost.release.DownloadFile(ri.DownloadURL, downloadLocale);
+                    TechIDHost.release.DownloadFile(ri.DownloadURL, downloadPath);
 
                     // The installer is started only after its SHA-256 matches the hash from the
                     // release information. A mismatch deletes the file.
-                    if (!RSA.VerifyFileSHA256Hash(ri.DownloadHash, downloadLocale))
+                    if (!RSA.VerifyFileSHA256Hash(ri.DownloadHash, downloadPath))
                     {
-                        MessageBox.Show("Update file downloaded with wrong hash. " + downloadLocale);
-                        File.Delete(downloadLocale);
+                        MessageBox.Show("Update file downloaded with wrong hash. " + downloadPath);
+                        File.Delete(downloadPath);
                         return;
                     }
 
-                    var installStartInfo = new ProcessStartInfo(downloadLocale)
+                    var installStartInfo = new ProcessStartInfo(downloadPath)
                     {
                         UseShellExecute = true,
                         CreateNoWindow = true
@@ -782,8 +782,8 @@ namespace Telreria.TechClient
                     ShowErrorMessageBox("ClientGuid appears to be invalid because server look up failed. Please check it and try again.", "Error");
                     continue;
                 }
-                RESTData.SimpleReturn resturn = TechIDHost.tech.PostKeyInfo(Keys.PublicKey, Keys.TechName, Keys.FirstName, Keys.LastName, Keys.Email, Keys.Phone);
-                if (resturn.Success)
+                RESTData.SimpleReturn result = TechIDHost.tech.PostKeyInfo(Keys.PublicKey, Keys.TechName, Keys.FirstName, Keys.LastName, Keys.Email, Keys.Phone);
+                if (result.Success)
                 {
                     // The passphrase is saved first because Save encrypts with it. If either step
                     // fails the wizard reopens, though the upload already succeeded.
@@ -803,7 +803,7 @@ namespace Telreria.TechClient
                 }
                 else
                 {
-                    var message = resturn.Message ?? "unknown error";
+                    var message = result.Message ?? "unknown error";
                     // These two host messages mean the name is already registered, so the user is
                     // told how to reuse existing keys.
                     if (message.Contains("name already in use", StringComparison.InvariantCultureIgnoreCase) ||
@@ -1805,25 +1805,25 @@ namespace Telreria.TechClient
 
         }
 
-        private bool SetBrandingImage(string optionPath, string brandingPathInit)
+        private bool SetBrandingImage(string optionPath, string brandingPathNoExt)
         {
             // The host value must have four dot-separated parts: the second is "banner" or "icon",
             // the third a hash, the fourth the extension.
-            var odata = optionPath.Split('.');
-            if (odata.Length != 4) { return false; }
+            var parts = optionPath.Split('.');
+            if (parts.Length != 4) { return false; }
 
-            string iconbanner = odata[1];
+            string iconbanner = parts[1];
             if (iconbanner.ToLower() != "banner" && iconbanner.ToLower() != "icon")
             {
                 LogMessage($"Tried to get invalid image type '{iconbanner}'/'{optionPath}' from CH.");
                 return false;
             }
 
-            string hash = odata[2];
+            string hash = parts[2];
 
-            string ext = odata[3];
+            string ext = parts[3];
             // full file path
-            string optionPathFullFile = brandingPathInit + "." + ext;
+            string optionPathFullFile = brandingPathNoExt + "." + ext;
 
             // Check to see if current one matches the hash
             if (TechIDHost == null) { return false; }
