@@ -517,8 +517,7 @@ namespace Telreria.TechClient
 
         try
         {
-          var d = techidhost.GetUnsignedObject("/tech/options/all", new Dictionary<string, string>());
-          return d;
+          return techidhost.GetUnsignedObject("/tech/options/all", new Dictionary<string, string>());
         }
         catch (Exception e)
         {
@@ -594,7 +593,7 @@ namespace Telreria.TechClient
         try
         {
           var list = techidhost.GetAuthedObject(keys, $"/tech/leafs", new List<RESTData.AccountLeaf>());
-          var ol = from RESTData.AccountLeaf leaf in list
+          var ol = from leaf in list
                    orderby leaf.Path
                    select leaf;
 
@@ -611,7 +610,7 @@ namespace Telreria.TechClient
         try
         {
           var list = techidhost.GetAuthedObject(keys, $"/tech/leafs/accounts", new List<RESTData.AccountLeaf>());
-          var ol = from RESTData.AccountLeaf leaf in list
+          var ol = from leaf in list
                    orderby leaf.Path
                    select leaf;
 
@@ -628,7 +627,7 @@ namespace Telreria.TechClient
         try
         {
           var list = techidhost.GetAuthedObject(keys, $"/tech/leafs/vaults", new List<RESTData.AccountLeaf>());
-          var ol = from RESTData.AccountLeaf leaf in list
+          var ol = from leaf in list
                    orderby leaf.Path
                    select leaf;
 
@@ -646,7 +645,7 @@ namespace Telreria.TechClient
         try
         {
           var list = techidhost.GetAuthedObject(keys, $"/tech/leafs/all", new List<RESTData.AccountLeaf>());
-          var ol = from RESTData.AccountLeaf leaf in list
+          var ol = from leaf in list
                    orderby leaf.Path
                    select leaf;
 
@@ -663,7 +662,7 @@ namespace Telreria.TechClient
         try
         {
           var list = await techidhost.AsyncGetAuthedObject(keys, $"/tech/leafs", new List<RESTData.AccountLeaf>());
-          var ol = from RESTData.AccountLeaf leaf in list
+          var ol = from leaf in list
                    orderby leaf.Path
                    select leaf;
 
@@ -741,8 +740,7 @@ namespace Telreria.TechClient
         content.Headers.Add("Signature", keys.Sign(s));
         var r = techidhost.Put("/tech/onetimeshare", content);
 
-        var RValue = techidhost.Deserialize(r, new RESTData.SimpleDefault("PostOneTimeShare failed to get a response."));
-        return RValue;
+        return techidhost.Deserialize(r, new RESTData.SimpleDefault("PostOneTimeShare failed to get a response."));
       }
     }
 
