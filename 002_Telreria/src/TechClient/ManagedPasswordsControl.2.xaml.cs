@@ -282,9 +282,9 @@ namespace Telreria.TechClient
 
                     foreach (var accInfo in LoadPasswords())
                     {
-                        if (VM.AccountsDict.TryGetValue(accInfo.DomainId, out var workingUuai))
+                        if (VM.AccountsDict.TryGetValue(accInfo.DomainId, out var existing))
                         {
-                            workingUuai.UpdateFromRest(accInfo);
+                            existing.UpdateFromRest(accInfo);
                         }
                         else
                         {
@@ -651,9 +651,9 @@ namespace Telreria.TechClient
                 foreach (var accInfo in UpdatedAccounts)
                 {
                     isSelected = isSelected || accInfo.DomainId == VM.SelectedAccount?.DomainId;
-                    if (VM.AccountsDict.TryGetValue(accInfo.DomainId, out var workingUuai))
+                    if (VM.AccountsDict.TryGetValue(accInfo.DomainId, out var existing))
                     {
-                        workingUuai.UpdateFromRest(accInfo);
+                        existing.UpdateFromRest(accInfo);
                     }
                     else
                     {
@@ -848,11 +848,11 @@ namespace Telreria.TechClient
         /// </summary>
         public void AddItemToPoll(int DomainId, bool pollnow = true)
         {
-            if (!VM.AccountsDict.TryGetValue(DomainId, out var edc))
+            if (!VM.AccountsDict.TryGetValue(DomainId, out var account))
             {
-                edc = new UnencryptedManagedAccount() { DomainId = DomainId };
+                account = new UnencryptedManagedAccount() { DomainId = DomainId };
             }
-            AddItemToPoll(edc, pollnow);
+            AddItemToPoll(account, pollnow);
         }
 
         private void EnableJIT() {
@@ -1118,9 +1118,9 @@ namespace Telreria.TechClient
             }
         }
 
-        private void UpdateOTP(UnencryptedManagedAccount item, string newOTPCode)
+        private void UpdateSecondFactor(UnencryptedManagedAccount item, string newSecondFactor)
         {
-            MainWindow.TechIDHost.tech.PostAccountInfoSecondFactor(item.DomainId, MainWindow.Keys.EncryptS(newOTPCode, "Tech"), MainWindow.Keys.RSAWrapper);
+            MainWindow.TechIDHost.tech.PostAccountInfoSecondFactor(item.DomainId, MainWindow.Keys.EncryptS(newSecondFactor, "Tech"), MainWindow.Keys.RSAWrapper);
         }
 
         private void EditOTP(UnencryptedManagedAccount item)
@@ -1133,7 +1133,7 @@ namespace Telreria.TechClient
             var editMFA = new EditManagedMFA(item);
             if (editMFA.ShowDialog() == true)
             {
-                UpdateOTP(item, editMFA.NewSecondFactor);
+                UpdateSecondFactor(item, editMFA.NewSecondFactor);
                 AddItemToPoll(item, true);
             }
         }
