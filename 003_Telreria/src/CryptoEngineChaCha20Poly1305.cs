@@ -27,10 +27,9 @@ public class CryptoEngineChaCha20Poly1305 {
         var found = testBytes.Take(Header.Length).SequenceEqual(Header);
 
         if (found) {
-            var saltBytes = testBytes[HeaderSaltSize..];
-            var _key = testBytes[Header.Length..HeaderSaltSize];
-            var inputTry = Encoding.UTF8.GetString(DecryptBytes(saltBytes, PassphraseToKey(passphrase, _key)));
-            return inputTry;
+            var cipherBytes = testBytes[HeaderSaltSize..];
+            var salt = testBytes[Header.Length..HeaderSaltSize];
+            return Encoding.UTF8.GetString(DecryptBytes(cipherBytes, PassphraseToKey(passphrase, salt)));
         }
         else {
             throw new ArgumentException("Input to ChaCha20Poly1305 Decrypt lacks correct header.");
@@ -47,9 +46,7 @@ public class CryptoEngineChaCha20Poly1305 {
             ciphertext = new byte[plaintext.Length];
             cipher.Encrypt(nonce, plaintext, ciphertext, tag);
 
-            byte[] buffer = [.. nonce, .. tag, .. ciphertext];
-
-            return buffer;
+            return [.. nonce, .. tag, .. ciphertext];
         }
     }
 
@@ -67,14 +64,12 @@ public class CryptoEngineChaCha20Poly1305 {
     public static string Encrypt(string input, string passphrase) {
         // Our default Password Based Encryption with header and salt values
         var salt = MakeSalt();
-        var headerBytes = Header;
-        var saltBytes = salt;
         var cipherTextBytes = EncryptBytes(Encoding.UTF8.GetBytes(input), PassphraseToKey(passphrase, salt));
 
         int i = 0;
-        var rv = new byte[headerBytes.Length + saltBytes.Length + cipherTextBytes.Length];
-        foreach (var v in headerBytes) rv[i++] = v;
-        foreach (var v in saltBytes) rv[i++] = v;
+        var rv = new byte[Header.Length + salt.Length + cipherTextBytes.Length];
+        foreach (var v in Header) rv[i++] = v;
+        foreach (var v in salt) rv[i++] = v;
         foreach (var v in cipherTextBytes) rv[i++] = v;
         return Convert.ToBase64String(rv, 0, rv.Length);
     }
@@ -84,8 +79,7 @@ public class CryptoEngineChaCha20Poly1305 {
 
         try {
             var s = Decrypt(Encrypt(CryptoEngine.TestInputLong, passphrase), passphrase);
-            var t = s == CryptoEngine.TestInputLong;
-            return t;
+            return s == CryptoEngine.TestInputLong;
         }
         catch (Exception ex) {
             message = ex.Message;
@@ -95,9 +89,8 @@ public class CryptoEngineChaCha20Poly1305 {
     }
 
     public static byte[] PassphraseToKey(string passphrase, byte[] salt) {
-        var buff = new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
+        return new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
             .GetBytes(KeySize);
-        return buff;
     }
 
     public static byte[] MakeSalt() => GetRandomBytes(SaltSize);
