@@ -26,11 +26,9 @@ public class CryptoEngineAES256 {
         var found = testBytes.Take(Header.Length).SequenceEqual(Header);
 
         if (found) {
-            var saltBytes = testBytes[HeaderSaltSize..];
-                var _key = testBytes[Header.Length..HeaderSaltSize];
-                var inputTry = DecryptBytesToString(saltBytes, PassphraseToKey(passphrase, _key));
-
-                return inputTry;
+            var cipherBytes = testBytes[HeaderSaltSize..];
+                var salt = testBytes[Header.Length..HeaderSaltSize];
+                return DecryptBytesToString(cipherBytes, PassphraseToKey(passphrase, salt));
         }
         else {
             // keys from Android, etc, where a seed value goes in the MSB key truncated
@@ -41,14 +39,12 @@ public class CryptoEngineAES256 {
     public static string EncryptNew(string input, string passphrase, bool deb = false) {
         // Our default Password Based Encryption with header and salt values
         var salt = MakeSalt();
-        var headerBytes = Header;
-        var saltBytes = salt;
         var cipherTextBytes = EncryptBytes(Encoding.UTF8.GetBytes(input), PassphraseToKey(passphrase, salt));
 
         int i = 0;
-        var rv = new byte[headerBytes.Length + saltBytes.Length + cipherTextBytes.Length];
-        foreach (var v in headerBytes) rv[i++] = v;
-        foreach (var v in saltBytes) rv[i++] = v;
+        var rv = new byte[Header.Length + salt.Length + cipherTextBytes.Length];
+        foreach (var v in Header) rv[i++] = v;
+        foreach (var v in salt) rv[i++] = v;
         foreach (var v in cipherTextBytes) rv[i++] = v;
         return Convert.ToBase64String(rv, 0, rv.Length);
     }
@@ -90,9 +86,8 @@ public class CryptoEngineAES256 {
     }
 
     public static byte[] PassphraseToKey(string passphrase, byte[] salt) {
-        var buff = new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
+        return new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
             .GetBytes(KeySize);
-        return buff;
     }
 
     public static byte[] MakeSalt() => GetRandomBytes(SaltSize);
