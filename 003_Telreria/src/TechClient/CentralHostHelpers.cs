@@ -167,18 +167,18 @@ namespace Telreria.TechClient
             ClearLastException();
             // Tech calls record failures as the last exception rather than throwing. Clearing it
             // before the call and checking it after makes failures surface here.
-            var lness = tech.GetAccountInfoList(keys);
+            var accounts = tech.GetAccountInfoList(keys);
             ThrowIfLastException();
-            return lness;
+            return accounts;
         }
 
         public List<RESTData.TechPassword> GetTechPasswordList(string techPublicKey, SimpleRSAWrapper keys)
         {
             TechPublicKey = techPublicKey;
             ClearLastException();
-            var lness = tech.GetTechPasswordList(keys);
+            var techPasswords = tech.GetTechPasswordList(keys);
             ThrowIfLastException();
-            return lness;
+            return techPasswords;
         }
     }
 }

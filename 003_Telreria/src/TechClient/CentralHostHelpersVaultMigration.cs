@@ -51,11 +51,11 @@ namespace Telreria.TechClient
             // The public key header must match techKeys before the signed list request is made.
             TechPublicKey = techKeys.PublicKey;
             ClearLastException();
-            var lness = vault.GetVaultListAll(techKeys.RSAWrapper);
+            var vaults = vault.GetVaultListAll(techKeys.RSAWrapper);
             ThrowIfLastException();
 
             // Create the "all vault list with can decrypt status" list
-            var vdl = lness.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(techKeys, v.EncryptedPrivateKey) }).ToList();
+            var vdl = vaults.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(techKeys, v.EncryptedPrivateKey) }).ToList();
             // Update the locally stored keys
             RefreshVaultKeysFromData(vdl, techKeys, vaultKeys);
             return vdl;
@@ -64,12 +64,12 @@ namespace Telreria.TechClient
         public async Task<List<VaultData>> RefreshVaultsAsync(SimpleRSAWrapper keys)
         {
             ClearLastException();
-            var lness = await vault.GetVaultListAllAsync(keys);
+            var vaults = await vault.GetVaultListAllAsync(keys);
             ThrowIfLastException();
 
             // Unlike RefreshVaults, the decrypt test and key loading use the app's global keys and
             // key ring, not the keys passed in. The passed keys only sign the request.
-            var vdl = lness.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
+            var vdl = vaults.Select(v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
 
             UnencryptedAccount.VaultKeys.ClearKeyRing();
             foreach (var vd in vdl)
@@ -97,9 +97,9 @@ namespace Telreria.TechClient
         {
             TechPublicKey = techKeys.PublicKey;
             ClearLastException();
-            var lness = vault.GetAllClientCredentials(techKeys.RSAWrapper);
+            var credentials = vault.GetAllClientCredentials(techKeys.RSAWrapper);
             ThrowIfLastException();
-            return lness;
+            return credentials;
         }
 
         public async Task<List<RESTData.VaultPassword>> GetVaultPasswordListAsync(SimpleRSAWrapper keys)
@@ -108,9 +108,9 @@ namespace Telreria.TechClient
             // with the keys passed in, so the two must belong together.
             TechPublicKey = UnencryptedAccount.MainKeys.PublicKey;
             ClearLastException();
-            var lness = await vault.GetAllClientCredentialsAsync(keys);
+            var credentials = await vault.GetAllClientCredentialsAsync(keys);
             ThrowIfLastException();
-            return lness;
+            return credentials;
         }
 
         public byte[] GetBrandingImage(string path)
