@@ -22,7 +22,7 @@ public class OptionsTests
         var options = new Options();
         options.SetOptionInt("SendDelay", 5, autoSave: false);
         options.SetOptionDouble("MainWindow_Width", 812.5, autoSave: false);
-        options.SetOption("Tech_User_DisplayIndex", 3, noLog: false);
+        options.SetOption("Tech_User_DisplayIndex", 3, autoSave: false);
         options.SetOptionString("BrowserExtensionEnabled", "Yes", persistToFile: true);
 
         var read = new Options();

@@ -94,12 +94,12 @@ namespace Telreria.TechClient
         {
             // Option keys are OptionPrefix_name_ColumnWidth, e.g. prefix "Tech" and column "User"
             // give "Tech_User_ColumnWidth"; the load methods read the same keys.
-            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_ColumnWidth", GetColumnWidth(column), noLog: false);
+            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_ColumnWidth", GetColumnWidth(column), autoSave: false);
         }
 
         protected void SetColumnIndexOption(DataGridColumn column, string name)
         {
-            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_DisplayIndex", column.DisplayIndex, noLog: false);
+            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_DisplayIndex", column.DisplayIndex, autoSave: false);
         }
 
         /// <summary>

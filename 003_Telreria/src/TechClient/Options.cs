@@ -144,19 +144,19 @@ namespace Telreria.TechClient
             }
         }
 
-        public void SetOption(string name, int value, bool noLog = false)
+        public void SetOption(string name, int value, bool autoSave = false)
         {
             OptionsStore.OptionInt[name] = value;
-            if (noLog)
+            if (autoSave)
             {
                 this.Save();
             }
         }
 
-        public void SetOption(string name, double value, bool noLog = false)
+        public void SetOption(string name, double value, bool autoSave = false)
         {
             OptionsStore.OptionDouble[name] = value;
-            if (noLog)
+            if (autoSave)
             {
                 this.Save();
             }
