@@ -501,9 +501,9 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
 
         if (!string.IsNullOrWhiteSpace(VM.SearchText))
         {
-            // The search text is lower-cased and trimmed before an exact match against the search
-            // hash, so surrounding spaces and capitals never matter.
-            if (!uai.SearchHashMatchesText(VM.SearchText.ToLower().Trim(), exact: true))
+            // The search text is lower-cased and trimmed before matching against the search
+            // hash and user name, so surrounding spaces and capitals never matter.
+            if (!uai.SearchHashMatchesText(VM.SearchText.ToLower().Trim(), includeUserName: true))
                 return false;
         }
 

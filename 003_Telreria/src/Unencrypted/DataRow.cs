@@ -258,9 +258,9 @@ namespace Telreria.Unencrypted
         /// Will return TRUE even with no matches if the search text is empty.
         /// </summary>
         /// <param name="searchText">the text to search for</param>
-        /// <param name="exact">if the user name should be included in the search</param>
+        /// <param name="includeUserName">if the user name should be included in the search</param>
         /// <returns>True if this credential matches the search.</returns>
-        public bool SearchHashMatchesText(string searchText, bool exact = false)
+        public bool SearchHashMatchesText(string searchText, bool includeUserName = false)
         {
             if (string.IsNullOrWhiteSpace(searchText))
             {
@@ -275,7 +275,7 @@ namespace Telreria.Unencrypted
             }
             // Text is lowercased and split on single spaces. Repeated spaces produce empty terms,
             // and every string contains the empty string, so such a search matches any account.
-            return SearchHashMatchesText(searchText.ToLower().Trim().Split(' ').ToList(), exact);
+            return SearchHashMatchesText(searchText.ToLower().Trim().Split(' ').ToList(), includeUserName);
         }
         /// <summary>
         /// Instead of search for what the user typed in the hash, search for the hash in what the user typed.
