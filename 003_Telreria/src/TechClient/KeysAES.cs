@@ -623,7 +623,7 @@ namespace Telreria.TechClient
             return TryDecryptSBase(enc_text, "Tech", "", defaultReturn);
         }
 
-        public string EncryptS(string enc_text, string Name = "Tech", string Id = "")
+        public string EncryptS(string plainText, string Name = "Tech", string Id = "")
         {
             var keysToTry = UserData.GetKeys(Name, Id);
 
@@ -632,7 +632,7 @@ namespace Telreria.TechClient
                 try
                 {
                     // Uses the first matching key (the newest) unless it throws.
-                    return key.Key.EncryptS(enc_text);
+                    return key.Key.EncryptS(plainText);
                 }
                 catch (Exception)
                 {

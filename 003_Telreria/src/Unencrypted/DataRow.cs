@@ -17,10 +17,10 @@ namespace Telreria.Unencrypted
         private List<string>? searchHash;
         private List<string>? searchHashGuids;
 
-        public string EncryptS(string enc_text, string Name = "Tech", string Id = "")
+        public string EncryptS(string plainText, string Name = "Tech", string Id = "")
         {
             // Uses the shared MainKeys, so every account encrypts with the app-wide key.
-            return MainKeys.EncryptS(enc_text, Name: Name, Id: Id);
+            return MainKeys.EncryptS(plainText, Name: Name, Id: Id);
         }
         public string TryDecryptS(string enc_text, string Name = "Tech", string Id = "", string defaultReturn = "Error Decrypting")
         {
