@@ -105,34 +105,34 @@ namespace Telreria
             var params2 = parts[1].Split('?');
             var label = params2[0];
 
-            var hash = params2[1].ToLower()
+            var queryParams = params2[1].ToLower()
                     .Split('&')
                     .Select(str => str.Split('='))
                     .ToDictionary(s => s[0], s => s[1]);
 
-            if (!hash.ContainsKey("secret"))
+            if (!queryParams.ContainsKey("secret"))
             {
                 throw new Exception("OTP URI must have a secret.");
             }
 
-            if (!ValidateOTPSecret(hash["secret"]))
+            if (!ValidateOTPSecret(queryParams["secret"]))
             {
                 throw new Exception("OTP secret is invalid.");
             }
 
-            val.Secret = hash["secret"];
+            val.Secret = queryParams["secret"];
 
-            if (hash.ContainsKey("issuer"))
+            if (queryParams.ContainsKey("issuer"))
             {
-                val.Issuer = hash["issuer"];
+                val.Issuer = queryParams["issuer"];
             }
 
             val.Label = label;
 
-            if (hash.ContainsKey("algorithm"))
+            if (queryParams.ContainsKey("algorithm"))
             {
 
-                switch (hash["algorithm"])
+                switch (queryParams["algorithm"])
                 {
                     case "sha1":
                         val.Algorithm = OTPAlg.SHA1;
@@ -149,9 +149,9 @@ namespace Telreria
             {
                 val.Algorithm = OTPAlg.SHA1;
             }
-            if (hash.ContainsKey("digits"))
+            if (queryParams.ContainsKey("digits"))
             {
-                switch (hash["digits"])
+                switch (queryParams["digits"])
                 {
                     case "6":
                         val.Digits = 6;
@@ -163,17 +163,17 @@ namespace Telreria
                         val.Digits = 8;
                         break;
                     default:
-                        val.Digits = 6;
+                        val.Digits = DefaultDigits;
                         break;
                 }
             }
             else
             {
-                val.Digits = 6;
+                val.Digits = DefaultDigits;
             }
             if (val.Type == OTPType.TOTP)
             {
-                if (hash.ContainsKey("period") && int.TryParse(hash["period"], out var period))
+                if (queryParams.ContainsKey("period") && int.TryParse(queryParams["period"], out var period))
                     val.Period = period;
                 else
                     val.Period = DefaultPeriod;
@@ -182,8 +182,8 @@ namespace Telreria
 
             if (val.Type == OTPType.HOTP)
             {
-                if (hash.ContainsKey("counter") && int.TryParse(hash["counter"], out var period))
-                    val.Counter = period;
+                if (queryParams.ContainsKey("counter") && int.TryParse(queryParams["counter"], out var counter))
+                    val.Counter = counter;
                 else
                     val.Counter = 0;
             }
