@@ -59,8 +59,8 @@ public class UnencryptedTechAccount : UnencryptedAccount
 
         // CompareTo yields only -1, 0 or 1, so this flags the password as old once the current
         // time is past creation plus Consts.TechPasswordMaxDays.
-        var daysOld = DateTime.Now.CompareTo(tp.CreatedDateTime.AddDays(Consts.TechPasswordMaxDays));
-        IsOld = (0 < daysOld);
+        var ageComparison = DateTime.Now.CompareTo(tp.CreatedDateTime.AddDays(Consts.TechPasswordMaxDays));
+        IsOld = (0 < ageComparison);
     }
     /// <summary>
     /// UpdateData, then the cached user name is dropped, the row is no longer dirty and its
