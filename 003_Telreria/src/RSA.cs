@@ -493,8 +493,8 @@ namespace Telreria
                 return s;
             }
 
-            var newString = byte_array_from_string(s);
-            var newStringBase64 = Convert.ToBase64String(newString);
+            var bytes = byte_array_from_string(s);
+            var newStringBase64 = Convert.ToBase64String(bytes);
 
             return newStringBase64;
         }
@@ -515,9 +515,9 @@ namespace Telreria
                 return s;
             }
 
-            var newString = byte_array_from_string(s);
+            var bytes = byte_array_from_string(s);
             // BitConverter writes uppercase pairs joined by '-', for example "0A-1B-2C".
-            var oldString = BitConverter.ToString(newString);
+            var oldString = BitConverter.ToString(bytes);
 
             return oldString;
         }
