@@ -26,8 +26,8 @@ namespace Telreria.TechClient
             public RESTData.SimpleReturn SendVaultPrivateKey(int VaultId, string forTechPublicKey, RSA vaultKey, RSA techKey)
             {
                 // Only the public key is set, which is enough to encrypt for the receiving tech.
-                RSA keys = new RSA() { PublicKey = forTechPublicKey };
-                return centralHost.PutAuthedObject(new SimpleRSAWrapper(techKey), "/tech/vault/" + VaultId + "/tech", new RESTData.VaultShareKey() { VaultId=VaultId, TechPublicKey = forTechPublicKey, EncryptedVaultKey = keys.EncryptS(vaultKey.PrivateKey) }, new RESTData.SimpleDefault("Request failed; default return."));
+                RSA recipientKey = new RSA() { PublicKey = forTechPublicKey };
+                return centralHost.PutAuthedObject(new SimpleRSAWrapper(techKey), "/tech/vault/" + VaultId + "/tech", new RESTData.VaultShareKey() { VaultId=VaultId, TechPublicKey = forTechPublicKey, EncryptedVaultKey = recipientKey.EncryptS(vaultKey.PrivateKey) }, new RESTData.SimpleDefault("Request failed; default return."));
             }
 
             public RESTData.SimpleReturn DenyVaultShareRequest(int VaultShareRequestId, SimpleRSAWrapper keys)
