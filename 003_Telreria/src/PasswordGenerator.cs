@@ -261,10 +261,10 @@ namespace Telreria
                     if (tries++ > 1000) // shouldnt happen
                         throw new Exception("Error in password generation");
 
-                    var rnd = rand.Next(1, WordList.Count + 1);
-                    var word = WordList[rnd].Trim();
-                    rnd = rand.Next(0, 2);
-                    if(rnd==0)
+                    var roll = rand.Next(1, WordList.Count + 1);
+                    var word = WordList[roll].Trim();
+                    roll = rand.Next(0, 2);
+                    if(roll==0)
                         word = word.Substring(0, 1).ToUpper() + word.Substring(1);
                     sb.Append(word);
                     sb.Append("-");
