@@ -38,9 +38,9 @@ public class UnencryptedArchiveAccountInfo : UnencryptedManagedAccount
     // -----------------------------------------------------------------------------
     // default constructor needed for deserialization
     public UnencryptedArchiveAccountInfo() { }
-    public UnencryptedArchiveAccountInfo(RESTData.ArchiveAccountInfo tp, UnencryptedManagedAccount originalAccount)
+    public UnencryptedArchiveAccountInfo(RESTData.ArchiveAccountInfo ai, UnencryptedManagedAccount originalAccount)
     {
-        UpdateData(tp, originalAccount);
+        UpdateData(ai, originalAccount);
     }
     public static IEnumerable<UnencryptedArchiveAccountInfo> FromRestData(UnencryptedManagedAccount originalAccount, IEnumerable<RESTData.ArchiveAccountInfo> ais)
     {
