@@ -45,22 +45,22 @@ public class UnencryptedArchiveVaultPassword : UnencryptedVaultAccount
 
         return t;
     }
-    public void UpdateData(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
+    public void UpdateData(RESTData.VaultPasswordArchive archive, UnencryptedVaultAccount originalAccount)
     {
-        DateCreated = tp.CreatedDateTime.ToLocalTime();
-        DateArchived = tp.ArchivedDateTime.ToLocalTime();
-        Name = tp.Name;
-        Site = tp.Site;
-        Description = tp.Description;
+        DateCreated = archive.CreatedDateTime.ToLocalTime();
+        DateArchived = archive.ArchivedDateTime.ToLocalTime();
+        Name = archive.Name;
+        Site = archive.Site;
+        Description = archive.Description;
 
-        EncryptedUserName = tp.EncryptedUserName;
-        EncryptedPassword = tp.EncryptedPassword;
-        EncryptedSecondFactor = tp.EncryptedSecondFactor;
-        EncryptedNote = tp.EncryptedNote;
+        EncryptedUserName = archive.EncryptedUserName;
+        EncryptedPassword = archive.EncryptedPassword;
+        EncryptedSecondFactor = archive.EncryptedSecondFactor;
+        EncryptedNote = archive.EncryptedNote;
 
         // VaultId must be set before the key check, because VaultKeyName and VaultKeyId are built
         // from it.
-        VaultId = tp.VaultId;
+        VaultId = archive.VaultId;
         if (VaultKeys.HasKey(VaultKeyName, VaultKeyId))
         {
             IsShared = true;
@@ -73,9 +73,9 @@ public class UnencryptedArchiveVaultPassword : UnencryptedVaultAccount
         // needed
         VaultPasswordId = originalAccount.VaultPasswordId;
     }
-    public UnencryptedArchiveVaultPassword(RESTData.VaultPasswordArchive tp, UnencryptedVaultAccount originalAccount)
+    public UnencryptedArchiveVaultPassword(RESTData.VaultPasswordArchive archive, UnencryptedVaultAccount originalAccount)
     {
-        UpdateData(tp, originalAccount);
+        UpdateData(archive, originalAccount);
     }
     public static IEnumerable<UnencryptedArchiveVaultPassword> FromRestData(UnencryptedVaultAccount originalAccount, IEnumerable<RESTData.VaultPasswordArchive> ais)
     {
