@@ -66,22 +66,22 @@ public class UnencryptedVaultAccount : UnencryptedAccount
     /// default constructor needed for deserialization
     /// </summary>
     public UnencryptedVaultAccount() { }
-    public UnencryptedVaultAccount(UnencryptedVaultAccount utp)
+    public UnencryptedVaultAccount(UnencryptedVaultAccount src)
     {
-        VaultId = utp.VaultId;
-        EncryptedUserName = utp.EncryptedUserName;
-        EncryptedPassword = utp.EncryptedPassword;
-        EncryptedSecondFactor = utp.EncryptedSecondFactor;
-        EncryptedNote = utp.EncryptedNote;
-        Name = utp.Name;
-        Site = utp.Site;
-        Description = utp.Description;
-        LastChanged = utp.LastChanged;
-        VaultPasswordId = utp.VaultPasswordId;
-        AccountLeaf = utp.AccountLeaf;
-        IsShared = utp.IsShared;
-        VaultCredentialGuid = utp.VaultCredentialGuid;
-        VaultName = utp.VaultName;
+        VaultId = src.VaultId;
+        EncryptedUserName = src.EncryptedUserName;
+        EncryptedPassword = src.EncryptedPassword;
+        EncryptedSecondFactor = src.EncryptedSecondFactor;
+        EncryptedNote = src.EncryptedNote;
+        Name = src.Name;
+        Site = src.Site;
+        Description = src.Description;
+        LastChanged = src.LastChanged;
+        VaultPasswordId = src.VaultPasswordId;
+        AccountLeaf = src.AccountLeaf;
+        IsShared = src.IsShared;
+        VaultCredentialGuid = src.VaultCredentialGuid;
+        VaultName = src.VaultName;
     }
     public void UpdateData(RESTData.VaultPassword ai)
     {
