@@ -110,9 +110,7 @@ namespace Telreria.TechClient
 
         public TelreriaRSAKey? GetKey(string Name, string Id)
         {
-            var key = GetKeys(Name, Id);
-            var firstkeyorNull = key.FirstOrDefault();
-            return firstkeyorNull;
+            return GetKeys(Name, Id).FirstOrDefault();
         }
 
         public bool HasKey(string Name, string Id = "")
