@@ -117,8 +117,7 @@ namespace Telreria.TechClient
         {
             get
             {
-                var PublicKey = UserData.PrimaryKey?.Public;
-                return PublicKey ?? "";
+                return UserData.PrimaryKey?.Public ?? "";
             }
         }
 
@@ -126,8 +125,7 @@ namespace Telreria.TechClient
         {
             get
             {
-                var PrivateKey = UserData.PrimaryKey?.Private;
-                return PrivateKey ?? "";
+                return UserData.PrimaryKey?.Private ?? "";
             }
         }
 
@@ -257,8 +255,7 @@ namespace Telreria.TechClient
 
         public static async Task<string?> GetMobilePP()
         {
-            string? ppLoaded = await SecureStorage.Default.GetAsync(MobilePPKey);
-            return ppLoaded;
+            return await SecureStorage.Default.GetAsync(MobilePPKey);
         }
 
         public KeysAES()
@@ -346,8 +343,7 @@ namespace Telreria.TechClient
         public bool TempAuthPassOnly(string tmpPP)
         {
             var tmpKeys = CreateTempKeys(tmpPP);
-            bool success = tmpKeys.VerifyPassword();
-            return success;
+            return tmpKeys.VerifyPassword();
         }
 
         public static bool CheckAuth(AuthResult authResult)
@@ -390,8 +386,7 @@ namespace Telreria.TechClient
             var test = new Totp(secret_bytes, 30, OtpHashMode.Sha1, 6);
             // Consts.TOTP_Limit steps are accepted before and after the current step, which allows
             // for clock drift.
-            var success = test.VerifyTotp(tmpTOTP, out _, new VerificationWindow(Consts.TOTP_Limit, Consts.TOTP_Limit));
-            return success;
+            return test.VerifyTotp(tmpTOTP, out _, new VerificationWindow(Consts.TOTP_Limit, Consts.TOTP_Limit));
         }
 
         public bool VerifyTOTP(string tmpTOTP)
@@ -413,8 +408,7 @@ namespace Telreria.TechClient
                     return true;
                 }
             }
-            bool success = VerifyTOTP(tmpTOTP);
-            return success;
+            return VerifyTOTP(tmpTOTP);
         }
 
         public bool VerifyPP(bool andSave=true)
@@ -443,8 +437,7 @@ namespace Telreria.TechClient
                     }
                     return true;
                 }
-                bool totp_secret_success = VerifyTOTP(this.TOTP);
-                return totp_secret_success;
+                return VerifyTOTP(this.TOTP);
             }
             return true;
         }
@@ -522,8 +515,7 @@ namespace Telreria.TechClient
 
         public UserData LoadEncryptedData(string data, string password)
         {
-            var userData = LoadData(CryptoEngineAES256.Decrypt(data, password));
-            return userData;
+            return LoadData(CryptoEngineAES256.Decrypt(data, password));
         }
 
         public UserData LoadData(string data)
@@ -531,8 +523,7 @@ namespace Telreria.TechClient
             UserData empty = new();
             // Falls back to an empty UserData when deserialization fails, so a bad file loads as a
             // blank record.
-            UserData? test = JSON.TryDeserialize(data, empty);
-            return test!;
+            return JSON.TryDeserialize(data, empty);
         }
 
         public bool Load()
@@ -653,7 +644,7 @@ namespace Telreria.TechClient
         public bool VerifyPPIsUsable(bool ShowMessages = false)
         {
             // The minimum passphrase length is 8 characters.
-            if ((PP == null) || (PP == String.Empty) || (PP.Length < 8))
+            if ((PP == null) || (PP == String.Empty) || (PP.Length < Consts.PassphraseMinimumLength))
             {
                 if (ShowMessages)
                 {
@@ -787,8 +778,7 @@ namespace Telreria.TechClient
                 return false;
             }
             this.UserData.ClearTOTP();
-            bool success = Save(true);
-            return success;
+            return Save(true);
         }
 
 
