@@ -269,7 +269,7 @@ namespace Telreria.TechClient
             if (selectedItem == null)
                 return;
 
-            if (buttonTB.Text.ToString().Contains(cancelText))
+            if (buttonTB.Text.Contains(cancelText))
             {
                 keySender.CancelSend();
                 ResetAllButtonTexts();
@@ -337,7 +337,7 @@ namespace Telreria.TechClient
             }
         }
 
-        protected void ClearMessage (Object? newContents)
+        protected void ClearMessage (Object? state)
         {
             // Timer callback, running on a thread-pool thread, that drops the timer and blanks the
             // message.
