@@ -777,9 +777,9 @@ public partial class VaultPasswordsControl : RSDataGridInterface<UnencryptedVaul
         res = MainWindow.TechIDHost.vault.UpdateCredential(restPassword, vaultId, MainWindow.Keys.RSAWrapper);
         if (MainWindow.TechIDHost.HasLastException())
         {
-            MainWindow.TechIDHost.GetLastException(out var ex, out var occurredAt, out var theenCallStackString);
-            MainWindow.LogMessage($"Exception updating vault password at {occurredAt}: {ex?.Message ?? "Exception was null"} / {theenCallStackString}.");
-            error = ex?.Message ?? theenCallStackString;
+            MainWindow.TechIDHost.GetLastException(out var ex, out var occurredAt, out var context);
+            MainWindow.LogMessage($"Exception updating vault password at {occurredAt}: {ex?.Message ?? "Exception was null"} / {context}.");
+            error = ex?.Message ?? context;
             return false;
         }
         else if (!res.Success)
