@@ -26,29 +26,25 @@ public class CryptoEngineAES256 {
         var found = testBytes.Take(Header.Length).SequenceEqual(Header);
 
         if (found) {
-            var saltBytes = testBytes[HeaderSaltSize..];
-                var _key = testBytes[Header.Length..HeaderSaltSize];
-                var inputTry = DecryptBytesToString(saltBytes, PassphraseToKey(passphrase, _key));
-
-                return inputTry;
+            var cipherBytes = testBytes[HeaderSaltSize..];
+                var salt = testBytes[Header.Length..HeaderSaltSize];
+                return DecryptBytesToString(cipherBytes, PassphraseToKey(passphrase, salt));
         }
         else {
             // keys from Android, etc, where a seed value goes in the MSB key truncated
             var key_old = MakeKeyTheRightSize(passphrase, 0);
-            return DecryptBytesToString(testBytes, Encoding.UTF8.GetBytes(key_old));
+            return DecryptBytesToString(testBytes, KeyStringToBytes(key_old));
         }
     }
     public static string EncryptNew(string input, string passphrase, bool deb = false) {
         // Our default Password Based Encryption with header and salt values
         var salt = MakeSalt();
-        var headerBytes = Header;
-        var saltBytes = salt;
         var cipherTextBytes = EncryptBytes(Encoding.UTF8.GetBytes(input), PassphraseToKey(passphrase, salt));
 
         int i = 0;
-        var rv = new byte[headerBytes.Length + saltBytes.Length + cipherTextBytes.Length];
-        foreach (var v in headerBytes) rv[i++] = v;
-        foreach (var v in saltBytes) rv[i++] = v;
+        var rv = new byte[Header.Length + salt.Length + cipherTextBytes.Length];
+        foreach (var v in Header) rv[i++] = v;
+        foreach (var v in salt) rv[i++] = v;
         foreach (var v in cipherTextBytes) rv[i++] = v;
         return Convert.ToBase64String(rv, 0, rv.Length);
     }
@@ -68,6 +64,11 @@ public class CryptoEngineAES256 {
         return key.Substring(0, size);
     }
 
+    private static byte[] KeyStringToBytes(string key) {
+        var bytes = Encoding.UTF8.GetBytes(key);
+        return bytes.Length > KeySize ? bytes[..KeySize] : bytes;
+    }
+
     public static bool KeyCheck(string _key, out string message) {
         message = "";
 
@@ -85,9 +86,8 @@ public class CryptoEngineAES256 {
     }
 
     public static byte[] PassphraseToKey(string passphrase, byte[] salt) {
-        var buff = new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
+        return new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName)
             .GetBytes(KeySize);
-        return buff;
     }
 
     public static byte[] MakeSalt() => GetRandomBytes(SaltSize);
@@ -157,7 +157,7 @@ public class CryptoEngineAES256 {
         byte[] inputArray = UTF8Encoding.UTF8.GetBytes(input);
 
         using (Aes aes = Aes.Create()) {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = KeyStringToBytes(key);
             aes.GenerateIV();
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
@@ -198,7 +198,7 @@ public class CryptoEngineAES256 {
         byte[] inputArray = Convert.FromBase64String(input);
 
         using (Aes aes = Aes.Create()) {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = KeyStringToBytes(key);
 
             int blockSize = aes.BlockSize / 8; // 16
             var iv = new byte[blockSize];

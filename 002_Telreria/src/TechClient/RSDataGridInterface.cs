@@ -94,12 +94,12 @@ namespace Telreria.TechClient
         {
             // Option keys are OptionPrefix_name_ColumnWidth, e.g. prefix "Tech" and column "User"
             // give "Tech_User_ColumnWidth"; the load methods read the same keys.
-            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_ColumnWidth", GetColumnWidth(column), noLog: false);
+            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_ColumnWidth", GetColumnWidth(column), autoSave: false);
         }
 
         protected void SetColumnIndexOption(DataGridColumn column, string name)
         {
-            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_DisplayIndex", column.DisplayIndex, noLog: false);
+            MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_DisplayIndex", column.DisplayIndex, autoSave: false);
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace Telreria.TechClient
             if (selectedItem == null)
                 return;
 
-            if (buttonTB.Text.ToString().Contains(cancelText))
+            if (buttonTB.Text.Contains(cancelText))
             {
                 keySender.CancelSend();
                 ResetAllButtonTexts();
@@ -337,7 +337,7 @@ namespace Telreria.TechClient
             }
         }
 
-        protected void ClearMessage (Object? newContents)
+        protected void ClearMessage (Object? state)
         {
             // Timer callback, running on a thread-pool thread, that drops the timer and blanks the
             // message.

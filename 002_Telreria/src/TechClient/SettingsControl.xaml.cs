@@ -101,12 +101,11 @@ namespace Telreria.TechClient
                 ExportKeysButton.Visibility = Visibility.Hidden;
             }
 
-            // A positive difference means the local clock is ahead of the host. Example: 90
-            // seconds ahead shows "0 hour(s) 1 minute(s) 30 second(s)" and the TOTP warning.
-            TimeSpan difference = DateTime.UtcNow - MainWindow.TechIDHost.GetTime();
+            // The difference is the size of the drift, whether the local clock is ahead of or behind
+            // the host. Example: 90 seconds off shows "0 hour(s) 1 minute(s) 30 second(s)" and the TOTP warning.
+            TimeSpan difference = (DateTime.UtcNow - MainWindow.TechIDHost.GetTime()).Duration();
             string diffString = "";
-            // Days are added only for a positive difference of a full day or more. A clock behind
-            // the host gives negative fields, which still reach the seconds branch.
+            // Days are added only for a difference of a full day or more.
             if (difference.Days > 0)
             {
                 diffString += $"{difference.Days} day(s)";
@@ -254,7 +253,7 @@ namespace Telreria.TechClient
                 // message in the reply.
                 if (MainWindow.TechIDHost.HasLastException())
                 {
-                    MainWindow.TechIDHost.GetLastException(out Exception ex, out DateTime dt, out string headers);
+                    MainWindow.TechIDHost.GetLastException(out Exception ex, out DateTime dt, out string context);
                     MessageBox.Show($"Unable to upload information because {(ex != null ? ex.ToString() : "Exception was null, no info available")}. Nothing will be saved. Try to \"{UploadInformationButton.Content}\" again or exit and restart to reload old information.");
                 }
                 else
@@ -282,13 +281,11 @@ namespace Telreria.TechClient
 
         private void SendDelayTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = SendDelayTextBox.Text;
-
             // The initial 5 is overwritten by TryParse in every case, so it never reaches the
             // options.
             int intTextValue = 5;
 
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(SendDelayTextBox.Text, out intTextValue))
             {
                 // Zero, negative and unparsable text are ignored and the last stored delay is
                 // kept.
@@ -318,7 +315,11 @@ namespace Telreria.TechClient
                 }
                 // The new pass phrase is set before saving so the key file is written under it.
                 MainWindow.Keys.PP = changePassPhrase.NewPassword ?? throw new Exception("Change Pass Phrase dialogue returned a null New Password.");
-                MainWindow.Keys.Save(true);
+                if (!MainWindow.Keys.Save(true))
+                {
+                    MessageBox.Show("The new PassPhrase could not be saved. Please fix the issue and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 _ = MessageBox.Show("PassPhrase changed! Make sure to remember the new PassPhrase.");
             }
         }
@@ -335,13 +336,11 @@ namespace Telreria.TechClient
 
         private void IdleLockTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = IdleLockTextBox.Text;
-
             int intTextValue = 5;
 
             // Any integer is stored as typed, including zero or negative; text that does not parse
             // leaves the stored value as it is.
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(IdleLockTextBox.Text, out intTextValue))
             {
                 MainWindow.Options.SetOptionInt("IdleLockMinutes", intTextValue, true);
             }
@@ -424,20 +423,17 @@ namespace Telreria.TechClient
         /// </summary>
         private void TypingDelayTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            string txtTextValue = TypingDelayTextBox.Text;
-
             int intTextValue = InputSimulatorHelper.keyboard_delay_min;
 
-            if (int.TryParse(txtTextValue, out intTextValue))
+            if (int.TryParse(TypingDelayTextBox.Text, out intTextValue))
             {
                 MainWindow.Options.SetOptionInt("KeyboardDelay", intTextValue, true);
                 InputSimulatorHelper.keyboard_delay = intTextValue;
             }
 
-            string txtTextValueTab = TabDelayTextBox.Text;
             int intTextValueTab = InputSimulatorHelper.keyboard_delay_min;
 
-            if (int.TryParse(txtTextValueTab, out intTextValueTab))
+            if (int.TryParse(TabDelayTextBox.Text, out intTextValueTab))
             {
                 MainWindow.Options.SetOptionInt("KeyboardTabDelay", intTextValueTab, true);
                 InputSimulatorHelper.keyboard_tab_delay = intTextValueTab;
@@ -516,12 +512,11 @@ namespace Telreria.TechClient
 
         private void ElevateSnoozeTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string txt = ElevateSnoozeTextBox.Text;
             int secs = Consts.Defaults.ElevateSnoozeSeconds;
 
             // Any integer that parses is applied, including zero or negative; other text leaves
             // the current snooze unchanged.
-            if (int.TryParse(txt, out secs))
+            if (int.TryParse(ElevateSnoozeTextBox.Text, out secs))
             {
                 // Save new value
                 MainWindow.ElevateNotificationSnoozeSeconds = secs;

@@ -110,16 +110,14 @@ namespace Telreria.TechClient
 
         public TelreriaRSAKey? GetKey(string Name, string Id)
         {
-            var key = GetKeys(Name, Id);
-            var firstkeyorNull = key.FirstOrDefault();
-            return firstkeyorNull;
+            return GetKeys(Name, Id).FirstOrDefault();
         }
 
         public bool HasKey(string Name, string Id = "")
         {
             return KeyRing.Any((k) =>
             {
-                return (k.Name == Name) || (k.Id == Id);
+                return (k.Name == Name) || ((Id != "") && (k.Id == Id));
             });
         }
 
