@@ -81,8 +81,11 @@ public class PhoneJobTests(PhoneSession s)
         s.Phone.Deactivate();
         s.WaitUntil(() => !s.AppVm.HasLoggedIn, "locked");
         s.SetHostOption("VaultPasswordTab", "No");
+        s.SetHostOption("AllowAccountCaching", "No");
         try
         {
+            File.Delete(Consts.PathForManagedLeafCacheFile);
+            s.OnUi(() => { s.AppVm.ItemsManaged = []; s.AppVm.LastPage = Consts.MobilePages.Managed; });
             var prompts = s.Phone.Fingerprint.Prompts.Count;
 
             s.Phone.Activate();
@@ -94,10 +97,14 @@ public class PhoneJobTests(PhoneSession s)
             Assert.True(tabs["User"]);
             Assert.False(tabs["Vault"]);
             Assert.True(tabs["Login Requests"]);
+            // The first page opened already keeps to the host's no-caching policy.
+            s.WaitUntil(() => s.AppVm.ItemsManaged.Count == 2, "the managed accounts are loaded");
+            Assert.False(File.Exists(Consts.PathForManagedLeafCacheFile));
         }
         finally
         {
             s.SetHostOption("VaultPasswordTab", "Yes");
+            s.SetHostOption("AllowAccountCaching", "Yes");
             s.Phone.Deactivate();
             s.WaitUntil(() => !s.AppVm.HasLoggedIn, "locked");
         }
@@ -113,6 +120,12 @@ public class PhoneJobTests(PhoneSession s)
         Assert.Equal("Failed to authenticate with biometrics.", s.OnUi(() => s.AppVm.MajorError));
         Assert.False(s.OnUi(() => s.AppVm.HasLoggedIn));
         Assert.IsType<AboutPage>(s.Phone.CurrentPage);
+
+        s.Phone.Fingerprint.Availability = FingerprintAvailability.NoImplementation;
+        s.OnUi(() => s.AppVm.LoginCommand.Execute(null));
+        s.WaitUntil(() => s.AppVm.MajorError == "Biometrics are not available; please set them up on this device.", "a phone without biometrics is refused");
+        Assert.False(s.OnUi(() => s.AppVm.HasLoggedIn));
+        s.Phone.Fingerprint.Availability = FingerprintAvailability.Available;
 
         s.OnUi(() => s.AppVm.LoginCommand.Execute(null));
 

@@ -276,10 +276,9 @@ public class AppViewModel : ViewModelBase
             ShowLoginRequestsTab = true;
             MajorError = "";
             ShowMajorError = false;
-            await GoToLast();
-            // Set after navigation, so the page opened by GoToLast may still read the previous
-            // caching value.
+            // Set before navigation, so the page opened by GoToLast already keeps to it.
             AllowAccountCaching = Consts.IsStringYesOrEmpty(opts.TryGetValue("AllowAccountCaching", out var cachingOption) && cachingOption != null ? cachingOption : "Yes");
+            await GoToLast();
         }
     }
     public async Task GoToLast()
@@ -318,8 +317,7 @@ public class AppViewModel : ViewModelBase
         ShowMajorError = false;
         if (!App.AppViewModel.HasLoggedIn)
         {
-            // With no biometrics available the prompt is skipped and login proceeds on the stored
-            // keys alone.
+            // With no biometrics available login is refused, as the stored keys alone verify no one.
             if (await CrossFingerprint.Current.GetAvailabilityAsync() == FingerprintAvailability.Available)
             {
                 var request = new AuthenticationRequestConfiguration("Unlock TechClient Mobile", "Please authenticate with biometrics.");
@@ -330,6 +328,12 @@ public class AppViewModel : ViewModelBase
                     ShowMajorError = true;
                     return;
                 }
+            }
+            else
+            {
+                MajorError = "Biometrics are not available; please set them up on this device.";
+                ShowMajorError = true;
+                return;
             }
             await App.AppViewModel.Login();
         }
